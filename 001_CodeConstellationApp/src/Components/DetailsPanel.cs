@@ -578,11 +578,11 @@ public class DetailsPanel : ComponentBase
             builder.AddComponentParameter(5, "Class", "mt-2 text-small");
             builder.CloseComponent();
         }
-        else if (_preview.Error is not null)
+        else if (_preview.UnavailableReason is not null)
         {
             builder.OpenElement(6, "p");
             builder.AddAttribute(7, "class", "mt-2 text-small text-mist");
-            builder.AddContent(8, _preview.Error);
+            builder.AddContent(8, _preview.UnavailableReason);
             builder.CloseElement();
         }
         else
