@@ -3,9 +3,6 @@ using MediatR;
 
 namespace CodeConstellation.App.Features.Codebases;
 
-/// <summary>A recent item prepared for the UI (existence resolved up front).</summary>
-public sealed record RecentItem(RecentEntry Entry, bool Exists);
-
 public sealed record GetRecentsQuery : IRequest<IReadOnlyList<RecentItem>>;
 
 public sealed class RecentsHandler :
