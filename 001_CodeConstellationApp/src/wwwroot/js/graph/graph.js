@@ -23,7 +23,7 @@ const el = (name, attrs = {}, parent = null) => {
 
 /** Node radii from the weights: 5 to 14 units, by the square root of the share of the largest. */
 function radii(p) {
-  const max = Math.max(1, ...p.weights);
+  const max = p.weights.reduce((m, w) => Math.max(m, w), 1);
   return p.ids.map((_, i) => 5 + 9 * Math.sqrt(Math.max(0, p.weights[i] ?? 0) / max));
 }
 
