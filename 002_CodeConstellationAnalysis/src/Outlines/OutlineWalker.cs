@@ -60,6 +60,22 @@ internal sealed class OutlineWalker
     };
   }
 
+  /// <summary>A member's whole outline: its <see cref="Signature"/> and the pruned steps of its bodies.</summary>
+  /// <param name="bodies">The body operations; an expression body that yields a value is that value returned.</param>
+  /// <param name="withSpan">The bodies are a lambda written in place, whose outline is the only record of its
+  /// inputs and returns, so it is kept even with no steps; a declared member's outline is kept only with steps.</param>
+  public static MemberOutline? Extract(IReadOnlyList<IOperation> bodies, IMethodSymbol owner, string ownerId,
+    FragmentSink sink, Func<IParameterSymbol, InputSource>? classify = null, bool withSpan = false)
+  {
+    var walker = new OutlineWalker(sink);
+    var steps = new List<OutlineStep>();
+    foreach (var body in bodies)
+      if (body is IBlockOperation || body.Type is null or { SpecialType: SpecialType.System_Void }) walker.Visit(body, steps);
+      else walker.Return(body, body, steps);
+    steps = Prune(steps);
+    return steps.Count == 0 && !withSpan ? null : Signature(owner, ownerId, sink, classify) with { Steps = steps };
+  }
+
   /// <summary>
   /// Whether a step is something the caller could be <i>told</i>, as against plumbing
   /// nothing outside waits on.
