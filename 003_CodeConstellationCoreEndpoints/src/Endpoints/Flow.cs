@@ -24,6 +24,8 @@ public sealed record FlowStep(string Id, StepKind Kind, string Label)
 {
     /// <summary>The division it sits in; null at the top.</summary>
     public string? ParentId { get; init; }
+    /// <summary>Which of the parent's <see cref="Arms"/> it follows; 0 under a division without arms.</summary>
+    public int Arm { get; init; }
     public string Explanation { get; init; } = "";
     /// <summary>The walkthrough caption.</summary>
     public string Caption { get; init; } = "";
