@@ -126,14 +126,17 @@ internal sealed partial class MsBuildSolutionAnalyzer : ISolutionAnalyzer
             run.Add(Severity.Info, $"Only C# is read; this {skipped.Language} project was skipped.", NameOf(skipped));
         projects.RemoveAll(p => p.Language != LanguageNames.CSharp);
 
+        // A project MSBuild could not load has no code to read: it stays in the graph, marked incomplete.
+        var unloaded = projects.Where(p => failures.Any(f => f.Kind == WorkspaceDiagnosticKind.Failure
+            && f.Message.Contains(p.FilePath!, StringComparison.OrdinalIgnoreCase))).ToHashSet();
         var builder = new CodeGraphBuilder();
         for (var i = 0; i < projects.Count; i++)
         {
             var project = projects[i];
             var name = NameOf(project);
             run.Report(AnalysisStage.Working, name, i + 1, projects.Count);
-            var compilation = await project.GetCompilationAsync(cancellationToken);
-            if (compilation is null)
+            var compilation = unloaded.Contains(project) ? null : await project.GetCompilationAsync(cancellationToken);
+            if (compilation is null && !unloaded.Contains(project))
                 run.Add(Severity.Error, "The code of this project could not be compiled for reading.", name);
 
             run.Report(AnalysisStage.Understanding, name, i + 1, projects.Count);
