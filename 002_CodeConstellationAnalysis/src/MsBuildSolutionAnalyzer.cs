@@ -127,8 +127,10 @@ internal sealed partial class MsBuildSolutionAnalyzer : ISolutionAnalyzer
         projects.RemoveAll(p => p.Language != LanguageNames.CSharp);
 
         // A project MSBuild could not load has no code to read: it stays in the graph, marked incomplete.
-        var unloaded = projects.Where(p => failures.Any(f => f.Kind == WorkspaceDiagnosticKind.Failure
-            && f.Message.Contains(p.FilePath!, StringComparison.OrdinalIgnoreCase))).ToHashSet();
+        HashSet<Project> unloaded;
+        lock (failures)
+            unloaded = projects.Where(p => failures.Any(f => f.Kind == WorkspaceDiagnosticKind.Failure
+                && f.Message.Contains(p.FilePath!, StringComparison.OrdinalIgnoreCase))).ToHashSet();
         var builder = new CodeGraphBuilder();
         for (var i = 0; i < projects.Count; i++)
         {
