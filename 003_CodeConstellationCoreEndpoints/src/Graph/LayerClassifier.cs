@@ -19,7 +19,7 @@ public static class LayerClassifier
         projectName.Split('.').Any(s => s.EndsWith("Tests", StringComparison.Ordinal) || s.EndsWith("Test", StringComparison.Ordinal)
             || s.EndsWith("Specs", StringComparison.Ordinal));
 
-    public static string? Classify(string projectName, bool isExecutable, bool isTest)
+    public static string Classify(string projectName, bool isExecutable, bool isTest)
     {
         if (isTest) return "Tests";
         foreach (var segment in projectName.Split('.').Reverse())
