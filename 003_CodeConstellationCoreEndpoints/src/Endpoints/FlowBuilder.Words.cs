@@ -26,10 +26,13 @@ public static partial class FlowBuilder
         }
 
         /// <summary>A call at the application's edge: stored information, or a system outside it.</summary>
-        private FlowStep Outside(OutlineStep s, ExternalCall call, Place at)
+        private FlowStep? Outside(OutlineStep s, ExternalCall call, Place at)
         {
             var op = call.Operation;
             bool Starts(params string[] words) => words.Any(w => op.StartsWith(w, StringComparison.Ordinal));
+            // Reading or checking the answer of a web call is part of that call, not another one.
+            if (call.Category == ExternalCategory.Http && !Starts("Send", "Get", "Post", "Put", "Patch", "Delete"))
+                return null;
             var things = s.Subjects.Concat(s.Yields is { } y ? [y] : []).Distinct(StringComparer.Ordinal).ToList();
             var named = things.Count == 0 ? "" : PlainLanguage.List(things.Select(Thing).ToList());
             var given = Given(s.Reads, at.Scope);

@@ -21,6 +21,8 @@ public static partial class FlowBuilder
     {
         public Dictionary<string, HashSet<string>> Carries { get; } = new(StringComparer.Ordinal);
         public Dictionary<string, TypeRef> Types { get; } = new(StringComparer.Ordinal);
+        /// <summary>Locals bound to a step's result: a new value, so a path read off it is not a part of an input.</summary>
+        public HashSet<string> Made { get; } = new(StringComparer.Ordinal);
     }
 
     /// <summary>Where a step goes: its division and arm, how deep in followed calls, and whose body it is from.</summary>
@@ -120,8 +122,8 @@ public static partial class FlowBuilder
                 case OutlineStepKind.Publish when s.TargetId is { } message:
                     Publish(s, message, used, at);
                     break;
-                case OutlineStepKind.External when s.External is { } external:
-                    Add(Outside(s, external, at), used, at);
+                case OutlineStepKind.External when s.External is { } external && Outside(s, external, at) is { } outside:
+                    Add(outside, used, at, s);
                     break;
                 case OutlineStepKind.Throw:
                     Ending(s, at, StepKind.End, s.Outcome ?? OutcomeKind.Failed, used);
@@ -155,6 +157,7 @@ public static partial class FlowBuilder
             if (s.Result is { } result)
             {
                 at.Scope.Carries[result] = used;
+                at.Scope.Made.Add(result);
                 if ((s.Yields ?? (s.Kind == OutlineStepKind.Represent ? s.TargetId : null)) is { } thing)
                     at.Scope.Types[result] = Record(thing);
             }
@@ -168,7 +171,7 @@ public static partial class FlowBuilder
             var called = graph.Node(member ?? target);
             var words = PlainLanguage.Words(called?.Name ?? target);
             var verb = words.Split(' ')[0];
-            var things = s.Subjects.Concat(s.Yields is { } y ? [y] : []).Distinct(StringComparer.Ordinal).ToList();
+            var things = s.Yields is { } y ? [y] : s.Subjects.ToList();
             var holder = (graph.Node(called?.ContainerId ?? "")?.Name ?? "") + " " + (graph.Node(graph.Node(target)?.ContainerId ?? "")?.Name ?? "");
             var keeps = things.Count > 0 && (Keepers.Any(k => holder.Contains(k, StringComparison.Ordinal)) || verb is "save" or "store" or "persist");
             var kind = member is null ? StepKind.Gap
@@ -303,10 +306,11 @@ public static partial class FlowBuilder
         private void Repeat(OutlineStep s, HashSet<string> used, Place at)
         {
             var over = s.Reads.FirstOrDefault();
-            var each = over is null ? "item" : PlainLanguage.Singular(PlainLanguage.Words(over.Path.Length > 0 ? over.Path : over.Root));
-            var step = Add(new FlowStep(Id(), StepKind.Loop, $"Repeats for each {each}")
+            var each = over is null ? null : PlainLanguage.Singular(PlainLanguage.Words(over.Path.Length > 0 ? over.Path : over.Root));
+            var step = Add(new FlowStep(Id(), StepKind.Loop, each is null ? "Repeats" : $"Repeats for each {each}")
             {
-                Explanation = $"Goes through the steps inside once for each {each}.",
+                Explanation = each is null ? "Goes through the steps inside over and over, for as long as it is meant to go on."
+                    : $"Goes through the steps inside once for each {each}.",
                 Receives = Given(s.Reads, at.Scope),
             }, used, at, s);
             if (s.Result is { } local && over is not null)
@@ -391,7 +395,7 @@ public static partial class FlowBuilder
             foreach (var read in reads)
                 if (scope.Carries.TryGetValue(read.Root, out var keys))
                     foreach (var key in keys)
-                        used.Add(read.Path.Length == 0 ? key : key + "." + read.Path);
+                        used.Add(read.Path.Length == 0 || scope.Made.Contains(read.Root) ? key : key + "." + read.Path);
             return used;
         }
 
@@ -433,7 +437,7 @@ public static partial class FlowBuilder
         /// <summary>What a step is given: the data its reads name, without repeating a part of something already listed.</summary>
         private List<DataItem> Given(IEnumerable<DataRef> reads, Scope scope)
         {
-            var keys = reads.Where(r => r.Argument >= 0).Select(r => r.Path.Length == 0 ? r.Root : r.Root + "." + r.Path)
+            var keys = reads.Where(r => r.Argument >= 0 && (scope.Types.ContainsKey(r.Root) || scope.Carries.ContainsKey(r.Root))).Select(r => r.Path.Length == 0 ? r.Root : r.Root + "." + r.Path)
                 .Distinct(StringComparer.Ordinal).ToList();
             return keys.Where(k => !keys.Any(o => k.StartsWith(o + ".", StringComparison.Ordinal))).Take(6).Select(k =>
             {
@@ -497,7 +501,7 @@ public static partial class FlowBuilder
         }
 
         /// <summary>Types whose members keep the application's data, by the words in their names.</summary>
-        private static readonly string[] Keepers = ["Store", "Repository", "Repo", "Database", "Db", "Context", "Storage"];
+        private static readonly string[] Keepers = ["Store", "Repository", "Repo", "Database", "Db", "Context", "Storage", "Catalog"];
 
         private static readonly HashSet<string> Writes = new(StringComparer.Ordinal)
             { "save", "add", "insert", "create", "update", "upsert", "delete", "remove", "store", "put", "persist", "set", "place" };
