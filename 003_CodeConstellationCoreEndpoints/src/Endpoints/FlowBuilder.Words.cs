@@ -130,6 +130,8 @@ public static partial class FlowBuilder
             if (_steps.Any(s => s.Kind == StepKind.Save)) does.Add(Things(StepKind.Save) is { Length: > 0 } saved ? "saves the " + saved : "saves its changes");
             if (_steps.Any(s => s.Kind == StepKind.Read)) does.Add(Things(StepKind.Read) is { Length: > 0 } read ? "looks up the " + read : "reads stored information");
             if (_steps.Any(s => s.Kind == StepKind.Outside)) does.Add("calls outside the application");
+            var runs = _steps.Where(s => s.Kind == StepKind.Call).Select(s => AccessWords.Quote(PlainLanguage.Lower(s.Label))).Take(3).ToList();
+            if (runs.Count > 0) does.Add("runs " + PlainLanguage.List(runs));
             if (_steps.Any(s => s.Kind is StepKind.Queue or StepKind.Event)) does.Add("passes work or news on");
             said.Add(does.Count > 0 ? "Along the way it " + PlainLanguage.List(does) + "."
                 : _partial ? "What it does could not be followed in the code that was read." : "It does nothing more that could be followed.");

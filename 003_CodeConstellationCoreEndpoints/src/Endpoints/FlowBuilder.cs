@@ -172,33 +172,32 @@ public static partial class FlowBuilder
             var words = PlainLanguage.Words(called?.Name ?? target);
             var verb = words.Split(' ')[0];
             var things = s.Yields is { } y ? [y] : s.Subjects.ToList();
-            var holder = (graph.Node(called?.ContainerId ?? "")?.Name ?? "") + " " + (graph.Node(graph.Node(target)?.ContainerId ?? "")?.Name ?? "");
-            var keeps = things.Count > 0 && (Keepers.Any(k => holder.Contains(k, StringComparison.Ordinal)) || verb is "save" or "store" or "persist");
-            var kind = member is null ? StepKind.Gap
+            var holder = graph.Node(called?.ContainerId ?? "");
+            var declared = graph.Node(graph.Node(target)?.ContainerId ?? "");
+            var keeps = things.Count > 0 && (Keepers.Any(k => $"{holder?.Name} {declared?.Name}".Contains(k, StringComparison.Ordinal))
+                || verb is "save" or "store" or "persist");
+            // Not followable: a member the graph does not hold, or one declared on an interface with no implementation.
+            var kind = called is null || (member is null && declared?.Kind == NodeKind.Interface) ? StepKind.Gap
                 : keeps && Writes.Contains(verb) ? StepKind.Save
                 : keeps && Lookups.Contains(verb) ? StepKind.Read
                 : StepKind.Call;
             var named = PlainLanguage.List(things.Select(Thing).ToList());
-            var label = kind switch
+            if (kind == StepKind.Gap) _partial = true;
+
+            var step = Add(new FlowStep(Id(), kind, kind switch
             {
                 StepKind.Save => "Saves the " + named,
                 StepKind.Read => "Looks up the " + named,
                 _ when things.Count > 0 && !words.Contains(Thing(things[0]), StringComparison.Ordinal) => $"{PlainLanguage.Sentence(words)} the {Thing(things[0])}",
                 _ => PlainLanguage.Sentence(words),
-            };
-            var outline = member is null ? null : graph.Outlines[member];
-            var opens = outline is { Steps.Count: > 0 } && at.Depth < MaxDepth && !_following.Contains(member!);
-            if (kind == StepKind.Gap) _partial = true;
-
-            var step = Add(new FlowStep(Id(), kind, label)
+            })
             {
                 Explanation = kind switch
                 {
                     StepKind.Gap => $"“{words}” could not be followed in the code that was read, so what happens there is shown as a gap and not guessed.",
                     StepKind.Save => $"Saves the {named} that the application keeps, through “{words}”.",
                     StepKind.Read => $"Looks up the {named} that the application keeps, through “{words}”.",
-                    _ => $"Hands over to “{words}”, a part of the application's own code."
-                        + (opens ? " Open it to see the steps inside." : outline is { Steps.Count: > 0 } ? " It is not opened again here." : ""),
+                    _ => $"Hands over to “{words}”, a part of the application's own code.",
                 },
                 Things = kind is StepKind.Save or StepKind.Read ? things.Select(Ref).ToList() : [],
                 Receives = Given(s.Reads, at.Scope),
@@ -206,24 +205,43 @@ public static partial class FlowBuilder
                 TechnicalName = called?.Name ?? target,
                 NodeId = called?.Id,
             }, used, at, s);
-
-            if (!opens) return;
-            if (at.Depth == 0 && kind == StepKind.Call) _open.Add(step.Id);
-            Enter(member!, outline!, s.Reads, at.Scope, new Place(step.Id, 0, at.Depth + 1, member!, new Scope()));
+            if (member is not null) Enter(step, 0, member, s.Reads, at, open: kind == StepKind.Call);
         }
 
-        /// <summary>A member's steps under a division, its parameters carrying what the call handed it.</summary>
-        private void Enter(string member, MemberOutline outline, IReadOnlyList<DataRef> reads, Scope from, Place at)
+        /// <summary>
+        /// A member's steps under a division, its parameters carrying what the call handed it. A member already being
+        /// followed, or one too deep, is not opened again; a division with nothing inside stays a plain step.
+        /// </summary>
+        private void Enter(FlowStep step, int arm, string member, IReadOnlyList<DataRef> reads, Place at, bool open)
         {
+            var outline = graph.Outlines[member];
+            if (outline.Steps.Count == 0) return;
+            if (at.Depth >= MaxDepth || _following.Contains(member))
+            {
+                Tell(step, " It is not opened again here.");
+                return;
+            }
+            var inside = new Place(step.Id, arm, at.Depth + 1, member, new Scope());
             for (var i = 0; i < outline.Inputs.Count; i++)
             {
                 var input = outline.Inputs[i];
-                at.Scope.Carries[input.Name] = Uses(reads.Where(r => r.Argument == i), from);
-                at.Scope.Types[input.Name] = input.Type;
+                inside.Scope.Carries[input.Name] = Uses(reads.Where(r => r.Argument == i), at.Scope);
+                if (input.Type.Kind != DataKind.None) inside.Scope.Types[input.Name] = input.Type;
             }
+            var before = _steps.Count;
             _following.Add(member);
-            Walk(outline.Steps, at);
+            Walk(outline.Steps, inside);
             _following.Remove(member);
+            if (_steps.Count == before || step.Kind == StepKind.Event) return;
+            Tell(step, " Open it to see the steps inside.");
+            if (open && at.Depth == 0) _open.Add(step.Id);
+        }
+
+        /// <summary>Adds a sentence to a step already placed.</summary>
+        private void Tell(FlowStep step, string more)
+        {
+            var i = _steps.FindIndex(x => x.Id == step.Id);
+            _steps[i] = _steps[i] with { Explanation = _steps[i].Explanation + more, Caption = _steps[i].Caption + more };
         }
 
         /// <summary>A request sent through the mediator, followed into its handler.</summary>
@@ -232,20 +250,17 @@ public static partial class FlowBuilder
             var handler = Handlers(request, EdgeKind.RequestHandler).FirstOrDefault(graph.Outlines.ContainsKey);
             var words = Thing(request);
             if (handler is null) _partial = true;
-            var opens = handler is not null && graph.Outlines[handler].Steps.Count > 0 && at.Depth < MaxDepth && !_following.Contains(handler);
             var step = Add(new FlowStep(Id(), handler is null ? StepKind.Gap : StepKind.Command, PlainLanguage.Sentence(words))
             {
                 Explanation = handler is null
                     ? $"Sends the request “{words}”, and what handles it could not be found in the code that was read."
-                    : $"Sends the request “{words}” to the part of the application that handles it." + (opens ? " Open it to see the steps inside." : ""),
+                    : $"Sends the request “{words}” to the part of the application that handles it.",
                 Receives = Given(s.Reads, at.Scope),
                 Produces = Made(s),
                 TechnicalName = Name(request),
                 NodeId = handler ?? request,
             }, used, at, s);
-            if (!opens) return;
-            if (at.Depth == 0) _open.Add(step.Id);
-            Enter(handler!, graph.Outlines[handler!], s.Reads, at.Scope, new Place(step.Id, 0, at.Depth + 1, handler!, new Scope()));
+            if (handler is not null) Enter(step, 0, handler, s.Reads, at, open: true);
         }
 
         /// <summary>A notification published through the mediator: each handler is one reaction.</summary>
@@ -264,10 +279,9 @@ public static partial class FlowBuilder
                 TechnicalName = Name(message),
                 NodeId = message,
             }, used, at, s);
-            if (at.Depth == 0 && handlers.Count > 0) _open.Add(step.Id);
             for (var i = 0; i < handlers.Count; i++)
-                if (at.Depth < MaxDepth && !_following.Contains(handlers[i]))
-                    Enter(handlers[i], graph.Outlines[handlers[i]], s.Reads, at.Scope, new Place(step.Id, i, at.Depth + 1, handlers[i], new Scope()));
+                Enter(step, i, handlers[i], s.Reads, at, open: false);
+            if (at.Depth == 0 && _steps.Any(x => x.ParentId == step.Id)) _open.Add(step.Id);
         }
 
         /// <summary>A branch: one arm per way on, the missing else read as carrying on.</summary>
@@ -337,7 +351,7 @@ public static partial class FlowBuilder
                 OutcomeKind.Failed => "Stops with an error",
                 _ => "Answers with a status code",
             };
-            var description = Outcome(outcome) + (s.Text is { } text ? ": " + AccessWords.Quote(text) : "") + ".";
+            var description = Outcome(outcome) + (s.Text is { } text ? ": " + AccessWords.Quote(text.TrimEnd('.')) : "") + ".";
             if (!_outcomes.Any(o => o.Kind == outcome && o.Description == description))
                 _outcomes.Add(new FlowOutcome(outcome, description));
             Add(new FlowStep(Id(), kind, label)
@@ -437,15 +451,15 @@ public static partial class FlowBuilder
         /// <summary>What a step is given: the data its reads name, without repeating a part of something already listed.</summary>
         private List<DataItem> Given(IEnumerable<DataRef> reads, Scope scope)
         {
-            var keys = reads.Where(r => r.Argument >= 0 && (scope.Types.ContainsKey(r.Root) || scope.Carries.ContainsKey(r.Root))).Select(r => r.Path.Length == 0 ? r.Root : r.Root + "." + r.Path)
+            var keys = reads.Where(r => r.Argument >= 0 && (scope.Types.ContainsKey(r.Root) || scope.Carries.GetValueOrDefault(r.Root)?.Count > 0)).Select(r => r.Path.Length == 0 ? r.Root : r.Root + "." + r.Path)
                 .Distinct(StringComparer.Ordinal).ToList();
             return keys.Where(k => !keys.Any(o => k.StartsWith(o + ".", StringComparison.Ordinal))).Take(6).Select(k =>
             {
                 var split = k.Split('.', 2);
                 var type = TypeAt(scope.Types.GetValueOrDefault(split[0]), split.Length > 1 ? split[1] : "");
-                var name = k[(k.LastIndexOf('.') + 1)..];
-                return type is null ? new DataItem(k, PlainLanguage.Words(name), "") { Required = true, TechnicalName = k }
-                    : Item(name, k, type, true, null, 1, []);
+                var item = type is null ? new DataItem(k, "", "") { Required = true, TechnicalName = k } : Item(k, k, type, true, null, 1, []);
+                // A part is named with what it is part of: "order total".
+                return item with { Name = PlainLanguage.Words(split[0]) + (split.Length > 1 ? " " + PlainLanguage.Words(k[(k.LastIndexOf('.') + 1)..]) : "") };
             }).ToList();
         }
 

@@ -42,10 +42,11 @@ public static class FlowLayout
                     continue;
                 }
 
-                // The first arm that carries on keeps the lane; every other arm gets a lane of its own.
+                // The first arm that carries on keeps the lane, or the first arm at all when none carries on and none
+                // is empty; every other arm gets a lane of its own.
                 var arms = Enumerable.Range(0, step.Arms.Count).Select(a => inner.Where(c => c.Arm == a).ToList()).ToList();
                 var keeper = arms.FindIndex(a => a.Count > 0 && !Ends(a[^1]));
-                if (keeper < 0) keeper = arms.FindIndex(a => a.Count > 0);
+                if (keeper < 0 && arms.All(a => a.Count > 0)) keeper = 0;
                 var exits = new List<Exit>();
                 var bottom = row;
                 for (var a = 0; a < arms.Count; a++)
