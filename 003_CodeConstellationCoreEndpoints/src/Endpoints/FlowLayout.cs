@@ -47,8 +47,9 @@ public static class FlowLayout
                 var arms = Enumerable.Range(0, step.Arms.Count).Select(a => inner.Where(c => c.Arm == a).ToList()).ToList();
                 var keeper = arms.FindIndex(a => a.Count > 0 && !Ends(a[^1]));
                 if (keeper < 0 && arms.All(a => a.Count > 0)) keeper = 0;
+                // Rows go on below the arms that carry on; an arm that ends beside them takes no rows from what follows.
                 var exits = new List<Exit>();
-                var bottom = row;
+                var (bottom, last) = (row, row);
                 for (var a = 0; a < arms.Count; a++)
                 {
                     var label = step.Arms[a].Label;
@@ -59,9 +60,10 @@ public static class FlowLayout
                     }
                     var (armExits, end) = Sequence(arms[a], a == keeper ? lane : ++_lanes, row, depth + 1, [new Exit(step.Id, label)]);
                     exits.AddRange(armExits);
-                    bottom = Math.Max(bottom, end);
+                    if (armExits.Count > 0) bottom = Math.Max(bottom, end);
+                    last = Math.Max(last, end);
                 }
-                (pending, row) = (exits, bottom);
+                (pending, row) = (exits, exits.Count > 0 ? bottom : last);
             }
             return (pending, row);
         }
