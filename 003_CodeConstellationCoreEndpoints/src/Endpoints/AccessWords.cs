@@ -113,9 +113,9 @@ public static class AccessWords
     private static string Where(AccessLevel level) => level.Source switch
     {
         AccessSource.Action => "set on the endpoint itself",
-        AccessSource.Controller when level.GroupName is { } group => group.StartsWith('/')
-            ? $"set on the {group} group"
-            : $"set on the {PlainLanguage.Words(group)} controller",
+        AccessSource.Controller when level.GroupName is { } group => group.EndsWith("Controller", StringComparison.Ordinal)
+            ? $"set on the {PlainLanguage.Words(group)} controller"
+            : "set on the routes under /" + group.TrimStart('/'),
         AccessSource.Controller => "set on the group it belongs to",
         _ => "set for every controller",
     };

@@ -495,7 +495,8 @@ public static partial class FlowBuilder
 
         /// <summary>The member an endpoint's route or a job's node leads to, when its body was read.</summary>
         private string? Handler(GraphNode entry) =>
-            graph.Outgoing(entry.Id).Where(e => e.Kind is EdgeKind.Rest or EdgeKind.Calls).Select(e => e.TargetId)
+            graph.Outgoing(entry.Id).Where(e => e.Kind == (entry.Id.StartsWith("B:", StringComparison.Ordinal) ? EdgeKind.Calls : EdgeKind.Rest))
+                .Select(e => e.TargetId)
                 .Order(StringComparer.Ordinal).FirstOrDefault(graph.Outlines.ContainsKey);
 
         private ThingRef Ref(string typeId) => new(Thing(typeId), typeId);

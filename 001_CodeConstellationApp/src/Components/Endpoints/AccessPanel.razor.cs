@@ -50,7 +50,7 @@ public partial class AccessPanel
     {
         AccessKind.Public => "The code says this is open to everyone, signed in or not.",
         AccessKind.Authenticated => "The code asks for the person to be signed in, and for nothing more.",
-        AccessKind.NeedsSomething =>
+        AccessKind.NeedsSomething or AccessKind.Rule =>
             "The code limits this to the people described here. Everything listed is needed; where roles are given as alternatives, any one of them is enough.",
         AccessKind.Restricted => Statement.Note
             ?? "A check is made here, and what it requires could not be worked out from the code.",
