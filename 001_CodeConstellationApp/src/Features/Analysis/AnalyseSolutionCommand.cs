@@ -7,4 +7,4 @@ namespace CodeConstellation.App.Features.Analysis;
 /// <summary>
 /// Progress travels inside the request so the handler can report during analysis.
 /// </summary>
-public sealed record AnalyseSolutionCommand(string Path, IProgress<AnalysisProgress> Progress) : IRequest<AnalysisResult>;
+public sealed record AnalyseSolutionCommand(string Path, IProgress<AnalysisProgress>? Progress) : IRequest<AnalysisResult>;

@@ -1,0 +1,3 @@
+global using CodeConstellation.App.Commands;
+global using CodeConstellation.App.Features.Graph;
+global using CodeConstellation.App.State;
