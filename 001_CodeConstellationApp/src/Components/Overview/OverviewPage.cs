@@ -56,7 +56,7 @@ public class OverviewPage : ComponentBase, IDisposable
     /// </summary>
     private const string PartialHint = "Part of this story could not be followed in the code";
 
-    private static readonly AccessKind[] AccessKinds;
+    private static readonly AccessKind[] AccessKinds = [AccessKind.Public, AccessKind.Authenticated, AccessKind.AuthorisedRoles, AccessKind.AuthorisedPolicy, AccessKind.Restricted, AccessKind.Unspecified];
 
     [Inject] private AppState State { get; set; } = null!;
 
