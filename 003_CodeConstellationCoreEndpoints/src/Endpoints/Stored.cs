@@ -55,7 +55,11 @@ public sealed record ThingUse(EndpointEntry Endpoint, DataAccess Access)
 }
 
 /// <summary>An endpoint that starts background work (Work) which changes a thing; StepIds are the hand-over steps.</summary>
-public sealed record StarterUse(EndpointEntry Endpoint, EndpointEntry Work, IReadOnlyList<string> StepIds);
+public sealed record StarterUse(EndpointEntry Endpoint, EndpointEntry Work, IReadOnlyList<string> StepIds)
+{
+    /// <summary>Inferred when the hand-over was worked out from the kind of item, not read from a line naming the work.</summary>
+    public Certainty Certainty { get; init; }
+}
 
 [Flags]
 public enum DataAccess

@@ -24,7 +24,7 @@ public sealed partial record StoredCatalog
             var (id, seen) = (pair.Key, pair.Value);
             var node = graph.Node(id);
             var within = new Dictionary<string, List<string>>(StringComparer.Ordinal) { [id] = [""] };
-            var parts = Parts(graph, id, "", ids, within, [id]);
+            var parts = Parts(graph, id, "", ids, within, new HashSet<string>(StringComparer.Ordinal) { id });
             var keys = Flatten(parts).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
             var uses = seen.GroupBy(x => x.Flow.Entry.Id, StringComparer.Ordinal)
                 .Select(g => Use(graph, g.First().Flow, g.Select(x => x.Step).Distinct().ToList(), id, within, keys))
@@ -44,7 +44,7 @@ public sealed partial record StoredCatalog
             return new StoredThing(id, node is null ? PlainLanguage.Words(seen[0].Thing.Name) : PlainLanguage.Words(node.Name),
                 node is null ? id[(id.IndexOf(':') + 1)..] : Qualified(node))
             {
-                Area = node is null ? "" : PlainLanguage.Words(node.Namespace.Length > 0 ? node.Namespace : node.Project),
+                Area = node is null ? "" : PlainLanguage.Sentence(PlainLanguage.Words(node.Namespace.Length > 0 ? node.Namespace : node.Project)),
                 Description = node?.Summary,
                 Uses = uses,
                 Starters = starters,
