@@ -28,7 +28,7 @@ public static class InsightAnalyzer
     }
 
     /// <summary>Strongly connected groups of two or more (iterative Tarjan); larger first, then by first member.</summary>
-    internal static IEnumerable<DependencyCycle> Cycles(IEnumerable<(string From, string To)> edges, CycleLevel level)
+    static IEnumerable<DependencyCycle> Cycles(IEnumerable<(string From, string To)> edges, CycleLevel level)
     {
         var next = edges.ToLookup(e => e.From, e => e.To, StringComparer.Ordinal);
         var ids = next.SelectMany(g => g.Prepend(g.Key)).Distinct().Order(StringComparer.Ordinal).ToList();
