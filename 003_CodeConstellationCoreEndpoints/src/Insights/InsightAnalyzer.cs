@@ -78,7 +78,8 @@ public static class InsightAnalyzer
     static Dictionary<string, NodeMetrics> Metrics(CodeGraph graph, Dictionary<string, GraphNode> types, List<(string From, string To)> typeEdges)
     {
         var metrics = new Dictionary<string, NodeMetrics>(StringComparer.Ordinal);
-        var calls = graph.Edges.Where(e => e.Kind is EdgeKind.Calls or EdgeKind.Reaches && e.SourceId != e.TargetId).ToList();
+        var calls = graph.Edges.Where(e => e.Kind is EdgeKind.Calls or EdgeKind.Reaches && e.SourceId != e.TargetId
+            && graph.Node(e.SourceId) is not null && graph.Node(e.TargetId) is not null).ToList();
         var callers = calls.ToLookup(e => e.TargetId, e => e.SourceId, StringComparer.Ordinal);
         var callees = calls.ToLookup(e => e.SourceId, e => e.TargetId, StringComparer.Ordinal);
         var members = graph.Nodes.Where(n => n.IsMember).ToList();
