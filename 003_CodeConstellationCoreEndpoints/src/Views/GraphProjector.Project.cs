@@ -188,25 +188,29 @@ public static partial class GraphProjector
         return new Draft(nodes, edges, Group, LayoutKind.Force);
     }
 
-    /// <summary>Endpoints, background work, messages, handlers and the services wired into them.</summary>
+    /// <summary>
+    /// Endpoints, background work, messages, handlers and the services wired into them; members are drawn as their
+    /// type, so an endpoint leads to the services it reaches.
+    /// </summary>
     static Draft Flows(Scope scope)
     {
+        string Unit(string id) => scope.Graph.Node(id) is { IsMember: true, ContainerId: { } c } && scope.Shows(c) ? c : id;
         var edges = scope.Edges.Where(e => e.Kind is EdgeKind.Rest or EdgeKind.Fires or EdgeKind.Dispatch or EdgeKind.RequestHandler
                 or EdgeKind.NotificationHandler or EdgeKind.Registers
                 || e.Kind == EdgeKind.References && scope.Graph.Node(e.SourceId)?.Kind != NodeKind.Project
-                || e.Inferred)
+                || e.Kind is EdgeKind.Reaches or EdgeKind.Calls && scope.Graph.Node(e.SourceId)!.IsEntry)
+            .Select(e => e with { SourceId = Unit(e.SourceId), TargetId = Unit(e.TargetId), Kind = Display(e, scope) })
             .ToList();
-        var messages = edges.Where(e => e.Kind == EdgeKind.Dispatch).Select(e => e.TargetId)
-            .Concat(edges.Where(e => e.Kind is EdgeKind.RequestHandler or EdgeKind.NotificationHandler).Select(e => e.SourceId))
+        var messages = edges.Where(e => e.Kind == EdgeKind.Sends).Select(e => e.TargetId)
+            .Concat(edges.Where(e => e.Kind is EdgeKind.HandledBy or EdgeKind.PublishedTo).Select(e => e.SourceId))
             .ToHashSet(StringComparer.Ordinal);
-        var ids = edges.SelectMany(e => new[] { e.SourceId, e.TargetId })
+        var nodes = edges.SelectMany(e => new[] { e.SourceId, e.TargetId })
             .Concat(scope.Nodes.Where(n => n.IsEntry).Select(n => n.Id))
-            .ToHashSet(StringComparer.Ordinal);
-        var nodes = ids.Select(id => scope.Graph.Node(id)!)
+            .Distinct().Select(id => scope.Graph.Node(id)!)
             .Select(n => n.IsType && (messages.Contains(n.Id) || (n.Roles & (NodeRoles.Request | NodeRoles.Notification)) != 0) ? n with { Kind = NodeKind.Message } : n)
             .ToList();
         string Group(GraphNode n) => NamespaceName(n.Namespace.Length == 0 && n.ContainerId is { } c && scope.Graph.Node(c) is { } t ? t.Namespace : n.Namespace);
-        return new Draft(nodes, edges.Select(e => e with { Kind = Display(e, scope) }).ToList(), Group, LayoutKind.Flow);
+        return new Draft(nodes, edges, Group, LayoutKind.Flow);
     }
 
     /// <summary>Everything within a few steps of one node, either direction.</summary>
