@@ -1,17 +1,28 @@
+using CodeConstellation.App;
+using CodeConstellation.App.Features.Endpoints;
+using CodeConstellation.App.Services;
 using CodeConstellation.Core.Endpoints;
 using CodeConstellation.Core.Graph;
+using MediatR;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CodeConstellation.Tests;
 
 [Collection("SampleShop")]
 public sealed class FlowTests(SampleShopFixture sample)
 {
+    /// <summary>The program's own way to a story: the flow query, answered from the story cache.</summary>
+    static readonly IMediator Program = new ServiceCollection()
+        .AddCodeConstellation(new LaunchOptions(null), Path.Combine(Path.GetTempPath(), "cc-flow-tests")).BuildServiceProvider().GetRequiredService<IMediator>();
+
+    EndpointFlow Story(string id) => Program.Send(new GetEndpointFlowQuery(sample.Graph, id)).GetAwaiter().GetResult();
+
     static FlowStep Step(EndpointFlow flow, StepKind kind) => Assert.Single(flow.Steps, s => s.Kind == kind);
 
     [Fact]
     public void Placing_an_order_is_told_from_the_request_through_its_checks_the_saving_and_the_outside_call()
     {
-        var flow = FlowBuilder.Build(sample.Graph, "E:POST /orders")!;
+        var flow = Story("E:POST /orders");
 
         Assert.Equal("Place an order", flow.Entry.Title);
         Assert.Equal(EndpointAction.Create, flow.Entry.Action);
@@ -53,7 +64,7 @@ public sealed class FlowTests(SampleShopFixture sample)
     public void Background_work_says_what_starts_it()
     {
         var id = Assert.Single(sample.Graph.Nodes, n => n.Id.StartsWith("B:", StringComparison.Ordinal)).Id;
-        var flow = FlowBuilder.Build(sample.Graph, id)!;
+        var flow = Story(id);
 
         Assert.True(flow.Entry.IsBackground);
         Assert.Equal("every 5 minutes", flow.Entry.Start!.Text);
@@ -66,7 +77,7 @@ public sealed class FlowTests(SampleShopFixture sample)
     [Fact]
     public void A_division_opens_and_closes()
     {
-        var flow = FlowBuilder.Build(sample.Graph, "E:POST /orders")!;
+        var flow = Story("E:POST /orders");
         var charge = flow.Steps.Single(s => s.Label == "Charge the order");
         var outside = Step(flow, StepKind.Outside);
         var answer = flow.Steps.Last();
@@ -83,7 +94,7 @@ public sealed class FlowTests(SampleShopFixture sample)
 
     [Fact]
     public void An_id_the_graph_lacks_gives_no_story() =>
-        Assert.Null(FlowBuilder.Build(sample.Graph, "E:GET /nowhere"));
+        Assert.Null(Story("E:GET /nowhere"));
 
     // ─── The branches the builder rests on, on small graphs made by hand ───
 
@@ -95,7 +106,7 @@ public sealed class FlowTests(SampleShopFixture sample)
         nodes.AddRange(members.Select(m => new GraphNode(m.Id, NodeKind.Method, "Things.Check()", "", "P", "", "a.cs", 9)));
         var outlines = members.ToDictionary(m => m.Id, m => new MemberOutline(m.Id) { Steps = m.Steps });
         outlines["E:GET /things"] = new MemberOutline("E:GET /things") { Steps = steps };
-        return FlowBuilder.Build(new CodeGraph { Nodes = nodes, Outlines = outlines }, "E:GET /things")!;
+        return Program.Send(new GetEndpointFlowQuery(new CodeGraph { Nodes = nodes, Outlines = outlines }, "E:GET /things")).GetAwaiter().GetResult();
     }
 
     [Fact]
