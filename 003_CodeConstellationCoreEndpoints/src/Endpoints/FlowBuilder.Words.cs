@@ -9,7 +9,7 @@ public static partial class FlowBuilder
         /// <summary>Step "in": the request that arrives, or what starts the background work.</summary>
         private FlowStep Opening(StartStatement? start)
         {
-            var needs = _inputs.Count == 0 ? "" : " It is given " + PlainLanguage.List(_inputs.Select(i => i.Name).ToList()) + ".";
+            var needs = _inputs.Count == 0 ? "" : " It is given " + Given() + ".";
             return _background
                 ? new FlowStep("in", StepKind.Request, PlainLanguage.Sentence(start?.Text ?? "When the application starts it"))
                 {
@@ -117,7 +117,7 @@ public static partial class FlowBuilder
             {
                 _background
                     ? $"The application starts this by itself, {entry.Start?.Text ?? "in a way that could not be worked out"}."
-                    : $"It answers {node.HttpVerb} {entry.Route}" + (_inputs.Count > 0 ? ", given " + PlainLanguage.List(_inputs.Select(i => i.Name).ToList()) : "") + ".",
+                    : $"It answers {node.HttpVerb} {entry.Route}" + (_inputs.Count > 0 ? ", given " + Given() : "") + ".",
             };
             if (!_background)
                 said.Add($"Who is allowed: {PlainLanguage.Lower(entry.Access.Text)}" + (entry.Access.SourceText.Length > 0 ? ", " + entry.Access.SourceText : "") + ".");
@@ -139,6 +139,8 @@ public static partial class FlowBuilder
                 said.Add($"It can end in {_outcomes.Count} ways.");
             return said;
         }
+
+        private string Given() => PlainLanguage.List(_inputs.Select(i => "the " + i.Name).ToList());
 
         private static string Outcome(OutcomeKind kind) => kind switch
         {

@@ -356,7 +356,9 @@ public static partial class FlowBuilder
                 _outcomes.Add(new FlowOutcome(outcome, description));
             Add(new FlowStep(Id(), kind, label)
             {
-                Explanation = description + (kind == StepKind.End && outcome != OutcomeKind.Ok ? " The story stops here." : ""),
+                Explanation = outcome == OutcomeKind.Ok && back.Count > 0
+                    ? $"It succeeds, and sends back {PlainLanguage.List(back.Select(b => "the " + b.Name).ToList())}."
+                    : description + (kind == StepKind.End && outcome != OutcomeKind.Ok ? " The story stops here." : ""),
                 Outcome = outcome,
                 DecidesAccess = outcome == OutcomeKind.Forbidden,
                 Receives = back,
