@@ -218,7 +218,7 @@ public static partial class FlowBuilder
             if (outline.Steps.Count == 0) return;
             if (at.Depth >= MaxDepth || _following.Contains(member))
             {
-                Tell(step, " It is not opened again here.");
+                Append(step, " It is not opened again here.");
                 return;
             }
             var inside = new Place(step.Id, arm, at.Depth + 1, member, new Scope());
@@ -233,12 +233,12 @@ public static partial class FlowBuilder
             Walk(outline.Steps, inside);
             _following.Remove(member);
             if (_steps.Count == before || step.Kind == StepKind.Event) return;
-            Tell(step, " Open it to see the steps inside.");
+            Append(step, " Open it to see the steps inside.");
             if (open && at.Depth == 0) _open.Add(step.Id);
         }
 
         /// <summary>Adds a sentence to a step already placed.</summary>
-        private void Tell(FlowStep step, string more)
+        private void Append(FlowStep step, string more)
         {
             var i = _steps.FindIndex(x => x.Id == step.Id);
             _steps[i] = _steps[i] with { Explanation = _steps[i].Explanation + more, Caption = _steps[i].Caption + more };
