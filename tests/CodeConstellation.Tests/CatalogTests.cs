@@ -1,44 +1,76 @@
+using Bunit;
+using CodeConstellation.App;
+using CodeConstellation.App.Components.Overview;
+using CodeConstellation.App.Features.Endpoints;
+using CodeConstellation.App.Services;
 using CodeConstellation.Core.Endpoints;
 using CodeConstellation.Core.Views;
+using MediatR;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CodeConstellation.Tests;
 
-/// <summary>The overview, the endpoint list and what it keeps, on the sample shop (the Core statics StoryCache calls).</summary>
+/// <summary>The overview, the endpoint list and what it keeps, on the sample shop, through the app's own registration.</summary>
 [Collection("SampleShop")]
-public sealed class CatalogTests(SampleShopFixture shop)
+public sealed class CatalogTests : IDisposable
 {
     const string Place = "E:POST /orders", LookUp = "E:GET /orders/{id}", Order = "T:SampleShop.Orders.Order";
 
-    EndpointFlow? Flow(string id) => FlowBuilder.Build(shop.Graph, id);
+    private readonly string _data = Directory.CreateTempSubdirectory("cc-catalogs-").FullName;
+    private readonly BunitContext _ui = new();
+    private readonly SampleShopFixture _shop;
 
-    EndpointCatalog Endpoints(GraphFilter? filter = null) => EndpointCatalog.Build(shop.Graph, filter ?? GraphFilter.None, Flow);
+    public CatalogTests(SampleShopFixture shop)
+    {
+        _shop = shop;
+        _ui.Services.AddCodeConstellation(new LaunchOptions(null), _data);
+        _ui.JSInterop.Mode = JSRuntimeMode.Loose;
+    }
 
-    StoredCatalog Stored(GraphFilter? filter = null) => StoredCatalog.Build(shop.Graph, filter ?? GraphFilter.None, Flow);
+    public void Dispose()
+    {
+        _ui.Dispose();
+        Directory.Delete(_data, recursive: true);
+    }
+
+    private IMediator Mediator => _ui.Services.GetRequiredService<IMediator>();
+
+    private GraphFilter HidingEverything => GraphFilter.None with
+    {
+        HiddenProjects = GraphFilter.None.HiddenProjects.Union(_shop.Graph.Projects),
+    };
+
+    private IRenderedComponent<OverviewPage> Overview(GraphFilter filter, List<AccessFilter> picked) => _ui.Render<OverviewPage>(p => p
+        .Add(o => o.Graph, _shop.Graph)
+        .Add(o => o.Filter, filter)
+        .Add(o => o.OnAccess, picked.Add));
 
     static IEnumerable<string> Ids(IEnumerable<EndpointEntry> entries) => entries.Select(e => e.Id);
 
     [Fact]
-    public void The_overview_lists_endpoints_by_area_the_background_work_what_it_keeps_and_who_is_allowed()
+    public void The_overview_lists_the_endpoints_by_area_the_background_work_what_it_keeps_and_who_is_allowed()
     {
-        var overview = AppOverview.Build(shop.Graph.SolutionName, Endpoints(), Stored(), Flow);
+        List<AccessFilter> picked = [];
+        var page = Overview(GraphFilter.None, picked);
+        page.WaitForAssertion(() => Assert.Contains("Place an order", page.Markup), TimeSpan.FromSeconds(30));
 
-        Assert.Equal(["Orders", "Products"], overview.Groups.Select(g => g.Name));
-        Assert.Equal([Place, LookUp], Ids(overview.Groups[0].Entries));
-        Assert.Equal((3, 1), (overview.Endpoints, overview.Background));
-        Assert.Equal(StartKind.Trigger, Assert.Single(overview.BackgroundGroups.SelectMany(g => g.Entries)).Start?.Kind);
-        var order = Assert.Single(overview.Things, t => t.Id == Order);
-        Assert.Equal((1, 1), (order.ChangedBy, order.ReadBy));
-        Assert.Contains("orders", overview.Sentence);
-        Assert.Equal([1, 1, 1, 0], new[] { AccessKind.Public, AccessKind.Authenticated, AccessKind.AuthorisedPolicy, AccessKind.Unspecified }
-            .Select(overview.Access.Of));
-        Assert.False(overview.NoRestrictions);
-        Assert.Equal(overview.Endpoints + overview.Background, overview.Coverage.Full + overview.Coverage.Partial);
+        var text = page.Find("h1").TextContent;
+        Assert.Contains("3 endpoints", text);
+        Assert.Contains("orders", text);
+        Assert.Equal(["Orders", "Products", "Background work"], page.FindAll(".text-subhead").Take(3).Select(e => e.TextContent));
+        Assert.Contains("Refreshes the stock every few minutes", page.Markup);
+        Assert.Contains("Changed by 1 · only read by 1", page.Markup);
+        var chips = page.FindAll("button[title='List them']");
+        Assert.Equal(["1 open to anyone", "1 for anyone signed in", "1 limited by rules"], chips.Select(c => c.TextContent.Trim()));
+
+        chips[2].Click();
+        Assert.Equal([new AccessFilter(AccessKind.AuthorisedPolicy, null, null)], picked);
     }
 
     [Fact]
-    public void The_endpoint_list_narrows_by_words_action_and_who_is_allowed_and_groups_by_who()
+    public async Task The_endpoint_list_narrows_by_words_action_and_who_is_allowed_and_groups_by_who()
     {
-        var catalog = Endpoints();
+        var catalog = await Mediator.Send(new GetEndpointCatalogQuery(_shop.Graph, GraphFilter.None));
         var rule = Assert.Single(catalog.AccessNames);
 
         Assert.Equal([LookUp], Ids(EndpointCatalog.Search(catalog, "look up orders", null, false, null, false)));
@@ -57,9 +89,9 @@ public sealed class CatalogTests(SampleShopFixture shop)
     }
 
     [Fact]
-    public void The_order_picture_shows_what_changes_it_and_what_reads_it_narrowed_by_detail_and_by_who()
+    public async Task The_order_picture_shows_what_changes_it_and_what_reads_it_narrowed_by_detail_and_by_who()
     {
-        var stored = Stored();
+        var stored = await Mediator.Send(new GetStoredCatalogQuery(_shop.Graph, GraphFilter.None));
         var order = Assert.Single(stored.Things, t => t.Id == Order);
 
         var view = StoredCatalog.Narrow(order, null, null);
@@ -79,16 +111,18 @@ public sealed class CatalogTests(SampleShopFixture shop)
     }
 
     [Fact]
-    public void A_filter_that_hides_everything_leaves_every_list_empty()
+    public async Task A_filter_that_hides_everything_empties_every_list_and_the_overview_says_so()
     {
-        var hidden = GraphFilter.None with { HiddenProjects = GraphFilter.None.HiddenProjects.Union(shop.Graph.Projects) };
-        var endpoints = Endpoints(hidden);
-        var stored = Stored(hidden);
+        var endpoints = await Mediator.Send(new GetEndpointCatalogQuery(_shop.Graph, HidingEverything));
+        var stored = await Mediator.Send(new GetStoredCatalogQuery(_shop.Graph, HidingEverything));
 
-        var overview = AppOverview.Build(shop.Graph.SolutionName, endpoints, stored, Flow);
-
-        Assert.Equal((0, 0, 0, 0), (overview.Endpoints, overview.Background, overview.Things.Count, overview.UnnamedUses));
+        Assert.Equal((0, 0), (endpoints.Total, endpoints.BackgroundTotal));
         Assert.Empty(EndpointCatalog.Search(endpoints, "", null, false, null, false));
         Assert.Empty(StoredCatalog.Search(stored, ""));
+        Assert.Empty(stored.Unnamed);
+
+        var page = Overview(HidingEverything, []);
+        page.WaitForAssertion(() => Assert.Contains("The active filters hide everything this application offers.", page.Markup),
+            TimeSpan.FromSeconds(30));
     }
 }
