@@ -129,3 +129,22 @@ public sealed class InsightTests
         Assert.Same(SliceOverlay.None, InsightOverlay.Apply(Graph, slice, _report, OverlayRequest.None));
     }
 }
+
+[Collection("SampleShop")]
+public sealed class SampleInsightTests(SampleShopFixture shop)
+{
+    [Fact]
+    public void Hotspots_rank_the_sample_by_each_measure()
+    {
+        var report = InsightAnalyzer.Analyse(shop.Graph, ArchitectureRules.Defaults);
+        var slice = GraphProjector.Project(shop.Graph, new ViewRequest(ViewKind.Types, GraphFilter.None, null, null));
+        foreach (var metric in new[] { HotspotMetric.FanIn, HotspotMetric.FanOut, HotspotMetric.Lines, HotspotMetric.Complexity })
+        {
+            var overlay = InsightOverlay.Apply(shop.Graph, slice, report, OverlayRequest.None with { Kind = InsightKind.Hotspots, Metric = metric });
+            Assert.Equal(1.0, overlay.Heat.Max());
+            Assert.Equal(slice.Nodes.Count, overlay.Values.Count);
+        }
+        Assert.True(report.Metrics["T:SampleShop.Orders.Order"].FanIn >= 2);
+    }
+}
+

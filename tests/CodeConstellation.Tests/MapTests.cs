@@ -87,3 +87,62 @@ public sealed class MapTests
         Assert.Equal(["Infra.Persistence.Sql", "Shop", "Shop.Sub"], Map(ViewKind.Types).ClusterNames);
     }
 }
+
+/// <summary>Every map on the analysed sample shop.</summary>
+[Collection("SampleShop")]
+public sealed class SampleMapTests(SampleShopFixture shop)
+{
+    GraphSlice Map(ViewKind kind, string? project = null, string? ns = null, string? type = null, string? focus = null, int hops = 1,
+        string? from = null, string? to = null) =>
+        GraphProjector.Project(shop.Graph, new ViewRequest(kind, GraphFilter.None, project, ns)
+            { TypeId = type, FocusId = focus, Hops = hops, PathFromId = from, PathToId = to });
+
+    [Fact]
+    public void Each_map_is_drawn_from_its_own_nodes()
+    {
+        GraphSlice[] slices =
+        [
+            Map(ViewKind.Solution), Map(ViewKind.Namespaces), Map(ViewKind.Types), Map(ViewKind.CallGraph), Map(ViewKind.Flows),
+            Map(ViewKind.Focus, focus: "T:SampleShop.Orders.OrderStore", hops: 2), Map(ViewKind.PathBetween, from: "E:POST /orders", to: "T:SampleShop.Orders.Order"),
+        ];
+        foreach (var slice in slices)
+        {
+            var ids = slice.Nodes.Select(n => n.Id).ToHashSet();
+            Assert.NotEmpty(ids);
+            Assert.All(slice.Edges, e => Assert.True(ids.Contains(e.SourceId) && ids.Contains(e.TargetId)));
+            Assert.Equal(Enumerable.Range(0, slice.ClusterNames.Count), slice.Clusters.Distinct().Order());
+            Assert.Equal(ids.Count, slice.Weights.Count);
+        }
+        Assert.Contains(slices[4].Edges, e => e.SourceId == "E:POST /orders" && e.TargetId == "T:SampleShop.Orders.OrderStore");
+    }
+
+    [Fact]
+    public void Drilling_from_the_solution_down_to_one_types_calls_narrows_each_time()
+    {
+        var project = Assert.Single(Map(ViewKind.Solution).Nodes);
+        var namespaces = Map(ViewKind.Namespaces, project.Name);
+        var orders = Assert.Single(namespaces.Nodes, n => n.Namespace == "SampleShop.Orders");
+        var types = Map(ViewKind.Types, project.Name, orders.Namespace);
+        Assert.All(types.Nodes, n => Assert.Equal("SampleShop.Orders", n.Namespace));
+        Assert.True(types.Nodes.Count < Map(ViewKind.Types).Nodes.Count);
+
+        var calls = Map(ViewKind.CallGraph, type: "T:SampleShop.Orders.OrderStore");
+        Assert.Contains(calls.Nodes, n => n.Id.StartsWith("M:SampleShop.Orders.OrderStore.Add", StringComparison.Ordinal));
+        Assert.Contains(calls.Nodes, n => n.Id == "E:POST /orders");
+        Assert.True(calls.Nodes.Count < Map(ViewKind.CallGraph).Nodes.Count);
+    }
+
+    [Fact]
+    public void Focus_grows_with_each_step_and_the_path_comes_back_reversed_as_a_notice()
+    {
+        var sizes = Enumerable.Range(1, 3).Select(hops => Map(ViewKind.Focus, focus: "T:SampleShop.Orders.OrderStore", hops: hops).Nodes.Count).ToList();
+        Assert.True(sizes[0] < sizes[1] && sizes[1] <= sizes[2]);
+
+        var path = Map(ViewKind.PathBetween, from: "E:POST /orders", to: "T:SampleShop.Orders.Order");
+        Assert.Equal(["E:POST /orders", "T:SampleShop.Orders.Order"], new[] { path.Nodes[0].Id, path.Nodes[^1].Id });
+        var back = Map(ViewKind.PathBetween, from: "T:SampleShop.Orders.Order", to: "E:POST /orders");
+        Assert.True(back.ReverseAvailable);
+        Assert.Empty(back.Nodes);
+    }
+}
+

@@ -1,5 +1,7 @@
+using CodeConstellation.Core.Endpoints;
 using CodeConstellation.Core.Graph;
 using CodeConstellation.Core.Search;
+using CodeConstellation.Core.Views;
 
 namespace CodeConstellation.Tests;
 
@@ -36,3 +38,31 @@ public sealed class SearchTests
         Assert.Empty(Find("order zebra"));
     }
 }
+
+[Collection("SampleShop")]
+public sealed class SampleSearchTests(SampleShopFixture shop)
+{
+    SearchResults Search(string text)
+    {
+        EndpointFlow? Flow(string id) => FlowBuilder.Build(shop.Graph, id);
+        return WorkspaceSearch.Search(shop.Graph, EndpointCatalog.Build(shop.Graph, GraphFilter.None, Flow),
+            StoredCatalog.Build(shop.Graph, GraphFilter.None, Flow), text, 30);
+    }
+
+    [Fact]
+    public void Order_finds_the_story_of_placing_one_the_orders_kept_and_the_order_type()
+    {
+        var results = Search(" order ");
+        Assert.Contains(results.Endpoints, e => e.Id == "E:POST /orders");
+        Assert.Contains(results.Things, h => h.Thing.Id == "T:SampleShop.Orders.Order" && h.Part is null);
+        Assert.Equal("T:SampleShop.Orders.Order", results.Code[0].Node.Id);
+        Assert.Empty(results.Background);
+    }
+
+    [Fact]
+    public void An_empty_search_finds_nothing()
+    {
+        Assert.Same(SearchResults.Empty, Search("   "));
+    }
+}
+
