@@ -1,0 +1,148 @@
+using System.Collections.Immutable;
+using CodeConstellation.Core.Graph;
+using CodeConstellation.Core.Views;
+
+namespace CodeConstellation.Tests;
+
+// Through the Core static for now: the App (ViewHandlers) does not compile on this branch yet.
+public sealed class MapTests
+{
+    static readonly CodeGraph Graph = SmallGraph.Build();
+
+    static GraphSlice Map(ViewKind kind, GraphFilter? filter = null, string? project = null, string? ns = null) =>
+        GraphProjector.Project(Graph, new ViewRequest(kind, filter ?? GraphFilter.None, project, ns));
+
+    static IEnumerable<string> Ids(GraphSlice slice) => slice.Nodes.Select(n => n.Id);
+
+    [Fact]
+    public void The_solution_map_shows_projects_and_packages_by_layer_with_their_references()
+    {
+        var slice = Map(ViewKind.Solution);
+        Assert.Equal(["J:Core", "J:Infra", "K:Dapper"], Ids(slice));
+        Assert.Equal(["Domain", "Infrastructure", "Packages"], slice.ClusterNames);
+        Assert.Equal([EdgeKind.ProjectReference, EdgeKind.PackageReference], slice.Edges.Select(e => e.Kind));
+        Assert.Equal([0, 2, 6], slice.Rings);
+    }
+
+    [Fact]
+    public void Drilling_from_namespaces_to_types_to_calls_narrows_to_what_was_chosen()
+    {
+        var namespaces = Map(ViewKind.Namespaces, project: "Core");
+        Assert.Equal(["N:Shop", "N:Shop.Sub"], Ids(namespaces));
+        Assert.Equal(2, namespaces.Edges.Count);
+
+        Assert.Equal(["T:Shop.Sub.B"], Ids(Map(ViewKind.Types, project: "Core", ns: "Shop.Sub")));
+
+        var calls = GraphProjector.Project(Graph, new ViewRequest(ViewKind.CallGraph, GraphFilter.None, null, null) { TypeId = "T:Shop.A" });
+        Assert.Equal(["M:Shop.A.Run", "M:Shop.Sub.B.Help", "E:POST /orders", "M:Infra.Store.Save"], Ids(calls));
+        Assert.Equal(NodeKind.HttpEndpoint, calls.Nodes[2].Kind);
+        Assert.Equal(["A", "B", "Endpoints", "Store"], calls.ClusterNames);
+    }
+
+    [Fact]
+    public void Focus_widens_step_by_step_and_a_path_reads_from_its_start_or_offers_the_reverse()
+    {
+        var sizes = Enumerable.Range(1, 3).Select(hops => GraphProjector.Project(Graph,
+            new ViewRequest(ViewKind.Focus, GraphFilter.None, null, null) { FocusId = "J:Core", Hops = hops }).Nodes.Count);
+        Assert.Equal([2, 3, 3], sizes);
+
+        var path = new ViewRequest(ViewKind.PathBetween, GraphFilter.None, null, null) { PathFromId = "E:POST /orders", PathToId = "M:Infra.Store.Save" };
+        var slice = GraphProjector.Project(Graph, path);
+        Assert.Equal(["E:POST /orders", "M:Shop.A.Run", "M:Infra.Store.Save"], Ids(slice));
+        Assert.Equal([0, 1, 2], slice.Rings);
+        Assert.Null(slice.Notice);
+
+        var back = GraphProjector.Project(Graph, path with { PathFromId = path.PathToId, PathToId = path.PathFromId });
+        Assert.Empty(back.Nodes);
+        Assert.NotNull(back.Notice);
+        Assert.True(back.ReverseAvailable);
+    }
+
+    [Fact]
+    public void The_filter_hides_nodes_and_their_edges_everywhere_and_an_all_hidden_map_has_no_notice()
+    {
+        var noInfra = GraphFilter.None with { HiddenProjects = ImmutableHashSet.Create("Infra") };
+        Assert.DoesNotContain(Map(ViewKind.Types, noInfra).Nodes, n => n.Project == "Infra");
+        Assert.Equal(["J:Core", "K:Dapper"], Ids(Map(ViewKind.Solution, noInfra)));
+        Assert.Empty(Map(ViewKind.Solution, noInfra).Edges);
+
+        var noCalls = GraphFilter.None with { HiddenEdgeKinds = [EdgeKind.Calls] };
+        var calls = GraphProjector.Project(Graph, new ViewRequest(ViewKind.CallGraph, noCalls, null, null));
+        Assert.DoesNotContain(calls.Edges, e => e.Kind == EdgeKind.Calls);
+
+        var nothing = Map(ViewKind.Types, GraphFilter.None with { HiddenNodeKinds = [NodeKind.Class] });
+        Assert.Empty(nothing.Nodes);
+        Assert.Null(nothing.Notice);
+    }
+
+    [Fact]
+    public void Communities_group_tightly_joined_nodes_the_same_way_every_time()
+    {
+        var request = new ViewRequest(ViewKind.Types, GraphFilter.None, null, null) { Grouping = Grouping.Communities };
+        var first = GraphProjector.Project(Graph, request);
+        Assert.Equal(first.Clusters, GraphProjector.Project(Graph, request).Clusters);
+        Assert.Single(first.ClusterNames);
+        Assert.True(GraphProjector.SupportsCommunities(ViewKind.Types));
+        Assert.False(GraphProjector.SupportsCommunities(ViewKind.Solution));
+        Assert.Equal(["Infra.Persistence.Sql", "Shop", "Shop.Sub"], Map(ViewKind.Types).ClusterNames);
+    }
+}
+
+/// <summary>Every map on the analysed sample shop.</summary>
+[Collection("SampleShop")]
+public sealed class SampleMapTests(SampleShopFixture shop)
+{
+    GraphSlice Map(ViewKind kind, string? project = null, string? ns = null, string? type = null, string? focus = null, int hops = 1,
+        string? from = null, string? to = null) =>
+        GraphProjector.Project(shop.Graph, new ViewRequest(kind, GraphFilter.None, project, ns)
+            { TypeId = type, FocusId = focus, Hops = hops, PathFromId = from, PathToId = to });
+
+    [Fact]
+    public void Each_map_is_drawn_from_its_own_nodes()
+    {
+        GraphSlice[] slices =
+        [
+            Map(ViewKind.Solution), Map(ViewKind.Namespaces), Map(ViewKind.Types), Map(ViewKind.CallGraph), Map(ViewKind.Flows),
+            Map(ViewKind.Focus, focus: "T:SampleShop.Orders.OrderStore", hops: 2), Map(ViewKind.PathBetween, from: "E:POST /orders", to: "T:SampleShop.Orders.Order"),
+        ];
+        foreach (var slice in slices)
+        {
+            var ids = slice.Nodes.Select(n => n.Id).ToHashSet();
+            Assert.NotEmpty(ids);
+            Assert.All(slice.Edges, e => Assert.True(ids.Contains(e.SourceId) && ids.Contains(e.TargetId)));
+            Assert.Equal(Enumerable.Range(0, slice.ClusterNames.Count), slice.Clusters.Distinct().Order());
+            Assert.Equal(ids.Count, slice.Weights.Count);
+        }
+        Assert.Contains(slices[4].Edges, e => e.SourceId == "E:POST /orders" && e.TargetId == "T:SampleShop.Orders.OrderStore");
+    }
+
+    [Fact]
+    public void Drilling_from_the_solution_down_to_one_types_calls_narrows_each_time()
+    {
+        var project = Assert.Single(Map(ViewKind.Solution).Nodes);
+        var namespaces = Map(ViewKind.Namespaces, project.Name);
+        var orders = Assert.Single(namespaces.Nodes, n => n.Namespace == "SampleShop.Orders");
+        var types = Map(ViewKind.Types, project.Name, orders.Namespace);
+        Assert.All(types.Nodes, n => Assert.Equal("SampleShop.Orders", n.Namespace));
+        Assert.True(types.Nodes.Count < Map(ViewKind.Types).Nodes.Count);
+
+        var calls = Map(ViewKind.CallGraph, type: "T:SampleShop.Orders.OrderStore");
+        Assert.Contains(calls.Nodes, n => n.Id.StartsWith("M:SampleShop.Orders.OrderStore.Add", StringComparison.Ordinal));
+        Assert.Contains(calls.Nodes, n => n.Id == "E:POST /orders");
+        Assert.True(calls.Nodes.Count < Map(ViewKind.CallGraph).Nodes.Count);
+    }
+
+    [Fact]
+    public void Focus_grows_with_each_step_and_the_path_comes_back_reversed_as_a_notice()
+    {
+        var sizes = Enumerable.Range(1, 3).Select(hops => Map(ViewKind.Focus, focus: "T:SampleShop.Orders.OrderStore", hops: hops).Nodes.Count).ToList();
+        Assert.True(sizes[0] < sizes[1] && sizes[1] <= sizes[2]);
+
+        var path = Map(ViewKind.PathBetween, from: "E:POST /orders", to: "T:SampleShop.Orders.Order");
+        Assert.Equal(["E:POST /orders", "T:SampleShop.Orders.Order"], new[] { path.Nodes[0].Id, path.Nodes[^1].Id });
+        var back = Map(ViewKind.PathBetween, from: "T:SampleShop.Orders.Order", to: "E:POST /orders");
+        Assert.True(back.ReverseAvailable);
+        Assert.Empty(back.Nodes);
+    }
+}
+
