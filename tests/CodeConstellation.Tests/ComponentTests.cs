@@ -40,19 +40,19 @@ public sealed class ComponentTests : IDisposable
         nav.FindAll("button").Single(b => b.TextContent.Trim() == "What it keeps").Click();
         Assert.Equal([Place.Keeps], picked);
         // Insights belong to the maps, and diagnostics show only when there are some.
-        Assert.Empty(nav.FindAll("[aria-label=Insights]"));
-        Assert.Empty(nav.FindAll("[aria-label=Diagnostics]"));
+        Assert.DoesNotContain("Insights", nav.Markup);
+        Assert.DoesNotContain("Diagnostics", nav.Markup);
 
         nav = Nav(Place.Built, picked, diagnostics: 2);
-        Assert.Single(nav.FindAll("[aria-label=Insights]"));
-        Assert.Single(nav.FindAll("[aria-label=Diagnostics]"));
+        Assert.Contains("Insights", nav.Markup);
+        Assert.Contains("Diagnostics", nav.Markup);
     }
 
     [Fact]
     public async Task The_technical_switch_shows_code_names_and_is_remembered()
     {
         var nav = Nav(Place.Overview, []);
-        nav.Find("[role=switch]").Click();
+        await nav.Find("[role=switch]").ClickAsync(new());
 
         Assert.True(_ui.Services.GetRequiredService<ReaderPreferences>().Technical);
         Assert.Equal("true", nav.Find("[role=switch]").GetAttribute("aria-checked"));
@@ -77,7 +77,7 @@ public sealed class ComponentTests : IDisposable
             .Add(b => b.Active, true)
             .Add(b => b.Caption, "Is the order valid?")
             .Add(b => b.Choices, [new("ok", "When it is valid"), new("bad", "Otherwise")]));
-        Assert.True(bar.Find("[aria-label='Back a step']").HasAttribute("disabled"));
+        Assert.True(bar.Find("[title='Back a step']").HasAttribute("disabled"));
         bar.FindAll("[role=group] button").Single(b => b.TextContent.Contains("Otherwise")).Click();
         Assert.Equal(["bad"], forward);
 
