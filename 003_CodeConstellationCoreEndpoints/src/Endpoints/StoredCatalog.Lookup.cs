@@ -41,17 +41,17 @@ public sealed partial record StoredCatalog
         var reads = uses.Where(u => !Changes(u) && (part is null ? !u.Alters : Under(u.ReadsParts))).ToList();
         var whole = part is null ? [] : uses.Except(changes).Except(reads).ToList();
 
-        UseLine Line(ThingUse u, bool change) => change
-            ? new UseLine(u, Changed(u.Access), Doing(Changed(u.Access), what, thing.Name, u.PartsUnknown && part is null), u.Certainty != Certainty.Certain)
-            : new UseLine(u, DataAccess.Read, "Reads " + what, u.Certainty != Certainty.Certain);
+        UseLine Line(ThingUse u, bool change, string of) => change
+            ? new UseLine(u, Changed(u.Access), Doing(Changed(u.Access), of, thing.Name, u.PartsUnknown), u.Certainty != Certainty.Certain)
+            : new UseLine(u, DataAccess.Read, "Reads " + of, u.Certainty != Certainty.Certain);
 
         var starts = thing.Starters
             .Where(s => EndpointCatalog.Allows(access, s.Endpoint)
                 && (part is null || thing.Uses.Any(u => u.Endpoint.Id == s.Work.Id && (Under(u.SetsParts) || u.PartsUnknown))))
             .Select(s => new StarterLine(s, $"Starts “{s.Work.Title}”, which changes {what}", s.Certainty != Certainty.Certain))
             .ToList();
-        return new LookupView(changes.Select(u => Line(u, true)).ToList(), reads.Select(u => Line(u, false)).ToList(),
-            whole.Select(u => Line(u, u.Alters)).ToList(), starts);
+        return new LookupView(changes.Select(u => Line(u, true, what)).ToList(), reads.Select(u => Line(u, false, what)).ToList(),
+            whole.Select(u => Line(u, u.Alters, "the " + thing.Name)).ToList(), starts);
     }
 
     /// <summary>In a sentence or two: how many endpoints and pieces of background work use it, and how.</summary>
