@@ -1,3 +1,4 @@
+using CodeConstellation.App.Features.Insights;
 using CodeConstellation.Core.Graph;
 using CodeConstellation.Core.Insights;
 using CodeConstellation.Core.Views;
@@ -47,7 +48,6 @@ public sealed class InsightTests
 {
     static readonly CodeGraph Graph = SmallGraph.Build();
 
-    // Through the Core static for now: the App (InsightHandlers) does not compile on this branch yet.
     readonly InsightReport _report = InsightAnalyzer.Analyse(Graph, ArchitectureRules.Defaults);
 
     [Fact]
@@ -134,9 +134,9 @@ public sealed class InsightTests
 public sealed class SampleInsightTests(SampleShopFixture shop)
 {
     [Fact]
-    public void Hotspots_rank_the_sample_by_each_measure()
+    public async Task Hotspots_rank_the_sample_by_each_measure()
     {
-        var report = InsightAnalyzer.Analyse(shop.Graph, ArchitectureRules.Defaults);
+        var report = await SampleMapTests.Program.Send(new GetInsightsQuery(shop.Graph, ArchitectureRules.Defaults));
         var slice = GraphProjector.Project(shop.Graph, new ViewRequest(ViewKind.Types, GraphFilter.None, null, null));
         foreach (var metric in new[] { HotspotMetric.FanIn, HotspotMetric.FanOut, HotspotMetric.Lines, HotspotMetric.Complexity })
         {

@@ -1,10 +1,15 @@
 using System.Collections.Immutable;
+using CodeConstellation.App;
+using CodeConstellation.App.Commands;
+using CodeConstellation.App.Services;
 using CodeConstellation.Core.Graph;
 using CodeConstellation.Core.Views;
+using MediatR;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CodeConstellation.Tests;
 
-// Through the Core static for now: the App (ViewHandlers) does not compile on this branch yet.
+/// <summary>The projection's rules on a small hand-built graph.</summary>
 public sealed class MapTests
 {
     static readonly CodeGraph Graph = SmallGraph.Build();
@@ -88,14 +93,17 @@ public sealed class MapTests
     }
 }
 
-/// <summary>Every map on the analysed sample shop.</summary>
+/// <summary>Every map on the analysed sample shop, asked for the way the program asks.</summary>
 [Collection("SampleShop")]
 public sealed class SampleMapTests(SampleShopFixture shop)
 {
+    internal static readonly IMediator Program = new ServiceCollection()
+        .AddCodeConstellation(new LaunchOptions(null), Path.Combine(Path.GetTempPath(), "cc-map-tests")).BuildServiceProvider().GetRequiredService<IMediator>();
+
     GraphSlice Map(ViewKind kind, string? project = null, string? ns = null, string? type = null, string? focus = null, int hops = 1,
         string? from = null, string? to = null) =>
-        GraphProjector.Project(shop.Graph, new ViewRequest(kind, GraphFilter.None, project, ns)
-            { TypeId = type, FocusId = focus, Hops = hops, PathFromId = from, PathToId = to });
+        Program.Send(new GetGraphSliceQuery(shop.Graph, new ViewRequest(kind, GraphFilter.None, project, ns)
+            { TypeId = type, FocusId = focus, Hops = hops, PathFromId = from, PathToId = to })).GetAwaiter().GetResult();
 
     [Fact]
     public void Each_map_is_drawn_from_its_own_nodes()

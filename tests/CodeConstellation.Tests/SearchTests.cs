@@ -1,4 +1,4 @@
-using CodeConstellation.Core.Endpoints;
+using CodeConstellation.App.Features.Views;
 using CodeConstellation.Core.Graph;
 using CodeConstellation.Core.Search;
 using CodeConstellation.Core.Views;
@@ -42,12 +42,8 @@ public sealed class SearchTests
 [Collection("SampleShop")]
 public sealed class SampleSearchTests(SampleShopFixture shop)
 {
-    SearchResults Search(string text)
-    {
-        EndpointFlow? Flow(string id) => FlowBuilder.Build(shop.Graph, id);
-        return WorkspaceSearch.Search(shop.Graph, EndpointCatalog.Build(shop.Graph, GraphFilter.None, Flow),
-            StoredCatalog.Build(shop.Graph, GraphFilter.None, Flow), text, 30);
-    }
+    SearchResults Search(string text) =>
+        SampleMapTests.Program.Send(new SearchWorkspaceQuery(shop.Graph, GraphFilter.None, text)).GetAwaiter().GetResult();
 
     [Fact]
     public void Order_finds_the_story_of_placing_one_the_orders_kept_and_the_order_type()
