@@ -8,6 +8,7 @@ if (builder.Configuration["urls"] is null)
     builder.WebHost.UseUrls("http://127.0.0.1:5080");
 // Serves wwwroot and the framework's scripts from the build output in any environment, as `dotnet run` does.
 builder.WebHost.UseStaticWebAssets();
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddCodeConstellation(
