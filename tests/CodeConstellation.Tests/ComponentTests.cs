@@ -39,13 +39,13 @@ public sealed class ComponentTests : IDisposable
         Assert.Equal("Overview", nav.Find("[aria-current=page]").TextContent.Trim());
         nav.FindAll("button").Single(b => b.TextContent.Trim() == "What it keeps").Click();
         Assert.Equal([Place.Keeps], picked);
-        // Insights belong to the maps, and diagnostics show only when there are some.
+        // Insights belong to the maps; diagnostics are always at hand, counted when there are some.
         Assert.DoesNotContain("Insights", nav.Markup);
-        Assert.DoesNotContain("Diagnostics", nav.Markup);
+        nav.FindAll("button").Single(b => b.TextContent.Trim() == "Diagnostics");
 
         nav = Nav(Place.Built, picked, diagnostics: 2);
         Assert.Contains("Insights", nav.Markup);
-        Assert.Contains("Diagnostics", nav.Markup);
+        Assert.Matches(@"^Diagnostics\s+2$", nav.FindAll("button").Single(b => b.TextContent.Contains("Diagnostics")).TextContent.Trim());
     }
 
     [Fact]
