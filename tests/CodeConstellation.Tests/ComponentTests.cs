@@ -2,25 +2,34 @@ using Bunit;
 using CodeConstellation.App;
 using CodeConstellation.App.Components.Endpoints;
 using CodeConstellation.App.Components.Navigation;
+using CodeConstellation.App.Features.Endpoints;
 using CodeConstellation.App.Services;
+using CodeConstellation.Core.Endpoints;
+using CodeConstellation.Core.Views;
+using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CodeConstellation.Tests;
 
-public sealed class ComponentTests : IDisposable
+[Collection("SampleShop")]
+public sealed class ComponentTests : IAsyncLifetime
 {
     private readonly string _data = Directory.CreateTempSubdirectory("cc-components-").FullName;
     private readonly BunitContext _ui = new();
+    private readonly SampleShopFixture _sample;
 
-    public ComponentTests()
+    public ComponentTests(SampleShopFixture sample)
     {
+        _sample = sample;
         _ui.Services.AddCodeConstellation(new LaunchOptions(null), _data);
         _ui.JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
-        _ui.Dispose();
+        await _ui.DisposeAsync();
         Directory.Delete(_data, recursive: true);
     }
 
@@ -56,7 +65,7 @@ public sealed class ComponentTests : IDisposable
 
         Assert.True(_ui.Services.GetRequiredService<ReaderPreferences>().Technical);
         Assert.Equal("true", nav.Find("[role=switch]").GetAttribute("aria-checked"));
-        var later = new ReaderPreferences(_ui.Services.GetRequiredService<MediatR.IMediator>());
+        var later = new ReaderPreferences(_ui.Services.GetRequiredService<IMediator>());
         await later.LoadAsync();
         Assert.True(later.Technical);
     }
@@ -83,5 +92,33 @@ public sealed class ComponentTests : IDisposable
 
         bar.Render(p => p.Add(b => b.Choices, []));
         Assert.Contains("The end of the story", bar.Markup);
+    }
+
+    [Fact]
+    public async Task Walking_through_placing_an_order_offers_the_way_on_first_and_ends_on_a_refusal()
+    {
+        var catalog = await _ui.Services.GetRequiredService<IMediator>().Send(new GetEndpointCatalogQuery(_sample.Graph, GraphFilter.None));
+        var order = catalog.Groups.SelectMany(g => g.Entries).Single(e => e.Route == "/orders" && e.Action == EndpointAction.Create);
+        var story = _ui.Render<EndpointExplorer>(p => p
+            .Add(e => e.Graph, _sample.Graph)
+            .Add(e => e.Filter, GraphFilter.None)
+            .Add(e => e.OpenId, order.Id)
+            .Add(e => e.OpenRequest, 1));
+        story.WaitForAssertion(() => Assert.Contains("Walk through it", story.Markup), TimeSpan.FromSeconds(10));
+        AngleSharp.Dom.IElement Button(string text) => story.FindAll("button").First(b => b.TextContent.Trim() == text);
+        IReadOnlyList<AngleSharp.Dom.IElement> Choices() => story.FindAll("[aria-label='Where next'] button");
+
+        Button("Walk through it").Click();
+        Button("Pause").Click();
+        // Straight on from the request to the first decision: the input check.
+        for (var guard = 0; Choices().Count == 1 && guard < 10; guard++) Choices()[0].Click();
+        Assert.Equal(2, Choices().Count);
+
+        // The way on stays in the lane and comes first; the other is the refusal, where the story ends.
+        Choices()[1].Click();
+        Assert.Contains("The end of the story", story.Markup);
+        Button("Back").Click();
+        Choices()[0].Click();
+        Assert.NotEmpty(Choices());
     }
 }
