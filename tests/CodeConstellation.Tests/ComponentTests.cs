@@ -2,25 +2,34 @@ using Bunit;
 using CodeConstellation.App;
 using CodeConstellation.App.Components.Endpoints;
 using CodeConstellation.App.Components.Navigation;
+using CodeConstellation.App.Features.Endpoints;
 using CodeConstellation.App.Services;
+using CodeConstellation.Core.Endpoints;
+using CodeConstellation.Core.Views;
+using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CodeConstellation.Tests;
 
-public sealed class ComponentTests : IDisposable
+[Collection("SampleShop")]
+public sealed class ComponentTests : IAsyncLifetime
 {
     private readonly string _data = Directory.CreateTempSubdirectory("cc-components-").FullName;
     private readonly BunitContext _ui = new();
+    private readonly SampleShopFixture _sample;
 
-    public ComponentTests()
+    public ComponentTests(SampleShopFixture sample)
     {
+        _sample = sample;
         _ui.Services.AddCodeConstellation(new LaunchOptions(null), _data);
         _ui.JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
-        _ui.Dispose();
+        await _ui.DisposeAsync();
         Directory.Delete(_data, recursive: true);
     }
 
@@ -39,24 +48,24 @@ public sealed class ComponentTests : IDisposable
         Assert.Equal("Overview", nav.Find("[aria-current=page]").TextContent.Trim());
         nav.FindAll("button").Single(b => b.TextContent.Trim() == "What it keeps").Click();
         Assert.Equal([Place.Keeps], picked);
-        // Insights belong to the maps, and diagnostics show only when there are some.
-        Assert.Empty(nav.FindAll("[aria-label=Insights]"));
-        Assert.Empty(nav.FindAll("[aria-label=Diagnostics]"));
+        // Insights belong to the maps; diagnostics are always at hand, counted when there are some.
+        Assert.DoesNotContain("Insights", nav.Markup);
+        nav.FindAll("button").Single(b => b.TextContent.Trim() == "Diagnostics");
 
         nav = Nav(Place.Built, picked, diagnostics: 2);
-        Assert.Single(nav.FindAll("[aria-label=Insights]"));
-        Assert.Single(nav.FindAll("[aria-label=Diagnostics]"));
+        Assert.Contains("Insights", nav.Markup);
+        Assert.Matches(@"^Diagnostics\s+2$", nav.FindAll("button").Single(b => b.TextContent.Contains("Diagnostics")).TextContent.Trim());
     }
 
     [Fact]
     public async Task The_technical_switch_shows_code_names_and_is_remembered()
     {
         var nav = Nav(Place.Overview, []);
-        nav.Find("[role=switch]").Click();
+        await nav.Find("[role=switch]").ClickAsync(new());
 
         Assert.True(_ui.Services.GetRequiredService<ReaderPreferences>().Technical);
         Assert.Equal("true", nav.Find("[role=switch]").GetAttribute("aria-checked"));
-        var later = new ReaderPreferences(_ui.Services.GetRequiredService<MediatR.IMediator>());
+        var later = new ReaderPreferences(_ui.Services.GetRequiredService<IMediator>());
         await later.LoadAsync();
         Assert.True(later.Technical);
     }
@@ -77,11 +86,39 @@ public sealed class ComponentTests : IDisposable
             .Add(b => b.Active, true)
             .Add(b => b.Caption, "Is the order valid?")
             .Add(b => b.Choices, [new("ok", "When it is valid"), new("bad", "Otherwise")]));
-        Assert.True(bar.Find("[aria-label='Back a step']").HasAttribute("disabled"));
+        Assert.True(bar.Find("[title='Back a step']").HasAttribute("disabled"));
         bar.FindAll("[role=group] button").Single(b => b.TextContent.Contains("Otherwise")).Click();
         Assert.Equal(["bad"], forward);
 
         bar.Render(p => p.Add(b => b.Choices, []));
         Assert.Contains("The end of the story", bar.Markup);
+    }
+
+    [Fact]
+    public async Task Walking_through_placing_an_order_offers_the_way_on_first_and_ends_on_a_refusal()
+    {
+        var catalog = await _ui.Services.GetRequiredService<IMediator>().Send(new GetEndpointCatalogQuery(_sample.Graph, GraphFilter.None));
+        var order = catalog.Groups.SelectMany(g => g.Entries).Single(e => e.Route == "/orders" && e.Action == EndpointAction.Create);
+        var story = _ui.Render<EndpointExplorer>(p => p
+            .Add(e => e.Graph, _sample.Graph)
+            .Add(e => e.Filter, GraphFilter.None)
+            .Add(e => e.OpenId, order.Id)
+            .Add(e => e.OpenRequest, 1));
+        story.WaitForAssertion(() => Assert.Contains("Walk through it", story.Markup), TimeSpan.FromSeconds(10));
+        AngleSharp.Dom.IElement Button(string text) => story.FindAll("button").First(b => b.TextContent.Trim() == text);
+        IReadOnlyList<AngleSharp.Dom.IElement> Choices() => story.FindAll("[aria-label='Where next'] button");
+
+        Button("Walk through it").Click();
+        Button("Pause").Click();
+        // Straight on from the request to the first decision: the input check.
+        for (var guard = 0; Choices().Count == 1 && guard < 10; guard++) Choices()[0].Click();
+        Assert.Equal(2, Choices().Count);
+
+        // The way on stays in the lane and comes first; the other is the refusal, where the story ends.
+        Choices()[1].Click();
+        Assert.Contains("The end of the story", story.Markup);
+        Button("Back").Click();
+        Choices()[0].Click();
+        Assert.NotEmpty(Choices());
     }
 }
