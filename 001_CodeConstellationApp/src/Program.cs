@@ -10,7 +10,9 @@ if (builder.Configuration["urls"] is null)
 builder.WebHost.UseStaticWebAssets();
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 
-builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+// A rendered picture comes back from the browser as one message, far above SignalR's 32 KB default.
+builder.Services.AddRazorComponents().AddInteractiveServerComponents()
+    .AddHubOptions(o => o.MaximumReceiveMessageSize = null);
 builder.Services.AddCodeConstellation(
     launch, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CodeConstellation"));
 
