@@ -13,8 +13,9 @@ builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 // A rendered picture comes back from the browser as one message, far above SignalR's 32 KB default.
 builder.Services.AddRazorComponents().AddInteractiveServerComponents()
     .AddHubOptions(o => o.MaximumReceiveMessageSize = null);
-builder.Services.AddCodeConstellation(
-    launch, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CodeConstellation"));
+// DoNotVerify: where the folder does not exist yet, the default gives "" and the data would land in the current directory.
+var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+builder.Services.AddCodeConstellation(launch, Path.Combine(appData, "CodeConstellation"));
 
 var app = builder.Build();
 app.UseAntiforgery();
