@@ -94,15 +94,9 @@ public sealed partial record EndpointCatalog
 
     /// <summary>The flows of every endpoint and background node the filter leaves, in id order.</summary>
     internal static IReadOnlyList<EndpointFlow> Listed(CodeGraph graph, GraphFilter filter, Func<string, EndpointFlow?> flowOf) =>
-        graph.Nodes.Where(n => n.IsEntry && Shows(filter, n))
+        graph.Nodes.Where(n => n.IsEntry && filter.Allows(n))
             .Select(n => n.Id).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)
             .Select(flowOf).OfType<EndpointFlow>().ToList();
-
-    /// <summary>The filter's rule for one node: tests, generated code, and hidden kinds, projects and namespaces.</summary>
-    internal static bool Shows(GraphFilter filter, GraphNode node) =>
-        !(filter.HideTests && node.IsTest) && !(filter.HideGenerated && node.IsGenerated)
-        && !filter.HiddenNodeKinds.Contains(node.Kind) && !filter.HiddenAccessibilities.Contains(node.Accessibility)
-        && !filter.HiddenProjects.Contains(node.Project) && !filter.HiddenNamespaces.Contains(node.Namespace);
 
     /// <summary>The lower-case words of a search; each must be found, in its singular form.</summary>
     internal static IReadOnlyList<string> Words(string text) =>

@@ -23,6 +23,15 @@ public sealed record GraphFilter
     public int ActiveCount => (HideTests ? 1 : 0) + (HideGenerated ? 1 : 0) + HiddenNodeKinds.Count + HiddenEdgeKinds.Count
         + HiddenAccessibilities.Count + HiddenProjects.Count + HiddenNamespaces.Count;
 
+    /// <summary>
+    /// Whether a node itself is left shown: tests, generated code, and hidden kinds, accessibilities and projects; a
+    /// namespace hides the types, members and entries in it.
+    /// </summary>
+    public bool Allows(GraphNode node) => !(HideTests && node.IsTest) && !(HideGenerated && node.IsGenerated)
+        && !HiddenNodeKinds.Contains(node.Kind) && !HiddenAccessibilities.Contains(node.Accessibility)
+        && !HiddenProjects.Contains(node.Project)
+        && !((node.IsType || node.IsMember || node.IsEntry) && HiddenNamespaces.Contains(node.Namespace));
+
     public bool Equals(GraphFilter? other) => other is not null && (ReferenceEquals(this, other) ||
         HideTests == other.HideTests && HideGenerated == other.HideGenerated
         && HiddenNodeKinds.SetEquals(other.HiddenNodeKinds) && HiddenEdgeKinds.SetEquals(other.HiddenEdgeKinds)

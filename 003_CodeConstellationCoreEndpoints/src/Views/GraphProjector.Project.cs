@@ -73,16 +73,11 @@ public static partial class GraphProjector
         public bool Shows(GraphNode node)
         {
             if (_shown.TryGetValue(node.Id, out var shown)) return shown;
-            shown = Passes(node) && (!node.IsMember && !node.IsEntry || node.ContainerId is not { } c || Graph.Node(c) is not { } owner || Passes(owner));
+            shown = filter.Allows(node) && (!node.IsMember && !node.IsEntry || node.ContainerId is not { } c || Graph.Node(c) is not { } owner || filter.Allows(owner));
             return _shown[node.Id] = shown;
         }
 
         public bool Shows(string id) => Graph.Node(id) is { } node && Shows(node);
-
-        bool Passes(GraphNode n) => !(filter.HideTests && n.IsTest) && !(filter.HideGenerated && n.IsGenerated)
-            && !filter.HiddenNodeKinds.Contains(n.Kind) && !filter.HiddenAccessibilities.Contains(n.Accessibility)
-            && !filter.HiddenProjects.Contains(n.Project)
-            && !((n.IsType || n.IsMember) && filter.HiddenNamespaces.Contains(n.Namespace));
 
         /// <summary>Edges of a shown kind whose ends are both shown nodes; self-loops left out.</summary>
         public List<GraphEdge> Edges => _edges ??= Graph.Edges
