@@ -74,7 +74,7 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
-    public async Task Technical_mode_and_the_last_map_hold_after_a_restart_but_a_3D_map_is_not_remembered()
+    public async Task Technical_mode_and_the_last_map_hold_after_a_restart_but_a_3D_or_anchored_map_is_not_remembered()
     {
         var preferences = Start().GetRequiredService<ReaderPreferences>();
         await preferences.LoadAsync();
@@ -82,6 +82,7 @@ public sealed class ShellTests : IDisposable
         await preferences.SetTechnicalAsync(true);
         await preferences.SetLastMapAsync(ViewKind.Types);
         await preferences.SetLastMapAsync(ViewKind.Galaxy);
+        await preferences.SetLastMapAsync(ViewKind.Focus);
         await preferences.DismissSampleNoteAsync();
 
         var again = Start().GetRequiredService<ReaderPreferences>();

@@ -38,10 +38,13 @@ public sealed class ReaderPreferences(IMediator mediator)
         await mediator.Send(new DismissSampleNoteCommand());
     }
 
-    /// <summary>Remembers the map; called on every move, so an unchanged map is not stored again. The 3D maps are never remembered.</summary>
+    /// <summary>
+    /// Remembers the map; called on every move, so an unchanged map is not stored again. The 3D maps are never
+    /// remembered, nor Focus and Path between: their anchors are not kept, and without them they would resume empty.
+    /// </summary>
     public async Task SetLastMapAsync(ViewKind kind)
     {
-        if (kind == LastMap || kind is ViewKind.Layers3D or ViewKind.Galaxy)
+        if (kind == LastMap || kind is ViewKind.Layers3D or ViewKind.Galaxy or ViewKind.Focus or ViewKind.PathBetween)
             return;
         LastMap = kind;
         await mediator.Send(new SetLastMapCommand(kind));
