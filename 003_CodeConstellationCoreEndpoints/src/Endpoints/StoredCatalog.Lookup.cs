@@ -34,11 +34,10 @@ public sealed partial record StoredCatalog
         var uses = thing.Uses.Where(u => EndpointCatalog.Allows(access, u.Endpoint)).ToList();
         var part = partKey is null ? null : Flatten(thing.Parts).FirstOrDefault(p => p.Key == partKey);
         var what = part is null ? "the " + thing.Name : "the " + part.Name;
-        bool Under(IReadOnlyList<string> keys) => keys.Any(k => k == partKey || k.StartsWith(partKey + ".", StringComparison.Ordinal));
-        bool Changes(ThingUse u) => u.Alters && (part is null || Under(u.SetsParts));
+        bool Changes(ThingUse u) => u.Alters && (part is null || Under(u.SetsParts, partKey));
 
         var changes = uses.Where(Changes).ToList();
-        var reads = uses.Where(u => !Changes(u) && (part is null ? !u.Alters : Under(u.ReadsParts))).ToList();
+        var reads = uses.Where(u => !Changes(u) && (part is null ? !u.Alters : Under(u.ReadsParts, partKey))).ToList();
         var whole = part is null ? [] : uses.Except(changes).Except(reads).ToList();
 
         UseLine Line(ThingUse u, bool change, string of) => change
@@ -47,7 +46,7 @@ public sealed partial record StoredCatalog
 
         var starts = thing.Starters
             .Where(s => EndpointCatalog.Allows(access, s.Endpoint)
-                && (part is null || thing.Uses.Any(u => u.Endpoint.Id == s.Work.Id && (Under(u.SetsParts) || u.PartsUnknown))))
+                && (part is null || thing.Uses.Any(u => u.Endpoint.Id == s.Work.Id && (Under(u.SetsParts, partKey) || u.PartsUnknown))))
             .Select(s => new StarterLine(s, $"Starts “{s.Work.Title}”, which changes {what}", s.Certainty != Certainty.Certain))
             .ToList();
         return new LookupView(changes.Select(u => Line(u, true, what)).ToList(), reads.Select(u => Line(u, false, what)).ToList(),
@@ -82,8 +81,7 @@ public sealed partial record StoredCatalog
     /// <summary>Who is allowed to change the thing (or the part): the access of each endpoint that can, in words.</summary>
     public static string Who(StoredThing thing, string? partKey)
     {
-        var changers = thing.Uses.Where(u => u.Alters && (partKey is null || u.PartsUnknown
-            || u.SetsParts.Any(k => k == partKey || k.StartsWith(partKey + ".", StringComparison.Ordinal)))).ToList();
+        var changers = thing.Uses.Where(u => u.Alters && (partKey is null || u.PartsUnknown || Under(u.SetsParts, partKey))).ToList();
         var endpoints = changers.Where(u => !u.Endpoint.IsBackground).Select(u => u.Endpoint).ToList();
         if (endpoints.Count == 0)
             return changers.Count == 0 ? "" : "Only background work changes it, and nobody asks for that.";
@@ -91,6 +89,10 @@ public sealed partial record StoredCatalog
             .Select(g => PlainLanguage.Lower(g.Key) + " (" + (g.Count() == 1 ? g.First().Title : Count(g.Count(), "endpoint", "endpoints")) + ")");
         return "Who can change " + (partKey is null ? "it" : "this") + ": " + string.Join("; ", who) + ".";
     }
+
+    /// <summary>Whether any of the keys is the part or sits inside it.</summary>
+    static bool Under(IReadOnlyList<string> keys, string? partKey) =>
+        keys.Any(k => k == partKey || k.StartsWith(partKey + ".", StringComparison.Ordinal));
 
     static DataAccess Changed(DataAccess access) =>
         (access & ~DataAccess.Read) is var changed and not DataAccess.None ? changed : DataAccess.Update;
