@@ -18,6 +18,9 @@ public sealed partial record StoredCatalog
             .GroupBy(x => x.Thing.TypeId, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
         var ids = touching.Keys.ToHashSet(StringComparer.Ordinal);
+        var handOvers = flows
+            .SelectMany(f => f.Steps.SelectMany(s => s.Starts.Where(l => l.EntryId != f.Entry.Id).Select(l => (Flow: f, Step: s, Link: l))))
+            .ToList();
 
         var things = touching.Select(pair =>
         {
@@ -31,9 +34,7 @@ public sealed partial record StoredCatalog
                 .OrderBy(u => u.Endpoint.IsBackground).ThenBy(u => u.Endpoint.Title, StringComparer.Ordinal)
                 .ThenBy(u => u.Endpoint.Id, StringComparer.Ordinal).ToList();
             var changers = uses.Where(u => u.Alters).Select(u => u.Endpoint.Id).ToHashSet(StringComparer.Ordinal);
-            var starters = flows
-                .SelectMany(f => f.Steps.SelectMany(s => s.Starts.Where(l => changers.Contains(l.EntryId) && l.EntryId != f.Entry.Id)
-                    .Select(l => (Flow: f, Step: s, Link: l))))
+            var starters = handOvers.Where(x => changers.Contains(x.Link.EntryId))
                 .GroupBy(x => (x.Flow.Entry.Id, x.Link.EntryId))
                 .Select(g => new StarterUse(g.First().Flow.Entry, uses.First(u => u.Endpoint.Id == g.Key.Item2).Endpoint,
                     g.Select(x => x.Step.Id).Distinct(StringComparer.Ordinal).ToList()) { Certainty = g.Min(x => x.Link.Certainty) })
