@@ -120,7 +120,7 @@ public static partial class FlowBuilder
                     : $"It answers {node.HttpVerb} {entry.Route}" + (_inputs.Count > 0 ? ", given " + Given() : "") + ".",
             };
             if (!_background)
-                said.Add($"Who is allowed: {PlainLanguage.Lower(entry.Access.Text)}" + (entry.Access.SourceText.Length > 0 ? ", " + entry.Access.SourceText : "") + ".");
+                said.Add($"Who is allowed: {Allowed(entry.Access)}.");
 
             var does = new List<string>();
             var checks = _steps.Count(s => s.Kind == StepKind.Decision);
@@ -141,6 +141,10 @@ public static partial class FlowBuilder
         }
 
         private string Given() => PlainLanguage.List(_inputs.Select(i => "the " + i.Name).ToList());
+
+        /// <summary>Who may use it, for the middle of a sentence, with where that is set.</summary>
+        private static string Allowed(AccessStatement access) =>
+            PlainLanguage.Lower(access.Text) + (access.SourceText.Length > 0 ? ", " + access.SourceText : "");
 
         private static string Outcome(OutcomeKind kind) => kind switch
         {

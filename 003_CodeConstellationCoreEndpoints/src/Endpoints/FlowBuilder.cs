@@ -69,8 +69,7 @@ public static partial class FlowBuilder
             if (!_background)
                 Add(new FlowStep("access", StepKind.Access, access.Text)
                 {
-                    Explanation = $"Before anything else, the application checks who is asking: {PlainLanguage.Lower(access.Text)}"
-                        + (access.SourceText.Length > 0 ? ", " + access.SourceText : "") + ".",
+                    Explanation = $"Before anything else, the application checks who is asking: {Allowed(access)}.",
                     DecidesAccess = access.Kind is not (AccessKind.Public or AccessKind.Unspecified),
                     TechnicalName = access.TechnicalText,
                     FilePath = access.FilePath,
