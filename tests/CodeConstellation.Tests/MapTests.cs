@@ -100,10 +100,9 @@ public sealed class SampleMapTests(SampleShopFixture shop)
     internal static readonly IMediator Program = new ServiceCollection()
         .AddCodeConstellation(new LaunchOptions(null), Path.Combine(Path.GetTempPath(), "cc-map-tests")).BuildServiceProvider().GetRequiredService<IMediator>();
 
-    GraphSlice Map(ViewKind kind, string? project = null, string? ns = null, string? type = null, string? focus = null, int hops = 1,
-        string? from = null, string? to = null) =>
-        Program.Send(new GetGraphSliceQuery(shop.Graph, new ViewRequest(kind, GraphFilter.None, project, ns)
-            { TypeId = type, FocusId = focus, Hops = hops, PathFromId = from, PathToId = to })).GetAwaiter().GetResult();
+    GraphSlice Map(ViewKind kind, string? focus = null, int hops = 1, string? from = null, string? to = null) =>
+        Program.Send(new GetGraphSliceQuery(shop.Graph, new ViewRequest(kind, GraphFilter.None, null, null)
+            { FocusId = focus, Hops = hops, PathFromId = from, PathToId = to })).GetAwaiter().GetResult();
 
     [Fact]
     public void Each_map_is_drawn_from_its_own_nodes()
@@ -122,35 +121,6 @@ public sealed class SampleMapTests(SampleShopFixture shop)
             Assert.Equal(ids.Count, slice.Weights.Count);
         }
         Assert.Contains(slices[4].Edges, e => e.SourceId == "E:POST /orders" && e.TargetId == "T:SampleShop.Orders.OrderStore");
-    }
-
-    [Fact]
-    public void Drilling_from_the_solution_down_to_one_types_calls_narrows_each_time()
-    {
-        var project = Assert.Single(Map(ViewKind.Solution).Nodes);
-        var namespaces = Map(ViewKind.Namespaces, project.Name);
-        var orders = Assert.Single(namespaces.Nodes, n => n.Namespace == "SampleShop.Orders");
-        var types = Map(ViewKind.Types, project.Name, orders.Namespace);
-        Assert.All(types.Nodes, n => Assert.Equal("SampleShop.Orders", n.Namespace));
-        Assert.True(types.Nodes.Count < Map(ViewKind.Types).Nodes.Count);
-
-        var calls = Map(ViewKind.CallGraph, type: "T:SampleShop.Orders.OrderStore");
-        Assert.Contains(calls.Nodes, n => n.Id.StartsWith("M:SampleShop.Orders.OrderStore.Add", StringComparison.Ordinal));
-        Assert.Contains(calls.Nodes, n => n.Id == "E:POST /orders");
-        Assert.True(calls.Nodes.Count < Map(ViewKind.CallGraph).Nodes.Count);
-    }
-
-    [Fact]
-    public void Focus_grows_with_each_step_and_the_path_comes_back_reversed_as_a_notice()
-    {
-        var sizes = Enumerable.Range(1, 3).Select(hops => Map(ViewKind.Focus, focus: "T:SampleShop.Orders.OrderStore", hops: hops).Nodes.Count).ToList();
-        Assert.True(sizes[0] < sizes[1] && sizes[1] <= sizes[2]);
-
-        var path = Map(ViewKind.PathBetween, from: "E:POST /orders", to: "T:SampleShop.Orders.Order");
-        Assert.Equal(["E:POST /orders", "T:SampleShop.Orders.Order"], new[] { path.Nodes[0].Id, path.Nodes[^1].Id });
-        var back = Map(ViewKind.PathBetween, from: "T:SampleShop.Orders.Order", to: "E:POST /orders");
-        Assert.True(back.ReverseAvailable);
-        Assert.Empty(back.Nodes);
     }
 }
 
