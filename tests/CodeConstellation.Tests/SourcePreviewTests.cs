@@ -8,10 +8,7 @@ public sealed class SourcePreviewTests
     [Fact]
     public async Task The_asked_lines_come_back_with_their_token_kinds()
     {
-        string file = Path.Combine(Directory.CreateTempSubdirectory("cc-preview-").FullName, "Order.cs");
-        await File.WriteAllTextAsync(file, "// an order\nclass Order\n{\n    string Name = \"x\";\n    int Count = 2;\n}\n");
-
-        SourcePreview preview = await new RoslynSourcePreviewProvider().GetAsync(file, 2, 4, CancellationToken.None);
+        SourcePreview preview = await PreviewAsync("// an order\nclass Order\n{\n    string Name = \"x\";\n    int Count = 2;\n}\n", 2, 4);
 
         Assert.Null(preview.UnavailableReason);
         Assert.Equal([2, 3, 4], preview.Lines.Select(l => l.Number));
