@@ -11,7 +11,8 @@ public static partial class SymbolSearch
         var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (words.Length == 0 || max <= 0) return [];
         return graph.Nodes
-            .Select(n => (Node: n, Simple: Simple(n.Name), Score: words.Min(w => Score(n, Simple(n.Name), w))))
+            .Select(n => (Node: n, Simple: Simple(n.Name)))
+            .Select(x => (x.Node, x.Simple, Score: words.Min(w => Score(x.Node, x.Simple, w))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score).ThenBy(x => Rank(x.Node)).ThenBy(x => x.Simple.Length)
             .ThenBy(x => x.Node.Name, StringComparer.Ordinal).ThenBy(x => x.Node.Id, StringComparer.Ordinal)
