@@ -171,8 +171,7 @@ public static partial class GraphProjector
         else
         {
             ids = scope.Nodes.Where(n => n.ContainerId == typeId && n.IsMember).Select(n => n.Id).ToHashSet(StringComparer.Ordinal);
-            var members = ids.ToHashSet(StringComparer.Ordinal);
-            calls = calls.Where(e => members.Contains(e.SourceId) || members.Contains(e.TargetId)).ToList();
+            calls = calls.Where(e => ids.Contains(e.SourceId) || ids.Contains(e.TargetId)).ToList();
             ids.UnionWith(calls.SelectMany(e => new[] { e.SourceId, e.TargetId }));
         }
         var nodes = ids.Select(id => scope.Graph.Node(id)!).Where(n => n.IsMember || n.IsEntry).ToList();
