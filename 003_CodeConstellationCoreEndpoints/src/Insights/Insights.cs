@@ -68,7 +68,6 @@ public enum DeadCodeConfidence
     Certain,
     Possible,
     Private = Certain,
-    Public = Possible,
 }
 
 public sealed record DeadCodeCandidate(string Id, DeadCodeConfidence Confidence);
