@@ -7,13 +7,11 @@ public sealed class CodeGraph
 {
     private readonly Lazy<IReadOnlyDictionary<string, GraphNode>> _byId;
     private readonly Lazy<ILookup<string, GraphEdge>> _outgoing;
-    private readonly Lazy<ILookup<string, GraphEdge>> _incoming;
 
     public CodeGraph()
     {
         _byId = new(() => Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal));
         _outgoing = new(() => Edges.ToLookup(e => e.SourceId, StringComparer.Ordinal));
-        _incoming = new(() => Edges.ToLookup(e => e.TargetId, StringComparer.Ordinal));
     }
 
     /// <summary>The solution file name without its extension.</summary>
@@ -40,7 +38,6 @@ public sealed class CodeGraph
 
     public GraphNode? Node(string id) => _byId.Value.GetValueOrDefault(id);
     public IEnumerable<GraphEdge> Outgoing(string id) => _outgoing.Value[id];
-    public IEnumerable<GraphEdge> Incoming(string id) => _incoming.Value[id];
 }
 
 /// <summary>What one project contributes to the graph; all collections sorted ordinally.</summary>
