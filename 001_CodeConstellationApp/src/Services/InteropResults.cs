@@ -1,7 +1,7 @@
 namespace CodeConstellation.App.Services;
 
 /// <summary>What the graph module drew: "2d" or "3d", and why 3D did not start when it did not.</summary>
-public sealed record MountResult(string Mode, string? Error, string? Renderer = null);
+public sealed record MountResult(string Mode, string? Error);
 
 /// <summary>The share picture's size in output pixels.</summary>
 public sealed record PictureSize(int Width, int Height);

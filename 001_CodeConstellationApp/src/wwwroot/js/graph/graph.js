@@ -243,8 +243,8 @@ export function mount(container, payload, dotnet, mode) {
   if (cam) applyCamera(); else fit(false);
   if (selected !== null) highlight(selected);
   return mode === "3d"
-    ? { mode: "2d", error: "3D drawing is not available here: this build draws the map with a plain 2D stand-in.", renderer: "svg" }
-    : { mode: "2d", error: null, renderer: "svg" };
+    ? { mode: "2d", error: "3D drawing is not available here: this build draws the map with a plain 2D stand-in." }
+    : { mode: "2d", error: null };
 }
 
 export function select(index) {
