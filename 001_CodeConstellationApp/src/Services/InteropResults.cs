@@ -7,7 +7,7 @@ public sealed record MountResult(string Mode, string? Error);
 public sealed record PictureSize(int Width, int Height);
 
 /// <summary>The share picture as PNG bytes.</summary>
-public sealed record Picture(byte[] Png, int Width, int Height);
+public sealed record Picture(byte[] Png);
 
 /// <summary>Whether the picture reached the clipboard, and why not.</summary>
 public sealed record CopyResult(bool Copied, string? Error);

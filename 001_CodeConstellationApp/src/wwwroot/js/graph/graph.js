@@ -334,14 +334,13 @@ async function drawPng(sheet) {
     width, height, pixelRatio: PICTURE_SCALE,
     backgroundColor: getComputedStyle(sheet).backgroundColor,
   });
-  const blob = await new Promise((resolve, reject) =>
+  return new Promise((resolve, reject) =>
     canvas.toBlob(b => b ? resolve(b) : reject(new Error("The picture could not be drawn.")), "image/png"));
-  return { blob, width: canvas.width, height: canvas.height };
 }
 
 export async function renderPicture(sheet) {
-  const { blob, width, height } = await drawPng(sheet);
-  return { png: new Uint8Array(await blob.arrayBuffer()), width, height };
+  const blob = await drawPng(sheet);
+  return { png: new Uint8Array(await blob.arrayBuffer()) };
 }
 
 export async function copyPicture(sheet) {
@@ -349,7 +348,7 @@ export async function copyPicture(sheet) {
     return { copied: false, error: "This browser does not allow pictures on the clipboard here. Save it instead." };
   }
   try {
-    const png = drawPng(sheet).then(p => p.blob);
+    const png = drawPng(sheet);
     await navigator.clipboard.write([new ClipboardItem({ "image/png": png })]);
     return { copied: true, error: null };
   } catch (e) {
