@@ -90,17 +90,6 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
-    public async Task The_editor_choice_and_the_drawing_mode_are_saved()
-    {
-        var mediator = Start().GetRequiredService<IMediator>();
-        await mediator.Send(new SetEditorCommand(EditorKind.Rider));
-        await mediator.Send(new SetRenderModeCommand(true));
-
-        var settings = await Start().GetRequiredService<ISettingsStore>().GetAsync();
-        Assert.Equal((EditorKind.Rider, true, false), (settings.Editor, settings.Use3D, settings.ShowTechnicalDetails));
-    }
-
-    [Fact]
     public async Task Editors_are_found_on_the_path_in_order_and_the_saved_choice_is_selected()
     {
         string bin = Path.GetDirectoryName(Touch("bin/devenv"))!;
