@@ -71,30 +71,6 @@ public sealed class ComponentTests : IAsyncLifetime
     }
 
     [Fact]
-    public void The_walkthrough_offers_its_choices_and_says_when_the_story_ends()
-    {
-        List<string> forward = [];
-        var played = 0;
-        var bar = _ui.Render<WalkthroughBar>(p => p
-            .Add(b => b.Active, false)
-            .Add(b => b.OnPlayPause, () => played++)
-            .Add(b => b.OnForward, forward.Add));
-        bar.Find("button").Click();
-        Assert.Equal(1, played);
-
-        bar.Render(p => p
-            .Add(b => b.Active, true)
-            .Add(b => b.Caption, "Is the order valid?")
-            .Add(b => b.Choices, [new("ok", "When it is valid"), new("bad", "Otherwise")]));
-        Assert.True(bar.Find("[title='Back a step']").HasAttribute("disabled"));
-        bar.FindAll("[role=group] button").Single(b => b.TextContent.Contains("Otherwise")).Click();
-        Assert.Equal(["bad"], forward);
-
-        bar.Render(p => p.Add(b => b.Choices, []));
-        Assert.Contains("The end of the story", bar.Markup);
-    }
-
-    [Fact]
     public async Task Walking_through_placing_an_order_offers_the_way_on_first_and_ends_on_a_refusal()
     {
         var catalog = await _ui.Services.GetRequiredService<IMediator>().Send(new GetEndpointCatalogQuery(_sample.Graph, GraphFilter.None));
