@@ -243,8 +243,8 @@ export function mount(container, payload, dotnet, mode) {
   if (cam) applyCamera(); else fit(false);
   if (selected !== null) highlight(selected);
   return mode === "3d"
-    ? { mode: "2d", error: "3D drawing is not available here: this build draws the map with a plain 2D stand-in.", renderer: "svg" }
-    : { mode: "2d", error: null, renderer: "svg" };
+    ? { mode: "2d", error: "3D drawing is not available here: this build draws the map with a plain 2D stand-in." }
+    : { mode: "2d", error: null };
 }
 
 export function select(index) {
@@ -334,14 +334,13 @@ async function drawPng(sheet) {
     width, height, pixelRatio: PICTURE_SCALE,
     backgroundColor: getComputedStyle(sheet).backgroundColor,
   });
-  const blob = await new Promise((resolve, reject) =>
+  return new Promise((resolve, reject) =>
     canvas.toBlob(b => b ? resolve(b) : reject(new Error("The picture could not be drawn.")), "image/png"));
-  return { blob, width: canvas.width, height: canvas.height };
 }
 
 export async function renderPicture(sheet) {
-  const { blob, width, height } = await drawPng(sheet);
-  return { png: new Uint8Array(await blob.arrayBuffer()), width, height };
+  const blob = await drawPng(sheet);
+  return { png: new Uint8Array(await blob.arrayBuffer()) };
 }
 
 export async function copyPicture(sheet) {
@@ -349,7 +348,7 @@ export async function copyPicture(sheet) {
     return { copied: false, error: "This browser does not allow pictures on the clipboard here. Save it instead." };
   }
   try {
-    const png = drawPng(sheet).then(p => p.blob);
+    const png = drawPng(sheet);
     await navigator.clipboard.write([new ClipboardItem({ "image/png": png })]);
     return { copied: true, error: null };
   } catch (e) {
