@@ -91,6 +91,14 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
+    public async Task The_drawing_mode_holds_after_a_restart()
+    {
+        await Start().GetRequiredService<IMediator>().Send(new SetRenderModeCommand(true));
+
+        Assert.True(await Start().GetRequiredService<IMediator>().Send(new GetRenderModeQuery()));
+    }
+
+    [Fact]
     public async Task Editors_are_found_on_the_path_in_order_and_the_saved_choice_is_selected()
     {
         string bin = Path.GetDirectoryName(Touch("bin/devenv"))!;
