@@ -1,4 +1,5 @@
 using Bunit;
+using CodeConstellation.Analysis;
 using CodeConstellation.App;
 using CodeConstellation.App.Components.Overview;
 using CodeConstellation.App.Features.Endpoints;
@@ -124,5 +125,26 @@ public sealed class CatalogTests : IDisposable
         var page = Overview(HidingEverything, []);
         page.WaitForAssertion(() => Assert.Contains("The active filters hide everything this application offers.", page.Markup),
             TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
+    public async Task A_save_that_names_no_thing_changes_what_the_story_sets_around_it_and_an_action_s_own_sets_count()
+    {
+        // tests/Library: controller actions on EF Core that find a loan or add one, set its details and SaveChangesAsync().
+        var library = Path.GetFullPath(Path.Combine(SampleShopFixture.SamplePath, "..", "..", "..", "tests", "Library", "Library.slnx"));
+        var graph = (await new MsBuildSolutionAnalyzer().AnalyseAsync(library, null, CancellationToken.None)).Graph;
+        var stored = await Mediator.Send(new GetStoredCatalogQuery(graph, GraphFilter.None));
+        var loan = Assert.Single(stored.Things, t => t.Id == "T:Library.Loan");
+
+        var uses = loan.Uses.ToDictionary(u => u.Endpoint.Title);
+        var takeBack = uses["Takes a book back"];
+        Assert.Equal((true, DataAccess.Read | DataAccess.Update, Certainty.Inferred), (takeBack.Alters, takeBack.Access, takeBack.Certainty));
+        Assert.Equal(["ReturnedAt"], takeBack.SetsParts);
+        Assert.Equal(Certainty.Certain, uses["Lends a book"].Certainty);
+        Assert.Equal(["Book", "Borrower", "LentAt"], uses["Lends a book"].SetsParts);
+        // Lending also hands the loan to the background work that sets when it is due; it changes the loan itself.
+        Assert.Equal(["DueAt"], uses["Sets when each new loan is due"].SetsParts);
+        Assert.Empty(loan.Starters);
+        Assert.Equal(3, loan.ChangedBy + loan.ChangedByBackground);
     }
 }

@@ -34,7 +34,8 @@ public sealed partial record StoredCatalog
                 .OrderBy(u => u.Endpoint.IsBackground).ThenBy(u => u.Endpoint.Title, StringComparer.Ordinal)
                 .ThenBy(u => u.Endpoint.Id, StringComparer.Ordinal).ToList();
             var changers = uses.Where(u => u.Alters).Select(u => u.Endpoint.Id).ToHashSet(StringComparer.Ordinal);
-            var starters = handOvers.Where(x => changers.Contains(x.Link.EntryId))
+            // A story that changes the thing itself is among the changers only.
+            var starters = handOvers.Where(x => changers.Contains(x.Link.EntryId) && !changers.Contains(x.Flow.Entry.Id))
                 .GroupBy(x => (x.Flow.Entry.Id, x.Link.EntryId))
                 .Select(g => new StarterUse(g.First().Flow.Entry, uses.First(u => u.Endpoint.Id == g.Key.Item2).Endpoint,
                     g.Select(x => x.Step.Id).Distinct(StringComparer.Ordinal).ToList()) { Certainty = g.Min(x => x.Link.Certainty) })
@@ -60,8 +61,7 @@ public sealed partial record StoredCatalog
 
         // Saves and reads that name no thing, one use per story.
         var unnamed = flows
-            .Select(f => (Flow: f, Steps: f.Steps.Where(s => s.Kind is StepKind.Save or StepKind.Read
-                && !s.Things.Any(t => !string.IsNullOrEmpty(t.TypeId))).ToList()))
+            .Select(f => (Flow: f, Steps: f.Steps.Where(s => s.Kind is StepKind.Save or StepKind.Read && !Names(s)).ToList()))
             .Where(x => x.Steps.Count > 0)
             .Select(x => new ThingUse(x.Flow.Entry, Access(x.Steps, false, false))
             {
@@ -78,21 +78,28 @@ public sealed partial record StoredCatalog
         };
     }
 
-    /// <summary>One story's use of a thing: its steps on it, plus what its members set and read of it.</summary>
+    /// <summary>
+    /// One story's use of a thing: its steps on it, plus what its members set and read of it. A story that only reads
+    /// the thing but sets its parts and saves without naming what changes it, worked out from around that save.
+    /// </summary>
     static ThingUse Use(CodeGraph graph, EndpointFlow flow, IReadOnlyList<FlowStep> steps, string id,
         Dictionary<string, List<string>> within, IReadOnlySet<string> keys)
     {
+        // The entry's own member is reached as the flow reaches it: a route's action through Rest, a job's through Calls.
         var members = flow.Steps.Select(s => s.NodeId).OfType<string>().Append(flow.Entry.Id)
-            .Concat(graph.Outgoing(flow.Entry.Id).Where(e => e.Kind == EdgeKind.Calls).Select(e => e.TargetId))
+            .Concat(graph.Outgoing(flow.Entry.Id).Where(e => e.Kind is EdgeKind.Calls or EdgeKind.Rest).Select(e => e.TargetId))
             .Distinct(StringComparer.Ordinal);
         var touches = members.SelectMany(m => graph.Touches.TryGetValue(m, out var t) ? t.Touches : [])
             .Where(t => within.ContainsKey(t.TypeId)).ToList();
-        var alters = steps.Any(s => s.Kind == StepKind.Save);
 
         List<string> KeysOf(TouchKind kind) => touches.Where(t => t.Kind == kind && t.Part.Length > 0)
             .SelectMany(t => within[t.TypeId].Select(prefix => prefix.Length == 0 ? t.Part : prefix + "." + t.Part))
             .Where(keys.Contains).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
 
+        List<FlowStep> bare = steps.Any(s => s.Kind == StepKind.Save) ? [] : flow.Steps.Where(s => s.Kind == StepKind.Save && !Names(s)).ToList();
+        var inferred = bare.Count > 0 && KeysOf(TouchKind.Sets).Count > 0;
+        if (inferred) steps = [.. steps, .. bare];
+        var alters = steps.Any(s => s.Kind == StepKind.Save);
         var sets = alters ? KeysOf(TouchKind.Sets) : [];
         var creates = alters && touches.Any(t => t.Kind == TouchKind.Creates && t.TypeId == id);
         return new ThingUse(flow.Entry, Access(steps, creates, sets.Count > 0))
@@ -101,9 +108,13 @@ public sealed partial record StoredCatalog
             SetsParts = sets,
             ReadsParts = KeysOf(TouchKind.Reads).Except(sets).ToList(),
             PartsUnknown = alters && !creates && sets.Count == 0,
+            Certainty = inferred ? Certainty.Inferred : Certainty.Certain,
             StepIds = steps.Select(s => s.Id).Distinct(StringComparer.Ordinal).ToList(),
         };
     }
+
+    /// <summary>Whether the step names a stored thing.</summary>
+    static bool Names(FlowStep step) => step.Things.Any(t => !string.IsNullOrEmpty(t.TypeId));
 
     static readonly string[] Adding = ["add", "adds", "insert", "inserts", "create", "creates"];
     static readonly string[] Removing = ["remove", "removes", "delete", "deletes"];
