@@ -215,4 +215,25 @@ public sealed class ShellTests : IDisposable
         state.Close();
         Assert.Equal((Screen.Welcome, null), (state.Screen, state.Result));
     }
+
+    [Fact]
+    public async Task Reading_again_a_codebase_that_has_gone_keeps_the_workspace_and_warns_until_dismissed()
+    {
+        // A copy of the sample's solution and sources, without what its builds left.
+        string sample = Path.GetDirectoryName(SampleShopFixture.SamplePath)!, copy = Path.Combine(_root, "shop");
+        Directory.CreateDirectory(Path.Combine(copy, "SampleShop"));
+        foreach (var file in Directory.GetFiles(sample).Concat(Directory.GetFiles(Path.Combine(sample, "SampleShop"))))
+            File.Copy(file, Path.Combine(copy, Path.GetRelativePath(sample, file)));
+        var state = StateWith(null);
+        await state.OpenAsync(Path.Combine(copy, "SampleShop.sln"));
+        var shown = state.Result;
+
+        File.Delete(state.RootPath!);
+        await state.RefreshAsync();
+
+        Assert.Equal((Screen.Workspace, shown, false), (state.Screen, state.Result, state.IsRefreshing));
+        Assert.Contains("SampleShop.sln could not be found", state.RefreshError);
+        state.DismissRefreshError();
+        Assert.Null(state.RefreshError);
+    }
 }

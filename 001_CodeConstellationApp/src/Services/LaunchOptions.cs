@@ -19,7 +19,8 @@ public sealed record LaunchOptions(string? SolutionPath)
                 continue;
             }
             hostArgs = [.. args[..i], .. args[(i + 1)..]];
-            return new LaunchOptions(Path.GetFullPath(args[i]));
+            // An empty or blank argument (an unset variable in a script) asks for no path.
+            return new LaunchOptions(string.IsNullOrWhiteSpace(args[i]) ? null : Path.GetFullPath(args[i]));
         }
         hostArgs = args;
         return new LaunchOptions((string?)null);

@@ -172,9 +172,15 @@ public sealed class AppState(IMediator mediator, FilePicker picker) : IDisposabl
         Changed?.Invoke();
         try
         {
-            var result = await mediator.Send(new AnalyseSolutionCommand(root, null), run.Token);
-            if (run == _refresh)
-                (Result, ReadAt) = (result, DateTimeOffset.Now);
+            // A codebase that has gone keeps what is shown: read, it would give an empty result.
+            if (!File.Exists(root))
+                RefreshError = $"The code could not be read again: {root} could not be found. It may have been moved or deleted.";
+            else
+            {
+                var result = await mediator.Send(new AnalyseSolutionCommand(root, null), run.Token);
+                if (run == _refresh)
+                    (Result, ReadAt) = (result, DateTimeOffset.Now);
+            }
         }
         catch (Exception e)
         {

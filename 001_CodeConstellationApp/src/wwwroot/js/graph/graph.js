@@ -263,9 +263,12 @@ export function focus(index) {
 
 export function fit(animate = true) {
   if (!view || view.payload.ids.length === 0) return;
-  const b = bounds(view.pos), w = view.host.clientWidth || 800, h = view.host.clientHeight || 600, pad = 80;
+  // The workspace's header (places, map tabs, breadcrumb) lies over the top of the canvas: fit below it.
+  const header = document.querySelector("header.fixed")?.getBoundingClientRect().bottom ?? 0;
+  const top = Math.max(0, header - view.host.getBoundingClientRect().top);
+  const b = bounds(view.pos), w = view.host.clientWidth || 800, h = (view.host.clientHeight || 600) - top, pad = 80;
   const k = Math.min(2, (w - 2 * pad) / Math.max(1, b.maxX - b.minX), (h - 2 * pad) / Math.max(1, b.maxY - b.minY));
-  view.cam = { k: Math.max(0.05, k), x: w / 2 - (b.minX + b.maxX) / 2 * k, y: h / 2 - (b.minY + b.maxY) / 2 * k };
+  view.cam = { k: Math.max(0.05, k), x: w / 2 - (b.minX + b.maxX) / 2 * k, y: top + h / 2 - (b.minY + b.maxY) / 2 * k };
   applyCamera(animate);
 }
 
