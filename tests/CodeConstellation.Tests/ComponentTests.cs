@@ -1,10 +1,12 @@
 using Bunit;
 using CodeConstellation.App;
+using CodeConstellation.App.Components;
 using CodeConstellation.App.Components.Endpoints;
 using CodeConstellation.App.Components.Navigation;
 using CodeConstellation.App.Features.Endpoints;
 using CodeConstellation.App.Services;
 using CodeConstellation.Core.Endpoints;
+using CodeConstellation.Core.Graph;
 using CodeConstellation.Core.Views;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
@@ -96,5 +98,38 @@ public sealed class ComponentTests : IAsyncLifetime
         Button("Back").Click();
         Choices()[0].Click();
         Assert.NotEmpty(Choices());
+    }
+
+    [Fact]
+    public void The_sample_story_opens_each_time_though_the_workspace_renders_again_while_the_list_loads()
+    {
+        var order = _sample.Graph.Nodes.Single(n => n.Id == "E:POST /orders").Id;
+        // Opened twice in one app, as after Close and "See it on the sample" again: each time the workspace renders
+        // the explorer again before its list of endpoints has been read.
+        for (var open = 1; open <= 2; open++)
+        {
+            void Parameters(ComponentParameterCollectionBuilder<EndpointExplorer> p) => p
+                .Add(e => e.Graph, _sample.Graph).Add(e => e.Filter, GraphFilter.None).Add(e => e.OpenId, order).Add(e => e.OpenRequest, 1);
+            var story = _ui.Render<EndpointExplorer>(Parameters);
+            story.Render(Parameters);
+            story.WaitForAssertion(() => Assert.Contains("Walk through it", story.Markup), TimeSpan.FromSeconds(10));
+        }
+    }
+
+    [Fact]
+    public void Relation_rows_read_the_maps_names_for_what_the_analysis_found()
+    {
+        var catalog = _sample.Graph.Nodes.Single(n => n.Id == "T:SampleShop.Products.ProductCatalog");
+        var details = _ui.Render<DetailsPanel>(p => p
+            .Add(d => d.Node, catalog)
+            .Add(d => d.Graph, _sample.Graph)
+            .Add(d => d.Slice, new GraphSlice(ViewKind.Types, [], [], [], [], [])));
+
+        var rows = details.FindAll("li button").Select(b => (b.QuerySelector("span")!.TextContent, b.QuerySelector(".text-label")!.TextContent)).ToList();
+        // The catalog is injected into the controller and the background work, and uses the product.
+        Assert.Contains(("ProductsController", "Injected"), rows);
+        Assert.Contains(("StockRefresher", "Injected"), rows);
+        Assert.Contains(("Product", "Uses"), rows);
+        Assert.DoesNotContain(rows, r => Enum.TryParse<EdgeKind>(r.Item2, out var kind) && kind is EdgeKind.References or EdgeKind.TypeReference);
     }
 }

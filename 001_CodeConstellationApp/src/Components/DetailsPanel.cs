@@ -113,11 +113,11 @@ public class DetailsPanel : ComponentBase
     /// <summary>
     /// Keeps only edges whose other end is a known node. It sorts by edge kind, then direct edges
     /// before inferred ones (false sorts before true), then by name using ordinal order. Several
-    /// edges to the same node stay as separate rows.
+    /// edges to the same node stay as separate rows. Each row carries the maps' name for its kind.
     /// </summary>
-    private static List<Relation> Relations(IEnumerable<GraphEdge> edges, Func<GraphEdge, string> other, Dictionary<string, GraphNode> byId) =>
+    private List<Relation> Relations(IEnumerable<GraphEdge> edges, Func<GraphEdge, string> other, Dictionary<string, GraphNode> byId) =>
         edges.Where(e => byId.ContainsKey(other(e)))
-            .Select(e => new Relation(byId[other(e)], e.Kind, e.Weight, e.Inferred))
+            .Select(e => new Relation(byId[other(e)], GraphProjector.Display(e, Graph), e.Weight, e.Inferred))
             .OrderBy(r => r.Kind).ThenBy(r => r.Inferred).ThenBy(r => r.Node.Name, StringComparer.Ordinal)
             .ToList();
 
@@ -278,10 +278,10 @@ public class DetailsPanel : ComponentBase
     {
         EdgeKind.ProjectReference => "Project",
         EdgeKind.PackageReference => "Package",
-        EdgeKind.DependencyInjection => "Injected",
-        EdgeKind.Registration => "Registered",
-        EdgeKind.Handles => "Handles",
-        EdgeKind.Publishes => "Publishes",
+        EdgeKind.InjectedInto => "Injected",
+        EdgeKind.RegisteredAs => "Registered",
+        EdgeKind.HandledBy => "Handles",
+        EdgeKind.PublishedTo => "Publishes",
         _ => kind.ToString(),
     };
 

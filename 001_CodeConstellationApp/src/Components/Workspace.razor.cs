@@ -1519,7 +1519,7 @@ public class Workspace : ComponentBase, IAsyncDisposable
         {
             NodeKind.Project => GoAsync(new(ViewKind.Namespaces, Project: node.Name)),
             NodeKind.Namespace => GoAsync(new(ViewKind.Types, _at.Project, node.Namespace)),
-            NodeKind.ExternalDependency => Task.CompletedTask,
+            NodeKind.Package => Task.CompletedTask,
             _ => OpenInEditorAsync(node)
         };
     }
@@ -1576,13 +1576,13 @@ public class Workspace : ComponentBase, IAsyncDisposable
             return;
         }
 
-        // Members go to the call graph of their containing type, endpoints and messages go to
-        // Flows, and anything unlisted goes to Types.
+        // Members go to the call graph of their containing type, endpoints, background work and
+        // messages go to Flows, and anything unlisted goes to Types.
         var target = node.Kind switch
         {
-            NodeKind.Project or NodeKind.ExternalDependency => new ViewState(ViewKind.Solution),
+            NodeKind.Project or NodeKind.Package => new ViewState(ViewKind.Solution),
             NodeKind.Namespace => new ViewState(ViewKind.Namespaces),
-            NodeKind.Endpoint or NodeKind.Message => new ViewState(ViewKind.Flows),
+            NodeKind.Endpoint or NodeKind.Operation or NodeKind.Message => new ViewState(ViewKind.Flows),
             _ when node.IsMember => new ViewState(ViewKind.CallGraph, TypeId: node.ContainerId),
             _ => new ViewState(ViewKind.Types)
         };

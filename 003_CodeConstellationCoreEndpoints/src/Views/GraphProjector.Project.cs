@@ -36,9 +36,9 @@ public static partial class GraphProjector
     internal static string NamespaceId(string ns) => "N:" + ns;
 
     /// <summary>The legend's name for a detector's edge kind.</summary>
-    static EdgeKind Display(GraphEdge edge, Scope scope) => edge.Kind switch
+    public static EdgeKind Display(GraphEdge edge, CodeGraph graph) => edge.Kind switch
     {
-        EdgeKind.References => scope.Graph.Node(edge.SourceId)?.Kind == NodeKind.Project ? EdgeKind.ProjectReference : EdgeKind.InjectedInto,
+        EdgeKind.References => graph.Node(edge.SourceId)?.Kind == NodeKind.Project ? EdgeKind.ProjectReference : EdgeKind.InjectedInto,
         EdgeKind.DependsOn => EdgeKind.PackageReference,
         EdgeKind.Registers => EdgeKind.RegisteredAs,
         EdgeKind.RequestHandler => EdgeKind.HandledBy,
@@ -82,7 +82,7 @@ public static partial class GraphProjector
         /// <summary>Edges of a shown kind whose ends are both shown nodes; self-loops left out.</summary>
         public List<GraphEdge> Edges => _edges ??= Graph.Edges
             .Where(e => e.SourceId != e.TargetId && !filter.HiddenEdgeKinds.Contains(e.Kind)
-                && !_hiddenShown.Contains(Display(e, this)) && Shows(e.SourceId) && Shows(e.TargetId))
+                && !_hiddenShown.Contains(Display(e, graph)) && Shows(e.SourceId) && Shows(e.TargetId))
             .ToList();
 
         public IEnumerable<GraphNode> Nodes => Graph.Nodes.Where(Shows);
@@ -110,7 +110,7 @@ public static partial class GraphProjector
             .ToList();
         var ids = nodes.Select(n => n.Id).ToHashSet(StringComparer.Ordinal);
         var edges = scope.Edges.Where(e => ids.Contains(e.SourceId) && ids.Contains(e.TargetId))
-            .Select(e => e with { Kind = Display(e, scope) }).ToList();
+            .Select(e => e with { Kind = Display(e, scope.Graph) }).ToList();
         string Layer(GraphNode n) => n.Kind == NodeKind.Project ? n.Layer ?? "Other" : "Packages";
         var rank = ArchitectureRules.Layers.Select((l, i) => (l, i)).ToDictionary(x => x.l, x => x.i, StringComparer.OrdinalIgnoreCase);
         var rings = nodes.ToDictionary(n => n.Id, n => rank.GetValueOrDefault(Layer(n), rank.Count), StringComparer.Ordinal);
@@ -140,7 +140,7 @@ public static partial class GraphProjector
         var nodes = scope.Nodes.Where(n => n.IsType && (project is null || n.Project == project) && (ns is null || n.Namespace == ns)).ToList();
         var ids = nodes.Select(n => n.Id).ToHashSet(StringComparer.Ordinal);
         var edges = Lift(scope, id => ids.Contains(id) ? id : null,
-            e => (EdgeKind?)(e.Kind is EdgeKind.Calls or EdgeKind.Reaches or EdgeKind.TypeReference or EdgeKind.Uses ? EdgeKind.Uses : Display(e, scope)));
+            e => (EdgeKind?)(e.Kind is EdgeKind.Calls or EdgeKind.Reaches or EdgeKind.TypeReference or EdgeKind.Uses ? EdgeKind.Uses : Display(e, scope.Graph)));
         return new Draft(nodes, edges, n => NamespaceName(n.Namespace), LayoutKind.Force);
     }
 
@@ -177,7 +177,7 @@ public static partial class GraphProjector
         var nodes = ids.Select(id => scope.Graph.Node(id)!).Where(n => n.IsMember || n.IsEntry).ToList();
         var kept = nodes.Select(n => n.Id).ToHashSet(StringComparer.Ordinal);
         var edges = calls.Where(e => kept.Contains(e.SourceId) && kept.Contains(e.TargetId))
-            .Select(e => e with { Kind = Display(e, scope) }).ToList();
+            .Select(e => e with { Kind = Display(e, scope.Graph) }).ToList();
         string Group(GraphNode n) => n.ContainerId is { } c && scope.Graph.Node(c) is { } t ? t.Name : n.IsEntry ? "Endpoints" : "Other";
         return new Draft(nodes, edges, Group, LayoutKind.Force);
     }
@@ -193,7 +193,7 @@ public static partial class GraphProjector
                 or EdgeKind.NotificationHandler or EdgeKind.Registers
                 || e.Kind == EdgeKind.References && scope.Graph.Node(e.SourceId)?.Kind != NodeKind.Project
                 || e.Kind is EdgeKind.Reaches or EdgeKind.Calls && scope.Graph.Node(e.SourceId)!.IsEntry)
-            .Select(e => e with { SourceId = Unit(e.SourceId), TargetId = Unit(e.TargetId), Kind = Display(e, scope) })
+            .Select(e => e with { SourceId = Unit(e.SourceId), TargetId = Unit(e.TargetId), Kind = Display(e, scope.Graph) })
             .ToList();
         var messages = edges.Where(e => e.Kind == EdgeKind.Sends).Select(e => e.TargetId)
             .Concat(edges.Where(e => e.Kind is EdgeKind.HandledBy or EdgeKind.PublishedTo).Select(e => e.SourceId))
@@ -220,7 +220,7 @@ public static partial class GraphProjector
             frontier = frontier.SelectMany(id => near[id]).Where(id => rings.TryAdd(id, step)).ToList();
         }
         var edges = scope.Edges.Where(e => rings.ContainsKey(e.SourceId) && rings.ContainsKey(e.TargetId))
-            .Select(e => e with { Kind = Display(e, scope) }).ToList();
+            .Select(e => e with { Kind = Display(e, scope.Graph) }).ToList();
         var nodes = rings.Keys.Select(id => scope.Graph.Node(id)!)
             .OrderBy(n => rings[n.Id]).ThenBy(n => n.Name, StringComparer.Ordinal).ThenBy(n => n.Id, StringComparer.Ordinal).ToList();
         return new Draft(nodes, edges, ProjectGroup, LayoutKind.Rings) { Rings = rings, Ordered = true };
@@ -247,7 +247,7 @@ public static partial class GraphProjector
         }
         var nodes = route.Select(id => scope.Graph.Node(id)!).ToList();
         var edges = route.Zip(route.Skip(1)).SelectMany(p => next[p.First].Where(e => e.TargetId == p.Second))
-            .Select(e => e with { Kind = Display(e, scope) }).ToList();
+            .Select(e => e with { Kind = Display(e, scope.Graph) }).ToList();
         var rings = route.Select((id, i) => (id, i)).ToDictionary(x => x.id, x => x.i, StringComparer.Ordinal);
         return new Draft(nodes, edges, ProjectGroup, LayoutKind.Flow) { Rings = rings, Ordered = true };
     }

@@ -27,6 +27,8 @@ public class EndpointExplorer : ComponentBase, IDisposable
     private static readonly TimeSpan Pace = TimeSpan.FromSeconds(2.6);
 
     private EndpointCatalog _catalog = EndpointCatalog.Empty;
+    /// <summary>The catalog being read for the graph and filter given last.</summary>
+    private Task<EndpointCatalog> _catalogLoad = Task.FromResult(EndpointCatalog.Empty);
     private Dictionary<string, GraphNode> _nodes = new(StringComparer.Ordinal);
     private CodeGraph? _graph;
     private GraphFilter? _filter;
@@ -663,7 +665,8 @@ public class EndpointExplorer : ComponentBase, IDisposable
             _nodes = Graph.Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal);
             // The catalog must be in place before LoadAsync, because EntryOf looks the entry up in
             // it. An entry missing from the new catalog clears the view and reports it as gone.
-            _catalog = await Mediator.Send(new GetEndpointCatalogQuery(Graph, Filter));
+            _catalogLoad = Mediator.Send(new GetEndpointCatalogQuery(Graph, Filter));
+            _catalog = await _catalogLoad;
             _loaded = true;
             if (_entry is not null) await LoadAsync(_entry.Id, keep: refreshed);
         }
@@ -686,6 +689,9 @@ public class EndpointExplorer : ComponentBase, IDisposable
             _opened = OpenRequest;
             if (OpenId is not null)
             {
+                // A pass that starts while an earlier one still reads the catalog waits for it: EntryOf looks the
+                // entry up in it.
+                _catalog = await _catalogLoad;
                 await LoadAsync(OpenId, keep: false);
                 // A followed thing is applied only after its own endpoint has loaded, because
                 // FollowThing needs the flow. A request meant for another endpoint is ignored.
