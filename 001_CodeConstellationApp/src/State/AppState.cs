@@ -172,7 +172,7 @@ public sealed class AppState(IMediator mediator, FilePicker picker) : IDisposabl
         Changed?.Invoke();
         try
         {
-            // A codebase that has gone keeps what is shown: read, it would give an empty result.
+            // A codebase that has gone is not read again (that would give an empty result): the workspace keeps what it shows.
             if (!File.Exists(root))
                 RefreshError = $"The code could not be read again: {root} could not be found. It may have been moved or deleted.";
             else

@@ -79,8 +79,8 @@ public sealed partial record StoredCatalog
     }
 
     /// <summary>
-    /// One story's use of a thing: its steps on it, plus what its members set and read of it. A story that only reads
-    /// the thing but sets its parts and saves without naming what changes it, worked out from around that save.
+    /// One story's use of a thing: its steps on it, plus what its members set and read of it. A story that reads the
+    /// thing, sets its parts and then saves without naming what also changes it: worked out from around that save.
     /// </summary>
     static ThingUse Use(CodeGraph graph, EndpointFlow flow, IReadOnlyList<FlowStep> steps, string id,
         Dictionary<string, List<string>> within, IReadOnlySet<string> keys)
