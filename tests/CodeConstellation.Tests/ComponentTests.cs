@@ -103,7 +103,7 @@ public sealed class ComponentTests : IAsyncLifetime
     [Fact]
     public void The_sample_story_opens_each_time_though_the_workspace_renders_again_while_the_list_loads()
     {
-        var order = _sample.Graph.Nodes.Single(n => n.Id == "E:POST /orders").Id;
+        const string order = "E:POST /orders";
         // Opened twice in one app, as after Close and "See it on the sample" again: each time the workspace renders
         // the explorer again before its list of endpoints has been read.
         for (var open = 1; open <= 2; open++)

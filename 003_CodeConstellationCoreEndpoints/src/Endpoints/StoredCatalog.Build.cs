@@ -96,11 +96,12 @@ public sealed partial record StoredCatalog
             .SelectMany(t => within[t.TypeId].Select(prefix => prefix.Length == 0 ? t.Part : prefix + "." + t.Part))
             .Where(keys.Contains).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
 
+        var setting = KeysOf(TouchKind.Sets);
         List<FlowStep> bare = steps.Any(s => s.Kind == StepKind.Save) ? [] : flow.Steps.Where(s => s.Kind == StepKind.Save && !Names(s)).ToList();
-        var inferred = bare.Count > 0 && KeysOf(TouchKind.Sets).Count > 0;
+        var inferred = bare.Count > 0 && setting.Count > 0;
         if (inferred) steps = [.. steps, .. bare];
         var alters = steps.Any(s => s.Kind == StepKind.Save);
-        var sets = alters ? KeysOf(TouchKind.Sets) : [];
+        var sets = alters ? setting : [];
         var creates = alters && touches.Any(t => t.Kind == TouchKind.Creates && t.TypeId == id);
         return new ThingUse(flow.Entry, Access(steps, creates, sets.Count > 0))
         {

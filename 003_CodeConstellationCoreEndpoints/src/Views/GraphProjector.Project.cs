@@ -82,7 +82,7 @@ public static partial class GraphProjector
         /// <summary>Edges of a shown kind whose ends are both shown nodes; self-loops left out.</summary>
         public List<GraphEdge> Edges => _edges ??= Graph.Edges
             .Where(e => e.SourceId != e.TargetId && !filter.HiddenEdgeKinds.Contains(e.Kind)
-                && !_hiddenShown.Contains(Display(e, graph)) && Shows(e.SourceId) && Shows(e.TargetId))
+                && !_hiddenShown.Contains(Display(e, Graph)) && Shows(e.SourceId) && Shows(e.TargetId))
             .ToList();
 
         public IEnumerable<GraphNode> Nodes => Graph.Nodes.Where(Shows);
