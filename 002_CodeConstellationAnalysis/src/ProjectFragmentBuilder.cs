@@ -436,7 +436,8 @@ sealed partial class ProjectFragmentBuilder
     /// <summary>
     /// Source of a member's body across shapes: methods and constructors have one body — or one per
     /// partial declaration — plus a constructor's initializer; properties their expression body,
-    /// initializer and each accessor; anything else none.
+    /// initializer and each accessor; indexers their expression body and each accessor; anything
+    /// else none.
     /// </summary>
     static IEnumerable<SyntaxNode> Bodies(ISymbol member)
     {
@@ -462,6 +463,14 @@ sealed partial class ProjectFragmentBuilder
                     if (property.Initializer?.Value is { } initial)
                         yield return initial;
                     foreach (var accessor in property.AccessorList?.Accessors ?? [])
+                        if ((accessor.Body ?? (SyntaxNode?)accessor.ExpressionBody?.Expression) is { } accessorBody)
+                            yield return accessorBody;
+                    break;
+
+                case IndexerDeclarationSyntax indexer:
+                    if (indexer.ExpressionBody?.Expression is { } get)
+                        yield return get;
+                    foreach (var accessor in indexer.AccessorList?.Accessors ?? [])
                         if ((accessor.Body ?? (SyntaxNode?)accessor.ExpressionBody?.Expression) is { } accessorBody)
                             yield return accessorBody;
                     break;
@@ -679,12 +688,13 @@ sealed partial class ProjectFragmentBuilder
             if (element is null)
                 return null;
 
-            // A reference in a summary reads as the last segment of its cref, name or langword, else as its text.
+            // A reference in a summary reads as the last segment of its cref (before any parameter
+            // list), name or langword, else as its text.
             var text = string.Concat(element.Nodes().Select(node => node switch
             {
                 XText plain => plain.Value,
-                XElement reference => (reference.Attribute("cref") ?? reference.Attribute("name") ?? reference.Attribute("langword")) is { } attribute
-                    ? attribute.Value[(attribute.Value.LastIndexOfAny(['.', ':']) + 1)..]
+                XElement reference => (reference.Attribute("cref") ?? reference.Attribute("name") ?? reference.Attribute("langword"))?.Value.Split('(')[0] is { } target
+                    ? target[(target.LastIndexOfAny(['.', ':']) + 1)..]
                     : reference.Value,
                 _ => "",
             }));

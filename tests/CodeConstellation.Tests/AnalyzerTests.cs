@@ -90,6 +90,45 @@ public sealed class AnalyzerTests(SampleShopFixture sample)
         Assert.Equal("Shop", graph.SolutionName);
     }
 
+    [Fact]
+    public void Reading_code_keeps_every_label_of_a_case_and_an_indexers_body()
+    {
+        const string source = """
+            namespace Probe
+            {
+                public static class Helper { public static int A() => 1; public static int B() => 2; }
+                public sealed class Work
+                {
+                    public void Sort(int code)
+                    {
+                        switch (code)
+                        {
+                            case 1:
+                            case 2: Helper.A(); break;
+                            default: Helper.B(); break;
+                        }
+                    }
+                    public int this[int i] { get { if (i > 0) return Helper.B(); return 0; } }
+                }
+            }
+            """;
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Select(path => Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(path));
+        var compilation = Microsoft.CodeAnalysis.CSharp.CSharpCompilation.Create("Probe",
+            [Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(source)], references,
+            new(Microsoft.CodeAnalysis.OutputKind.DynamicallyLinkedLibrary));
+
+        var fragment = ProjectFragmentBuilder.Build(compilation, new ProjectMetadata("Probe"));
+
+        var branch = Assert.Single(fragment.Outlines.Single(o => o.OwnerId == "M:Probe.Work.Sort(System.Int32)").Steps);
+        var labels = branch.Arms[0].Condition!;
+        Assert.Equal("case 1: case 2:", labels.Source);
+        Assert.Null(labels.Operand);
+        var indexer = Assert.Single(fragment.Nodes, n => n.Id == "P:Probe.Work.Item(System.Int32)");
+        Assert.Equal(2, indexer.Complexity);
+        Assert.Contains(fragment.Edges, e => e is { SourceId: "P:Probe.Work.Item(System.Int32)", TargetId: "M:Probe.Helper.B", Kind: EdgeKind.Calls });
+    }
+
     static string Write(string root, string relative, string text)
     {
         var path = Path.Combine(root, relative);

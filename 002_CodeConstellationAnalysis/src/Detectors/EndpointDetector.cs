@@ -71,7 +71,7 @@ internal sealed partial class EndpointDetector : IEdgeDetector
         if (!verb.Success || invocation.TargetMethod.ContainingType?.Name != "EndpointRouteBuilderExtensions") { return; }
         // Only a constant pattern can be routed, so a computed route adds no leaf.
         if (invocation.Arguments.FirstOrDefault(a => a.Parameter?.Name == "pattern")?.Value.ConstantValue is not { HasValue: true, Value: string pattern }) { return; }
-        string route = Combine(GroupPrefix(invocation), pattern);
+        string route = Combine(GroupPrefix(invocation), pattern, grouped: true);
         // The id is verb plus full route, so two identical mappings share one leaf.
         string id = "E:" + verb.Groups[1].Value.ToUpperInvariant() + " " + route;
         Location site = invocation.Syntax.GetLocation();
@@ -221,19 +221,19 @@ internal sealed partial class EndpointDetector : IEdgeDetector
         // The outer group's prefix comes first, so nested groups "/api" then "/v1" give "/api/v1";
         // a group whose prefix is not a constant adds nothing.
         return receiver.Arguments.FirstOrDefault(a => a.Parameter?.Name == "prefix")?.Value.ConstantValue is { HasValue: true, Value: string prefix }
-            ? Combine(GroupPrefix(receiver), prefix)
+            ? Combine(GroupPrefix(receiver), prefix, grouped: true)
             : GroupPrefix(receiver);
     }
 
     private static string? FirstString(AttributeData attribute) =>
         attribute.ConstructorArguments.FirstOrDefault() is { Kind: TypedConstantKind.Primitive, Value: string constant } ? constant : null;
 
-    /// <summary>Joins a controller prefix with a method template, with a template starting on <c>/</c> (or <c>~/</c>) treated as an override.</summary>
-    private static string Combine(string? prefix, string? template)
+    /// <summary>Joins a controller prefix with a method template, with a template starting on <c>/</c> (or <c>~/</c>) treated as an override; a route group's prefix is always joined.</summary>
+    private static string Combine(string? prefix, string? template, bool grouped = false)
     {
-        // A template starting with / or ~/ drops a relative controller prefix, so "api/orders"
-        // with "/health" gives "/health"; a prefix that itself starts with / is kept.
-        if (template is not null && (template.StartsWith('/') || template.StartsWith("~/", StringComparison.Ordinal)) && prefix is not null && !prefix.StartsWith('/')) { prefix = null; }
+        // A template starting with / or ~/ drops the controller prefix, so "api/orders" or
+        // "/api/orders" with "/health" gives "/health"; a group's prefix is kept.
+        if (!grouped && template is not null && (template.StartsWith('/') || template.StartsWith("~/", StringComparison.Ordinal))) { prefix = null; }
         // Empty pieces and slashes at either end are dropped before joining, so "api/" with "{id}"
         // gives "/api/{id}" and two nulls give "/".
         IEnumerable<string> parts = new[] { prefix, template }.Where(p => !string.IsNullOrEmpty(p)).Select(p => p!.TrimStart('~').Trim('/')).Where(p => p.Length > 0);

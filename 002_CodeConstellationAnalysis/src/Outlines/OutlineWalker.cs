@@ -171,7 +171,7 @@ internal sealed class OutlineWalker
       case ISwitchOperation @switch:
         Visit(@switch.Value, into);
         AddArms(@switch,
-          @switch.Cases.Select(c => (CaseCondition(@switch.Value, c.Clauses.FirstOrDefault()),
+          @switch.Cases.Select(c => (CaseCondition(@switch.Value, c.Clauses),
             (IEnumerable<IOperation>)c.Body, false)), into);
         return;
       case ISwitchExpressionOperation switchExpression:
@@ -407,16 +407,17 @@ internal sealed class OutlineWalker
     if (arms.Count > 0) into.Add(new(OutlineStepKind.Branch, LineOf(owner)) { Arms = arms });
   }
 
-  private static Condition? CaseCondition(IOperation value, ICaseClauseOperation? clause)
+  private static Condition? CaseCondition(IOperation value, IReadOnlyList<ICaseClauseOperation> clauses)
   {
     var subject = Conditions.Describe(value);
-    // A default clause, or a case with no clause, becomes an unconditioned arm, the same form as
-    // an else.
-    if (clause is null or IDefaultCaseClauseOperation) return null;
-    var written = clause.Syntax.ToString();
-    // Only a single-value case whose subject and value can both be described becomes an `==`
-    // comparison. Other clauses keep their written text as a neutral condition.
-    if (clause is ISingleValueCaseClauseOperation single)
+    // A section with a default clause, or with no clause, becomes an unconditioned arm, the same
+    // form as an else.
+    if (clauses.Count == 0 || clauses.Any(c => c is IDefaultCaseClauseOperation)) return null;
+    var written = string.Join(" ", clauses.Select(c => c.Syntax.ToString()));
+    // Only a section of one single-value case whose subject and value can both be described
+    // becomes an `==` comparison. Other sections keep all their labels' written text as a neutral
+    // condition.
+    if (clauses is [ISingleValueCaseClauseOperation single])
       if (subject.Length > 0 && Conditions.Describe(single.Value) is { Length: > 0 } inValue)
         return new(ConditionKind.Literal, subject, written) { Operator = "==", Operand = inValue };
     return new Condition(ConditionKind.Neutral, subject, written);
@@ -647,7 +648,9 @@ internal sealed class OutlineWalker
     // what the name stands for, and spoken wherever the name is used.
     var places = new List<(string Root, string Path)>();
     Collect(value, places);
+    // A value that reads no place ends the name's earlier alias.
     if (places.Count > 0) _aliases[name] = places;
+    else _aliases.Remove(name);
   }
 
   /// <summary>Data a step weighed: the receiver's and each argument's roots and paths,
