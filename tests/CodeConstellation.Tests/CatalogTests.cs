@@ -128,6 +128,34 @@ public sealed class CatalogTests : IDisposable
     }
 
     [Fact]
+    public void An_overview_worked_out_for_an_earlier_filter_does_not_replace_the_current_one()
+    {
+        var hiding = HidingEverything;
+        var late = new LateOverview(hiding);
+        _ui.Services.AddSingleton<IPipelineBehavior<GetOverviewQuery, AppOverview>>(late);
+        var page = Overview(hiding, []);
+        page.Render(p => p.Add(o => o.Filter, GraphFilter.None));
+        page.WaitForAssertion(() => Assert.Contains("Place an order", page.Markup), TimeSpan.FromSeconds(30));
+
+        var renders = page.RenderCount;
+        late.Release.SetResult();
+        page.WaitForState(() => page.RenderCount > renders, TimeSpan.FromSeconds(30));
+        Assert.Contains("Place an order", page.Markup);
+    }
+
+    /// <summary>Holds the overview query for one filter until released, so it finishes after a later one.</summary>
+    sealed class LateOverview(GraphFilter held) : IPipelineBehavior<GetOverviewQuery, AppOverview>
+    {
+        public TaskCompletionSource Release { get; } = new();
+
+        public async Task<AppOverview> Handle(GetOverviewQuery request, RequestHandlerDelegate<AppOverview> next, CancellationToken cancellationToken)
+        {
+            if (ReferenceEquals(request.Filter, held)) await Release.Task;
+            return await next();
+        }
+    }
+
+    [Fact]
     public async Task A_save_that_names_no_thing_changes_what_the_story_sets_around_it_and_an_action_s_own_sets_count()
     {
         // tests/Library: controller actions on EF Core that find a loan or add one, set its details and SaveChangesAsync().

@@ -78,6 +78,7 @@ public partial class AnalysisProgressView : Shared.StateComponent
                 AnalysisStage.Working or AnalysisStage.Understanding when progress.ProjectCount > 0 =>
                     0.5 + 0.38 * (progress.ProjectIndex - (progress.Stage == AnalysisStage.Working ? 1 : 0.5))
                         / progress.ProjectCount,
+                AnalysisStage.Working or AnalysisStage.Understanding => 0.5,
                 AnalysisStage.Tracing => 0.9,
                 AnalysisStage.WritingStories => 0.96,
                 _ => 1

@@ -335,6 +335,10 @@ public class InsightsPanel : ComponentBase
             builder.CloseElement();
             builder.CloseElement();
         }
+        if (Report.Cycles.Count > ListLimit)
+        {
+            builder.AddMarkupContent(74, $"<p class=\"px-3 pt-1 text-caption text-haze\">and {Report.Cycles.Count - ListLimit} more</p>");
+        }
     };
 
     private RenderFragment RuleFindings => builder =>

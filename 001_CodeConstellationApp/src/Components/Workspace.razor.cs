@@ -63,6 +63,8 @@ public class Workspace : ComponentBase, IAsyncDisposable
     /// </summary>
     GraphSlice _slice = new(ViewKind.Solution, Array.Empty<GraphNode>(), Array.Empty<GraphEdge>(), Array.Empty<string>(), Array.Empty<int>(), Array.Empty<int>());
     GraphPayload _payload = default!;
+    /// <summary>The nodes of the slice the renderer was last mounted with, which its callbacks' positions index.</summary>
+    IReadOnlyList<GraphNode> _drawn = Array.Empty<GraphNode>();
     Dictionary<string, int> _index = new();
     IReadOnlyList<AnalysisDiagnostic> _diagnostics = Array.Empty<AnalysisDiagnostic>();
     bool _hasErrors;
@@ -1318,7 +1320,9 @@ public class Workspace : ComponentBase, IAsyncDisposable
 
         // The one place the 3D request is honoured, so toggling it and a graph
         // change cannot disagree about what is drawn.
+        var nodes = _slice.Nodes;
         var result = await Renderer.MountAsync(_canvas, _payload, _self, _use3D);
+        _drawn = nodes;
         if (_use3D && result.Mode != "3d")
         {
             // A screen that silently shows you something you did not ask for is
@@ -1423,9 +1427,9 @@ public class Workspace : ComponentBase, IAsyncDisposable
     public Task OnNodeSelected(int index)
         => InvokeAsync(() =>
         {
-            // The index is a position in the slice the renderer was last mounted with. It is only
-            // meaningful against the current _slice.
-            _selectedId = _slice.Nodes[index].Id;
+            // The index is a position in the slice the renderer was last mounted with, which a
+            // newer _slice may already have replaced while its mount is awaited.
+            _selectedId = _drawn[index].Id;
             StateHasChanged();
         });
 
@@ -1441,7 +1445,7 @@ public class Workspace : ComponentBase, IAsyncDisposable
     public Task OnNodeActivated(int index)
         => InvokeAsync(async () =>
         {
-            await DrillAsync(_slice.Nodes[index]);
+            await DrillAsync(_drawn[index]);
             StateHasChanged();
         });
 

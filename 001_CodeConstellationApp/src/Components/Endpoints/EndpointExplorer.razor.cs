@@ -756,7 +756,7 @@ public class EndpointExplorer : ComponentBase, IDisposable
     {
         // Escape undoes one layer at a time, in the order written here. It returns false when
         // there was nothing to undo, so the key can be handled elsewhere.
-        if (ShowSampleNote && !Preferences.SampleNoteDismissed) Preferences.DismissSampleNoteAsync();
+        if (ShowSampleNote && !Preferences.SampleNoteDismissed && !Presenting && _placement is not null) Preferences.DismissSampleNoteAsync();
         else if (Current is not null) StopWalk();
         else if (_traceKey is not null || _followed is not null) Trace(null);
         else if (_stepId is not null) _stepId = null;
@@ -880,10 +880,12 @@ public class EndpointExplorer : ComponentBase, IDisposable
         if (_flow is null || follow.StepIds.Count == 0) return;
 
         var steps = _flow.Steps.ToDictionary(s => s.Id, StringComparer.Ordinal);
-        // Step ids the flow no longer holds are dropped. Only the direct parent of each kept step
-        // is opened.
+        // Step ids the flow no longer holds are dropped. Every division above each kept step is
+        // opened.
         var kept = follow.StepIds.Where(steps.ContainsKey).ToHashSet(StringComparer.Ordinal);
-        _expanded.UnionWith(kept.Select(id => steps[id].ParentId).OfType<string>());
+        foreach (var id in kept)
+            for (var parent = steps[id].ParentId; parent is not null; parent = steps.GetValueOrDefault(parent)?.ParentId)
+                _expanded.Add(parent);
 
         // Following a thing replaces any traced item; the two are never active together. An empty
         // request changes nothing.

@@ -156,7 +156,16 @@ public class OverviewPage : ComponentBase, IDisposable
         // before the first.
         _graph = Graph;
         _filter = Filter;
-        _overview = await Mediator.Send(new GetOverviewQuery(Graph, Filter));
+        var query = new GetOverviewQuery(Graph, Filter);
+        var overview = await Mediator.Send(query);
+        // A query sent for a graph or filter that has since changed is late: the newer query's
+        // overview is the one shown, whichever finishes first.
+        if (!ReferenceEquals(query.Graph, _graph) || !ReferenceEquals(query.Filter, _filter))
+        {
+            return;
+        }
+
+        _overview = overview;
         // This is rebuilt from each new overview so the partial markers match the current
         // coverage. Ordinal matching means ids must agree exactly, case included.
         _partial = _overview.Coverage.PartialEntries
