@@ -1,6 +1,8 @@
 using Bunit;
 using CodeConstellation.Analysis;
 using CodeConstellation.App;
+using CodeConstellation.App.Components.Endpoints;
+using CodeConstellation.App.Components.Information;
 using CodeConstellation.App.Components.Overview;
 using CodeConstellation.App.Features.Endpoints;
 using CodeConstellation.App.Services;
@@ -13,7 +15,7 @@ namespace CodeConstellation.Tests;
 
 /// <summary>The overview, the endpoint list and what it keeps, on the sample shop, through the app's own registration.</summary>
 [Collection("SampleShop")]
-public sealed class CatalogTests : IDisposable
+public sealed class CatalogTests : IAsyncLifetime
 {
     const string Place = "E:POST /orders", LookUp = "E:GET /orders/{id}", Order = "T:SampleShop.Orders.Order";
 
@@ -28,9 +30,11 @@ public sealed class CatalogTests : IDisposable
         _ui.JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
-        _ui.Dispose();
+        await _ui.DisposeAsync();
         Directory.Delete(_data, recursive: true);
     }
 
@@ -128,29 +132,38 @@ public sealed class CatalogTests : IDisposable
     }
 
     [Fact]
-    public void An_overview_worked_out_for_an_earlier_filter_does_not_replace_the_current_one()
+    public void What_was_worked_out_for_an_earlier_filter_does_not_replace_the_overview_or_the_lists_of_the_current_one()
     {
         var hiding = HidingEverything;
-        var late = new LateOverview(hiding);
-        _ui.Services.AddSingleton<IPipelineBehavior<GetOverviewQuery, AppOverview>>(late);
-        var page = Overview(hiding, []);
-        page.Render(p => p.Add(o => o.Filter, GraphFilter.None));
-        page.WaitForAssertion(() => Assert.Contains("Place an order", page.Markup), TimeSpan.FromSeconds(30));
+        var release = new TaskCompletionSource();
+        _ui.Services.AddSingleton<IPipelineBehavior<GetOverviewQuery, AppOverview>>(new Late<GetOverviewQuery, AppOverview>(q => q.Filter == hiding, release.Task));
+        _ui.Services.AddSingleton<IPipelineBehavior<GetStoredCatalogQuery, StoredCatalog>>(new Late<GetStoredCatalogQuery, StoredCatalog>(q => q.Filter == hiding, release.Task));
+        _ui.Services.AddSingleton<IPipelineBehavior<GetEndpointCatalogQuery, EndpointCatalog>>(new Late<GetEndpointCatalogQuery, EndpointCatalog>(q => q.Filter == hiding, release.Task));
+        var overview = Overview(hiding, []);
+        var stored = _ui.Render<InformationExplorer>(p => p.Add(e => e.Graph, _shop.Graph).Add(e => e.Filter, hiding));
+        var endpoints = _ui.Render<EndpointExplorer>(p => p.Add(e => e.Graph, _shop.Graph).Add(e => e.Filter, hiding));
+        overview.Render(p => p.Add(o => o.Filter, GraphFilter.None));
+        stored.Render(p => p.Add(e => e.Filter, GraphFilter.None));
+        endpoints.Render(p => p.Add(e => e.Filter, GraphFilter.None));
+        IRenderedComponent<Microsoft.AspNetCore.Components.IComponent>[] pages = [overview, stored, endpoints];
+        string[] shown = ["Place an order", "Order", "Place an order"];
+        for (var i = 0; i < 3; i++) pages[i].WaitForAssertion(() => Assert.Contains(shown[i], pages[i].Markup), TimeSpan.FromSeconds(30));
 
-        var renders = page.RenderCount;
-        late.Release.SetResult();
-        page.WaitForState(() => page.RenderCount > renders, TimeSpan.FromSeconds(30));
-        Assert.Contains("Place an order", page.Markup);
+        var renders = pages.Select(p => p.RenderCount).ToList();
+        release.SetResult();
+        for (var i = 0; i < 3; i++)
+        {
+            pages[i].WaitForState(() => pages[i].RenderCount > renders[i], TimeSpan.FromSeconds(30));
+            Assert.Contains(shown[i], pages[i].Markup);
+        }
     }
 
-    /// <summary>Holds the overview query for one filter until released, so it finishes after a later one.</summary>
-    sealed class LateOverview(GraphFilter held) : IPipelineBehavior<GetOverviewQuery, AppOverview>
+    /// <summary>Holds the queries it is given until released, so they finish after later ones.</summary>
+    sealed class Late<TRequest, TResponse>(Func<TRequest, bool> held, Task release) : IPipelineBehavior<TRequest, TResponse> where TRequest : notnull
     {
-        public TaskCompletionSource Release { get; } = new();
-
-        public async Task<AppOverview> Handle(GetOverviewQuery request, RequestHandlerDelegate<AppOverview> next, CancellationToken cancellationToken)
+        public async Task<TResponse> Handle(TRequest request, RequestHandlerDelegate<TResponse> next, CancellationToken cancellationToken)
         {
-            if (ReferenceEquals(request.Filter, held)) await Release.Task;
+            if (held(request)) await release;
             return await next();
         }
     }

@@ -664,9 +664,12 @@ public class EndpointExplorer : ComponentBase, IDisposable
             _filter = Filter;
             _nodes = Graph.Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal);
             // The catalog must be in place before LoadAsync, because EntryOf looks the entry up in
-            // it. An entry missing from the new catalog clears the view and reports it as gone.
-            _catalogLoad = Mediator.Send(new GetEndpointCatalogQuery(Graph, Filter));
-            _catalog = await _catalogLoad;
+            // it. An entry missing from the new catalog clears the view and reports it as gone. A
+            // read that a newer graph or filter has replaced meanwhile is late, and not shown.
+            var load = _catalogLoad = Mediator.Send(new GetEndpointCatalogQuery(Graph, Filter));
+            var catalog = await load;
+            if (load != _catalogLoad) return;
+            _catalog = catalog;
             _loaded = true;
             if (_entry is not null) await LoadAsync(_entry.Id, keep: refreshed);
         }

@@ -176,7 +176,11 @@ public class InformationExplorer : ComponentBase, IDisposable
         {
             _graph = Graph;
             _filter = Filter;
-            _catalog = await Mediator.Send(new GetStoredCatalogQuery(Graph, Filter));
+            var query = new GetStoredCatalogQuery(Graph, Filter);
+            var catalog = await Mediator.Send(query);
+            //a catalog read for a graph or filter that has since changed is late: the newer one is shown
+            if (!ReferenceEquals(query.Graph, _graph) || !ReferenceEquals(query.Filter, _filter)) return;
+            _catalog = catalog;
             _loaded = true;
             if (_unnamed)
             {
