@@ -228,8 +228,8 @@ public static partial class PlainLanguage
             return "one of a fixed list";
 
         // At most six choices are named. With eight, the reader sees six followed by ", …".
-        var all = shape.Choices.Take(6).Select(Words).ToList();
-        return "one of: " + string.Join(", ", all) + (shape.Choices.Count > 6 ? ", …" : "");
+        var named = shape.Choices.Take(6).Select(Words).ToList();
+        return "one of: " + string.Join(", ", named) + (shape.Choices.Count > 6 ? ", …" : "");
     }
 
     /// <summary>
