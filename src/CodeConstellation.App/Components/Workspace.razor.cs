@@ -1244,8 +1244,8 @@ public class Workspace : ComponentBase, IAsyncDisposable
         StateHasChanged();
         await DrawAsync(focus);
 
-        // The one view that outlives the session, per built-statistics-per-
-        // codebase-aspect.md, so opening the app resumes where you left it.
+        // The one view that outlives the session, so opening the app resumes
+        // where you left it.
         await Preferences.SetLastMapAsync(state.Kind);
     }
 
@@ -1593,13 +1593,12 @@ public class Workspace : ComponentBase, IAsyncDisposable
 
         // The target is assembled once and reused when the filter is lifted
         // below — writing it out again there is how the two copies have to be
-        // kept in step by hand, and `palette-filter-navigation` got them out of
-        // step once.
+        // kept in step by hand, and they once got out of step.
         await GoAsync(target, node.Id, focus: true);
 
         // No filter is ever put on for you, so the only reason the thing is
         // missing is one the reader turned on. Lifting it and going again is
-        // cheaper than explaining; see `palette-filter-navigation.md`.
+        // cheaper than explaining.
         if (_selectedId is null && _filter.ActiveCount > 0)
         {
             _filter = GraphFilter.None;
@@ -1908,8 +1907,7 @@ public class Workspace : ComponentBase, IAsyncDisposable
     bool GroupedByCommunity => _grouping == Grouping.Communities && GraphProjector.SupportsCommunities(_at.Kind);
 
     /// <summary>
-    /// The title of the grouping the legend lists. See
-    /// group-nodes-into-communities.md.
+    /// The title of the grouping the legend lists.
     /// </summary>
     string ClusterTitle => GroupedByCommunity ? "Communities" : _at.Kind switch
     {
