@@ -79,7 +79,7 @@ public class DetailsPanel : ComponentBase
         // kind uses the whole graph. Relations later drops any edge whose far end is outside the
         // chosen node set.
         var (nodes, edges) = Node.Kind != NodeKind.Namespace
-            ? ((IReadOnlyList<GraphNode>)Graph.Nodes, (IReadOnlyList<GraphEdge>)Graph.Edges)
+            ? (Graph.Nodes, Graph.Edges)
             : (Slice.Nodes, Slice.Edges);
         // Node ids must be unique within the chosen set, because ToDictionary throws on a
         // duplicate key. Ordinal comparison keeps ids that differ only in case apart.
