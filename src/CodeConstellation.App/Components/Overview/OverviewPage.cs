@@ -877,12 +877,12 @@ public class OverviewPage : ComponentBase, IDisposable
             : thing.ReadBy > 0 ? "Only read, by " + Plural(thing.ReadBy, "endpoint", "endpoints")
             : "No endpoint was seen using it";
 
-        var anyway = thing.ChangedByBackground > 0 && thing.ReadByBackground > 0
+        var background = thing.ChangedByBackground > 0 && thing.ReadByBackground > 0
             ? $" · background work: {thing.ChangedByBackground} can change it, {thing.ReadByBackground} only read it"
             : thing.ChangedByBackground > 0 ? " · changed by " + StartWords.Count(thing.ChangedByBackground)
             : thing.ReadByBackground > 0 ? " · read by " + StartWords.Count(thing.ReadByBackground) : "";
 
-        return named + anyway;
+        return named + background;
     }
 
     /// <summary>The headline of how far the code was followed.</summary>
