@@ -612,11 +612,11 @@ sealed partial class ProjectFragmentBuilder
         // EndLine comes from the declaration in that same file, 0 when none matches, while Extent
         // sums every partial part: two parts spanning lines 10–20 and 5–9 give an extent of 11 + 5
         // = 16.
-        var extent = parts.FirstOrDefault(p => p.Tree == location.SourceTree);
+        var declaration = parts.FirstOrDefault(p => p.Tree == location.SourceTree);
         return (
             location.SourceTree!.FilePath,
             location.GetLineSpan().StartLinePosition.Line + 1,
-            extent.Tree is null ? 0 : extent.Span.EndLinePosition.Line + 1,
+            declaration.Tree is null ? 0 : declaration.Span.EndLinePosition.Line + 1,
             parts.Sum(p => p.Span.EndLinePosition.Line - p.Span.StartLinePosition.Line + 1));
     }
 

@@ -38,8 +38,8 @@ internal sealed class AccessDetector : IEdgeDetector
         Add(levels, FromAttributes(action, AccessSource.Action));
         // Every type up the base chain is read, and each level is tagged with the controller's own
         // name rather than the base type's.
-        for (var kind = controller; kind != null; kind = kind.BaseType)
-            Add(levels, FromAttributes(kind, AccessSource.Controller, controller.Name));
+        for (var type = controller; type != null; type = type.BaseType)
+            Add(levels, FromAttributes(type, AccessSource.Controller, controller.Name));
         return levels.Count == 0 ? null : new AccessDeclaration(levels);
     }
 
@@ -119,11 +119,11 @@ internal sealed class AccessDetector : IEdgeDetector
             if (operation is not ILocalReferenceOperation local) return operation;
             // Declarations are searched from the root of the whole operation tree, since the Map
             // call may sit far from where the variable was set.
-            var expression = operation;
-            while (expression.Parent != null) expression = expression.Parent;
-            var declarations = expression.DescendantsAndSelf().OfType<IVariableDeclaratorOperation>()
+            var root = operation;
+            while (root.Parent != null) root = root.Parent;
+            var declarations = root.DescendantsAndSelf().OfType<IVariableDeclaratorOperation>()
                 .Where(d => SymbolEqualityComparer.Default.Equals(d.Symbol, local.Local)).ToList();
-            var reassigned = expression.DescendantsAndSelf().OfType<ISimpleAssignmentOperation>()
+            var reassigned = root.DescendantsAndSelf().OfType<ISimpleAssignmentOperation>()
                 .Any(a => a.Target is ILocalReferenceOperation l
                     && SymbolEqualityComparer.Default.Equals(l.Local, local.Local));
             // A local declared more than once in the tree, or assigned again anywhere, has no
@@ -227,8 +227,8 @@ internal sealed class AccessDetector : IEdgeDetector
     private static INamedTypeSymbol FilterTypeOf(AttributeData attribute) =>
         attribute.AttributeClass?.Name is "TypeFilterAttribute" or "ServiceFilterAttribute"
             && attribute.ConstructorArguments.FirstOrDefault() is
-            { Kind: TypedConstantKind.Type } name && name.Value is INamedTypeSymbol write
-                ? write : null;
+            { Kind: TypedConstantKind.Type } argument && argument.Value is INamedTypeSymbol filterType
+                ? filterType : null;
 
     private static string OwnCheckNote(string typeName)
     {
@@ -324,11 +324,11 @@ internal sealed class AccessDetector : IEdgeDetector
                 // argument to read from.
                 var constructed = invocation.TargetMethod.TypeArguments
                     .FirstOrDefault(t => t.Name == "AuthorizeFilter");
-                var kind = args.OfType<ITypeOfOperation>()
+                var ownCheck = args.OfType<ITypeOfOperation>()
                         .Select(t => t.TypeOperand)
                         .Concat(invocation.TargetMethod.TypeArguments)
                         .OfType<INamedTypeSymbol>().FirstOrDefault(IsOwnCheck);
-                if (filter == null && constructed == null && kind == null) break;
+                if (filter == null && constructed == null && ownCheck == null) break;
                 var level = new AccessLevel(AccessSource.Global)
                 {
                     FilePath = location.SourceTree?.FilePath,
@@ -336,7 +336,7 @@ internal sealed class AccessDetector : IEdgeDetector
                 };
                 // A check of the codebase's own takes priority over any AuthorizeFilter in the
                 // same call.
-                if (kind != null) level = level with { Unreadable = OwnCheckNote(kind.Name) };
+                if (ownCheck != null) level = level with { Unreadable = OwnCheckNote(ownCheck.Name) };
                 else if (filter is { Arguments.Length: > 0 } && FragmentSink.Unwrap(filter.Arguments[0].Value)
                         is { } named && named.ConstantValue is not { HasValue: true, Value: string })
                     level = PolicyLevel(named, location);
@@ -575,16 +575,16 @@ internal sealed class AccessDetector : IEdgeDetector
 
         private void Authorize(AttributeData attribute)
         {
-            string policyScheme = null, legacyRoles = null;
+            string policy = null, legacyRoles = null;
             // The positional argument of AuthorizeAttribute is the policy; a named Policy argument
             // read later replaces it.
-            policyScheme = attribute.ConstructorArguments.FirstOrDefault().Kind == TypedConstantKind.Primitive
+            policy = attribute.ConstructorArguments.FirstOrDefault().Kind == TypedConstantKind.Primitive
                 ? attribute.ConstructorArguments.First().Value as string : null;
             foreach (var (name, value) in attribute.NamedArguments)
                 switch (name)
                 {
                     case "Policy":
-                        policyScheme = value.Value as string;
+                        policy = value.Value as string;
                         break;
                     case "Roles":
                         legacyRoles = value.Value as string;
@@ -594,8 +594,8 @@ internal sealed class AccessDetector : IEdgeDetector
             var roles = AccessDetector.Split(legacyRoles);
             if (roles != null && roles.Count > 0)
                 _requirements.Add(new AccessRequirement(RequirementKind.AnyOfRoles, roles));
-            if (!string.IsNullOrWhiteSpace(policyScheme))
-                _requirements.Add(new AccessRequirement(RequirementKind.NamedPolicy, new[] { policyScheme.Trim() }));
+            if (!string.IsNullOrWhiteSpace(policy))
+                _requirements.Add(new AccessRequirement(RequirementKind.NamedPolicy, new[] { policy.Trim() }));
             // An Authorize with neither roles nor a policy requires sign-in alone.
             if (_requirements.Count == before) _requirements.Add(AccessRequirement.SignedIn);
         }
@@ -617,10 +617,10 @@ internal sealed class AccessDetector : IEdgeDetector
             foreach (var argument in arguments)
                 if (argument is IAnonymousFunctionOperation inline)
                 {
-                    var conditions = AccessDetector.ToRequirements(AccessDetector.Conditions(inline.Body));
-                    if (conditions != null)
-                        _requirements.AddRange(conditions.Count == 0
-                            ? new[] { AccessRequirement.SignedIn } : (IEnumerable<AccessRequirement>)conditions);
+                    var requirements = AccessDetector.ToRequirements(AccessDetector.Conditions(inline.Body));
+                    if (requirements != null)
+                        _requirements.AddRange(requirements.Count == 0
+                            ? new[] { AccessRequirement.SignedIn } : (IEnumerable<AccessRequirement>)requirements);
                     else _unreadable ??= InlineRuleNote;
                 }
                 else if (AccessDetector.Strings(argument) is { } names)

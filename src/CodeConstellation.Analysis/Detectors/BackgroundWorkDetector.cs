@@ -131,9 +131,9 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
 
         // Only the four-argument System.Threading.Timer form with an in-source method-group
         // callback is taken; the fourth argument is the period.
-        if (operation is IObjectCreationOperation { Type: { } alarm } timer
-            && FragmentSink.InNamespace(alarm, "System.Threading")
-            && alarm.Name is "Timer"
+        if (operation is IObjectCreationOperation { Type: { } timerType } timer
+            && FragmentSink.InNamespace(timerType, "System.Threading")
+            && timerType.Name is "Timer"
             && timer.Arguments.Length >= 4
             && FragmentSink.Unwrap(timer.Arguments[0].Value) is IMethodReferenceOperation { Method: { } callback }
             && callback.Locations.Any(l => l.IsInSource))
@@ -165,11 +165,11 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
         // Extension calls are matched on their declaring static method, so the containing type and
         // namespace are the library's.
         var method = invocation.TargetMethod.ReducedFrom ?? invocation.TargetMethod;
-        var alarm = method.ContainingType;
-        var ns = alarm?.ContainingNamespace is { IsGlobalNamespace: false } n ? n.ToDisplayString() : "";
+        var declaringType = method.ContainingType;
+        var ns = declaringType?.ContainingNamespace is { IsGlobalNamespace: false } n ? n.ToDisplayString() : "";
 
         // Task.Delay inside an endpoint's body gives that endpoint its interval.
-        if (method.Name == "Delay" && alarm?.Name == "Task" && sink.Nodes.ContainsKey(IdFor(ownerId)))
+        if (method.Name == "Delay" && declaringType?.Name == "Task" && sink.Nodes.ContainsKey(IdFor(ownerId)))
         {
             Refine(sink, IdFor(ownerId), new StartSpec(StartKind.Trigger)
                 { Schedule = Interval(invocation.Arguments.FirstOrDefault()?.Value) });
@@ -286,8 +286,8 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
     /// registration call along the fluent chain, or else of an enclosing call.</summary>
     private static INamedTypeSymbol? QuartzJob(IInvocationOperation schedule)
     {
-        for (var operand = AccessDetector.Receiver(schedule); operand is not null; operand = AccessDetector.Receiver(operand))
-            if (FindJobType(operand) is { } job)
+        for (var receiver = AccessDetector.Receiver(schedule); receiver is not null; receiver = AccessDetector.Receiver(receiver))
+            if (FindJobType(receiver) is { } job)
                 return job;
 
         for (IOperation? above = schedule.Parent; above is not null; above = above.Parent)

@@ -101,9 +101,9 @@ internal static class Conditions
             // The request is the argument bound to the first parameter.
             IOperation? request = invocation.Arguments.FirstOrDefault(a => a.Parameter?.Ordinal == 0)?.Value;
 
-            if (request is not null && Detectors.FragmentSink.Unwrap(request).Type is INamedTypeSymbol operation)
+            if (request is not null && Detectors.FragmentSink.Unwrap(request).Type is INamedTypeSymbol requestType)
             {
-                return operation.Name;
+                return requestType.Name;
             }
         }
 
@@ -129,7 +129,7 @@ internal static class Conditions
     private static Condition? Build(IOperation operation)
     {
         // Whether the condition was a bool before any conversion or await was looked through.
-        bool absenceIsPossible = operation.Type?.SpecialType == SpecialType.System_Boolean;
+        bool wasBoolean = operation.Type?.SpecialType == SpecialType.System_Boolean;
 
         operation = Unwrap(operation);
 
@@ -146,7 +146,7 @@ internal static class Conditions
             case IInvocationOperation or IPropertyReferenceOperation or ILocalReferenceOperation or IParameterReferenceOperation or IFieldReferenceOperation:
                 // A bare reference becomes Truthy only when it was a bool, so a non-bool value
                 // never reads as a truth test.
-                if (!absenceIsPossible && operation.Type?.SpecialType != SpecialType.System_Boolean)
+                if (!wasBoolean && operation.Type?.SpecialType != SpecialType.System_Boolean)
                 {
                     break;
                 }

@@ -506,8 +506,8 @@ internal sealed class OutlineWalker
     };
 
     // The receiver's own type arguments.
-    if (invocation.Instance?.Type is INamedTypeSymbol declarerType)
-      foreach (var argument in declarerType.TypeArguments) add(argument);
+    if (invocation.Instance?.Type is INamedTypeSymbol receiverType)
+      foreach (var argument in receiverType.TypeArguments) add(argument);
 
     // The call's own type arguments.
     foreach (var argument in invocation.TargetMethod.TypeArguments) add(argument);

@@ -262,8 +262,8 @@ internal static class TypeRefs
 			// One validation attribute on any property marks the whole shape as validated;
 			// matching is by simple class name, so any namespace counts.
 			validated |= property.GetAttributes()
-			                     .Any(a => a.AttributeClass is { } by
-			                               && ValidationAttributes.Contains(by.Name));
+			                     .Any(a => a.AttributeClass is { } attribute
+			                               && ValidationAttributes.Contains(attribute.Name));
 		}
 
 		// Replaces the empty placeholder indexed above; until this line, a self-referring record
