@@ -190,7 +190,7 @@ sealed partial class ProjectFragmentBuilder
     {
         var (file, line, endLine, extent) = Extent(type);
         var kind = KindOf(type)!.Value;
-        var node = new GraphNode(
+        return new GraphNode(
             id, kind, type.ToDisplayString(NameFormat), NamespaceOf(type), _sink.ProjectName,
             AccessibilityOf(type.DeclaredAccessibility), file, line)
         {
@@ -207,7 +207,6 @@ sealed partial class ProjectFragmentBuilder
                 || type.GetMembers().Any(m => HasMeaningfulAttributes(m) || SymbolEqualityComparer.Default.Equals(m, EntryPoint)),
             ExtendsExternal = ExtendsExternal(type),
         };
-        return node;
     }
 
     IMethodSymbol? EntryPoint => _entryPoint ??= _compilation.GetEntryPoint(_cancellationToken);
@@ -415,7 +414,7 @@ sealed partial class ProjectFragmentBuilder
     {
         var (file, line, endLine, extent) = Extent(member);
         var display = member.ToDisplayString(MemberNameFormat);
-        var node = new GraphNode(
+        return new GraphNode(
             id, kind,
             kind == NodeKind.Constructor ? typeNode.Name + display[display.IndexOf('(')..] : typeNode.Name + "." + display,
             typeNode.Namespace, typeNode.Project, AccessibilityOf(member.DeclaredAccessibility), file, line)
@@ -430,7 +429,6 @@ sealed partial class ProjectFragmentBuilder
             IsGenerated = typeNode.IsGenerated,
             IsTest = typeNode.IsTest,
         };
-        return node;
     }
 
     /// <summary>
@@ -509,7 +507,7 @@ sealed partial class ProjectFragmentBuilder
         return overrides;
     }
 
-    Microsoft.CodeAnalysis.IOperation? WalkBody(SyntaxNode body, string memberId)
+    IOperation? WalkBody(SyntaxNode body, string memberId)
     {
         // Semantic models are cached per tree, since each body of a tree would otherwise build its
         // own.

@@ -163,14 +163,12 @@ internal static class Conditions
     private static string Subject(IIsPatternOperation pattern)
     {
         // A name declared by the pattern wins: for "x is Order o" the subject is "o".
-        string? name = pattern.Pattern switch
+        return pattern.Pattern switch
         {
             IDeclarationPatternOperation declaration => declaration.DeclaredSymbol?.Name,
             IRecursivePatternOperation { DeclaredSymbol: { } symbol } => symbol.Name,
             _ => null,
         } ?? Describe(pattern.Value);
-
-        return name;
     }
 
     private static Condition? FromPattern(IPatternOperation pattern, string subject)
