@@ -190,7 +190,7 @@ sealed partial class ProjectFragmentBuilder
     {
         var (file, line, endLine, extent) = Extent(type);
         var kind = KindOf(type)!.Value;
-        var node = new GraphNode(
+        return new GraphNode(
             id, kind, type.ToDisplayString(NameFormat), NamespaceOf(type), _sink.ProjectName,
             AccessibilityOf(type.DeclaredAccessibility), file, line)
         {
@@ -207,7 +207,6 @@ sealed partial class ProjectFragmentBuilder
                 || type.GetMembers().Any(m => HasMeaningfulAttributes(m) || SymbolEqualityComparer.Default.Equals(m, EntryPoint)),
             ExtendsExternal = ExtendsExternal(type),
         };
-        return node;
     }
 
     IMethodSymbol? EntryPoint => _entryPoint ??= _compilation.GetEntryPoint(_cancellationToken);
@@ -415,7 +414,7 @@ sealed partial class ProjectFragmentBuilder
     {
         var (file, line, endLine, extent) = Extent(member);
         var display = member.ToDisplayString(MemberNameFormat);
-        var node = new GraphNode(
+        return new GraphNode(
             id, kind,
             kind == NodeKind.Constructor ? typeNode.Name + display[display.IndexOf('(')..] : typeNode.Name + "." + display,
             typeNode.Namespace, typeNode.Project, AccessibilityOf(member.DeclaredAccessibility), file, line)
@@ -430,7 +429,6 @@ sealed partial class ProjectFragmentBuilder
             IsGenerated = typeNode.IsGenerated,
             IsTest = typeNode.IsTest,
         };
-        return node;
     }
 
     /// <summary>
@@ -509,7 +507,7 @@ sealed partial class ProjectFragmentBuilder
         return overrides;
     }
 
-    Microsoft.CodeAnalysis.IOperation? WalkBody(SyntaxNode body, string memberId)
+    IOperation? WalkBody(SyntaxNode body, string memberId)
     {
         // Semantic models are cached per tree, since each body of a tree would otherwise build its
         // own.
@@ -612,11 +610,11 @@ sealed partial class ProjectFragmentBuilder
         // EndLine comes from the declaration in that same file, 0 when none matches, while Extent
         // sums every partial part: two parts spanning lines 10–20 and 5–9 give an extent of 11 + 5
         // = 16.
-        var extent = parts.FirstOrDefault(p => p.Tree == location.SourceTree);
+        var declaration = parts.FirstOrDefault(p => p.Tree == location.SourceTree);
         return (
             location.SourceTree!.FilePath,
             location.GetLineSpan().StartLinePosition.Line + 1,
-            extent.Tree is null ? 0 : extent.Span.EndLinePosition.Line + 1,
+            declaration.Tree is null ? 0 : declaration.Span.EndLinePosition.Line + 1,
             parts.Sum(p => p.Span.EndLinePosition.Line - p.Span.StartLinePosition.Line + 1));
     }
 
