@@ -151,7 +151,7 @@ public class EndpointList : ComponentBase
                 builder.AddAttribute(44, "aria-checked", active ? "true" : "false");
                 builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnAction.InvokeAsync(action)));
                 builder.AddAttribute(46, "class", Pill(active));
-                builder.AddContent(47, FlowStyle.Of(action).Item1);
+                builder.AddContent(47, FlowStyle.Of(action).Verb);
                 builder.CloseElement();
             }
 

@@ -15,8 +15,8 @@ internal static class FlowStyle
     /// <summary>The icon, its colour and the word for a kind of step.</summary>
     public static (string Icon, string Tint, string Word) Of(StepKind kind) => FlowSemantic.Of(kind);
 
-    /// <summary>The icon and words for the kind of work an endpoint stands for.</summary>
-    public static (string Icon, string Word) Of(EndpointAction action) => FlowSemantic.Of(action);
+    /// <summary>The verb and colour for the kind of work an endpoint stands for.</summary>
+    public static (string Verb, string Colour) Of(EndpointAction action) => FlowSemantic.Of(action);
 
     /// <summary>Says in plain language what happens to a value.</summary>
     public static string FateSentence(Fate fate)

@@ -9,7 +9,7 @@ internal static class InformationStyle
     public const string Reads = "#2dd4bf";
 
     /// <summary>Записи/удаления — общий язык смысла.</summary>
-    public static (string Tone, string Mark, string Read) Of(DataAccess access) =>
+    public static (string Icon, string Colour, string Word) Of(DataAccess access) =>
         SharedSemantic.Of(access);
 
     /// <summary>Что пользователь может сказать об одном способе работы с данными. Что

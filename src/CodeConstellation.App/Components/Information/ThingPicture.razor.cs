@@ -108,9 +108,9 @@ public class ThingPicture : ComponentBase
 		builder.AddAttribute(22, "class", "space-y-2.5");
 		foreach (UseLine change in View.Changes)
 		{
-			// Item2 of the style is the colour. Card takes its colour from the same call, so a
+			// The style's Colour is the stub's. Card takes its colour from the same call, so a
 			// stub and its card always match.
-			string colour = InformationStyle.Of(Shown(change)).Item2;
+			string colour = InformationStyle.Of(Shown(change)).Colour;
 			builder.OpenElement(23, "li");
 			builder.AddAttribute(24, "class", "flex items-center");
 			// The key pairs the picked detail with the endpoint. Picking another detail therefore
