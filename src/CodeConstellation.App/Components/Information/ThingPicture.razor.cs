@@ -389,7 +389,7 @@ public class ThingPicture : ComponentBase
 			builder.SetKey((PartKey, read.Use.Endpoint.Id));
 			// Every reading stub uses the same teal, whatever the line does. Changing stubs take
 			// the colour of what the endpoint does.
-			builder.AddContent(172, Stub("#2dd4bf", read.Possible, false));
+			builder.AddContent(172, Stub(InformationStyle.Reads, read.Possible, false));
 			builder.OpenElement(174, "div");
 			builder.AddAttribute(175, "class", "min-w-0 flex-1");
 			builder.AddContent(176, Card(read, false));
