@@ -5,15 +5,15 @@ namespace CodeConstellation.App.Components.Information;
 
 internal static class InformationStyle
 {
-    /// <summary>Reads — цвет чтения, чтобы отличать его от записи.</summary>
+    /// <summary>Reads: the colour of reading, so it stands apart from writing.</summary>
     public const string Reads = "#2dd4bf";
 
-    /// <summary>Записи/удаления — общий язык смысла.</summary>
+    /// <summary>What is done to stored information, in the shared language of meaning.</summary>
     public static (string Icon, string Colour, string Word) Of(DataAccess access) =>
         SharedSemantic.Of(access);
 
-    /// <summary>Что пользователь может сказать об одном способе работы с данными. Что
-    ///  он может сделать с этой информацией — читает, добавляет, меняет или удаляет.</summary>
+    /// <summary>What the reader is told about one way the data is used: what it does with
+    /// this information — reads, adds, changes or removes it.</summary>
     public static IReadOnlyList<string> Sentences(ThingUse use, string thing)
     {
         List<string> lines = [];
