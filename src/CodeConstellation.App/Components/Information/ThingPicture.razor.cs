@@ -65,10 +65,6 @@ public class ThingPicture : ComponentBase
 	/// </summary>
 	[Parameter] public EventCallback<string> OnThing { get; set; }
 
-	public ThingPicture()
-	{
-	}
-
 	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
 		// Sequence numbers are fixed literals so the renderer can match frames between renders. A

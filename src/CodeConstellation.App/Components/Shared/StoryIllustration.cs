@@ -106,8 +106,8 @@ public class StoryIllustration : ComponentBase
                             __builder.AddAttribute(41, "transform", "translate(12 11)");
                             __builder.AddAttribute(42, "style", "color: " + stroke);
                             __builder.OpenComponent<Icon>(43);
-                            __builder.AddComponentParameter(44, "Name", (object?)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(icon));
-                            __builder.AddComponentParameter(45, "Size", (object?)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(13));
+                            __builder.AddComponentParameter(44, "Name", icon);
+                            __builder.AddComponentParameter(45, "Size", 13);
                             __builder.CloseComponent();
                             __builder.CloseElement();
                             __builder.AddMarkupContent(46, "\r\n            ");
