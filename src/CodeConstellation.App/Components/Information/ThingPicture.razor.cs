@@ -65,10 +65,6 @@ public class ThingPicture : ComponentBase
 	/// </summary>
 	[Parameter] public EventCallback<string> OnThing { get; set; }
 
-	public ThingPicture()
-	{
-	}
-
 	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
 		// Sequence numbers are fixed literals so the renderer can match frames between renders. A
@@ -108,9 +104,9 @@ public class ThingPicture : ComponentBase
 		builder.AddAttribute(22, "class", "space-y-2.5");
 		foreach (UseLine change in View.Changes)
 		{
-			// Item2 of the style is the colour. Card takes its colour from the same call, so a
+			// The style's Colour is the stub's. Card takes its colour from the same call, so a
 			// stub and its card always match.
-			string colour = InformationStyle.Of(Shown(change)).Item2;
+			string colour = InformationStyle.Of(Shown(change)).Colour;
 			builder.OpenElement(23, "li");
 			builder.AddAttribute(24, "class", "flex items-center");
 			// The key pairs the picked detail with the endpoint. Picking another detail therefore
@@ -389,7 +385,7 @@ public class ThingPicture : ComponentBase
 			builder.SetKey((PartKey, read.Use.Endpoint.Id));
 			// Every reading stub uses the same teal, whatever the line does. Changing stubs take
 			// the colour of what the endpoint does.
-			builder.AddContent(172, Stub("#2dd4bf", read.Possible, false));
+			builder.AddContent(172, Stub(InformationStyle.Reads, read.Possible, false));
 			builder.OpenElement(174, "div");
 			builder.AddAttribute(175, "class", "min-w-0 flex-1");
 			builder.AddContent(176, Card(read, false));
