@@ -54,7 +54,7 @@ public class Welcome : StateComponent
         __builder.AddAttribute(3, "class", "flex w-max animate-rise items-center gap-3 rounded-full bg-glass py-2 pl-3 pr-4 ring-1 ring-line backdrop-blur-2xl");
         __builder.OpenElement(4, "span");
         __builder.AddAttribute(5, "class", "flex h-7 w-7 items-center justify-center rounded-full bg-select text-ink");
-        __builder.OpenComponent<Shared.Icon>(6);
+        __builder.OpenComponent<Icon>(6);
         __builder.AddComponentParameter(7, "Name", "constellation");
         __builder.AddComponentParameter(8, "Size", 15);
         __builder.CloseComponent();
@@ -84,7 +84,7 @@ public class Welcome : StateComponent
         __builder.AddMarkupContent(26, "\r\n                Open your code\r\n                ");
         __builder.OpenElement(27, "span");
         __builder.AddAttribute(28, "class", "flex h-10 w-10 items-center justify-center rounded-full bg-black/10 transition-transform duration-400 ease-fluid group-hover:-translate-y-px group-hover:translate-x-1 group-hover:scale-105");
-        __builder.OpenComponent<Shared.Icon>(29);
+        __builder.OpenComponent<Icon>(29);
         __builder.AddComponentParameter(30, "Name", "arrow-up-right");
         __builder.AddComponentParameter(31, "Size", 18);
         __builder.CloseComponent();
@@ -101,7 +101,7 @@ public class Welcome : StateComponent
             __builder.AddMarkupContent(37, "\r\n                    See it on the sample\r\n                    ");
             __builder.OpenElement(38, "span");
             __builder.AddAttribute(39, "class", "flex h-10 w-10 items-center justify-center rounded-full bg-lift transition-transform duration-400 ease-fluid group-hover:scale-105");
-            __builder.OpenComponent<Shared.Icon>(40);
+            __builder.OpenComponent<Icon>(40);
             __builder.AddComponentParameter(41, "Name", "play");
             __builder.AddComponentParameter(42, "Size", 16);
             __builder.CloseComponent();
@@ -146,13 +146,13 @@ public class Welcome : StateComponent
         // or whatever else in state clears it.
         if (State.Error is not null)
         {
-            __builder.OpenComponent<Shared.Bezel>(65);
+            __builder.OpenComponent<Bezel>(65);
             __builder.AddComponentParameter(66, "Class", "mt-7 max-w-[35rem] animate-rise ring-rose-400/25");
             __builder.AddComponentParameter(67, "InnerClass", "flex items-start gap-4 p-5");
             __builder.AddComponentParameter(68, "ChildContent", (RenderFragment)((__builder2) => {
                 __builder2.OpenElement(69, "span");
                 __builder2.AddAttribute(70, "class", "mt-0.5 text-rose-300");
-                __builder2.OpenComponent<Shared.Icon>(71);
+                __builder2.OpenComponent<Icon>(71);
                 __builder2.AddComponentParameter(72, "Name", "warning");
                 __builder2.AddComponentParameter(73, "Size", 18);
                 __builder2.CloseComponent();
@@ -175,7 +175,7 @@ public class Welcome : StateComponent
                 __builder2.AddAttribute(84, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, State.DismissError));
                 __builder2.AddAttribute(85, "aria-label", "Dismiss");
                 __builder2.AddAttribute(86, "class", "flex h-8 w-8 shrink-0 items-center justify-center rounded-full bg-glass text-mist transition-transform duration-400 ease-fluid hover:scale-110 hover:text-ink active:scale-95");
-                __builder2.OpenComponent<Shared.Icon>(87);
+                __builder2.OpenComponent<Icon>(87);
                 __builder2.AddComponentParameter(88, "Name", "close");
                 __builder2.AddComponentParameter(89, "Size", 14);
                 __builder2.CloseComponent();
@@ -191,14 +191,14 @@ public class Welcome : StateComponent
         // The bezel with the illustration and recents is hidden below the large breakpoint, so on
         // narrow windows recents are only reachable on wider ones.
         __builder.AddAttribute(92, "class", "hidden min-w-0 animate-rise [animation-delay:200ms] lg:block");
-        __builder.OpenComponent<Shared.Bezel>(93);
+        __builder.OpenComponent<Bezel>(93);
         __builder.AddComponentParameter(94, "InnerClass", "relative overflow-hidden");
         __builder.AddComponentParameter(95, "ChildContent", (RenderFragment)((__builder2) => {
             __builder2.OpenElement(96, "div");
             // The illustration is padded differently when there are no recents, so the empty note
             // sits closer under it than the list would.
             __builder2.AddAttribute(97, "class", _recents.Count == 0 ? "px-5 pb-2 pt-7" : "px-12 pb-0 pt-5");
-            __builder2.OpenComponent<Shared.StoryIllustration>(98);
+            __builder2.OpenComponent<StoryIllustration>(98);
             __builder2.CloseComponent();
             __builder2.CloseElement();
             if (_recents.Count == 0)
@@ -240,7 +240,7 @@ public class Welcome : StateComponent
                 __builder2.AddAttribute(115, "class", "flex w-full items-center gap-4 rounded-card px-3 py-3 text-left transition-colors duration-200 ease-fluid hover:bg-glass");
                 __builder2.OpenElement(116, "span");
                 __builder2.AddAttribute(117, "class", "flex h-9 w-9 shrink-0 items-center justify-center rounded-full bg-glass ring-1 ring-line " + (entry.Pinned ? "text-accent" : "text-mist"));
-                __builder2.OpenComponent<Shared.Icon>(118);
+                __builder2.OpenComponent<Icon>(118);
                 __builder2.AddComponentParameter(119, "Name", entry.Pinned ? "pin" : "file");
                 __builder2.AddComponentParameter(120, "Size", 15);
                 __builder2.CloseComponent();
@@ -286,7 +286,7 @@ public class Welcome : StateComponent
                 __builder2.AddAttribute(146, "title", entry.Pinned ? "Unpin" : "Pin");
                 __builder2.AddAttribute(147, "aria-label", entry.Pinned ? "Unpin" : "Pin");
                 __builder2.AddAttribute(148, "class", "flex h-8 w-8 items-center justify-center rounded-full bg-raised text-mist ring-1 ring-line transition-transform duration-400 ease-fluid hover:scale-110 hover:text-ink active:scale-95 " + (entry.Pinned ? "text-accent" : ""));
-                __builder2.OpenComponent<Shared.Icon>(149);
+                __builder2.OpenComponent<Icon>(149);
                 __builder2.AddComponentParameter(150, "Name", "pin");
                 __builder2.AddComponentParameter(151, "Size", 14);
                 __builder2.CloseComponent();
@@ -298,7 +298,7 @@ public class Welcome : StateComponent
                 __builder2.AddAttribute(156, "title", "Remove from list");
                 __builder2.AddAttribute(157, "aria-label", "Remove from list");
                 __builder2.AddAttribute(158, "class", RowAction);
-                __builder2.OpenComponent<Shared.Icon>(159);
+                __builder2.OpenComponent<Icon>(159);
                 __builder2.AddComponentParameter(160, "Name", "close");
                 __builder2.AddComponentParameter(161, "Size", 13);
                 __builder2.CloseComponent();
@@ -323,7 +323,7 @@ public class Welcome : StateComponent
             // rest of the page cannot be used until a candidate is picked or the dialog is
             // cancelled.
             __builder.AddAttribute(163, "class", "fixed inset-0 z-40 flex items-center justify-center bg-black/70 px-6 backdrop-blur-xl");
-            __builder.OpenComponent<Shared.Bezel>(164);
+            __builder.OpenComponent<Bezel>(164);
             __builder.AddComponentParameter(165, "Class", "w-full max-w-[36rem] animate-rise");
             __builder.AddComponentParameter(166, "InnerClass", "p-7");
             __builder.AddComponentParameter(167, "ChildContent", (RenderFragment)((__builder2) => {
@@ -371,7 +371,7 @@ public class Welcome : StateComponent
                     __builder2.AddMarkupContent(197, "\r\n                            ");
                     __builder2.OpenElement(198, "span");
                     __builder2.AddAttribute(199, "class", "flex h-8 w-8 shrink-0 items-center justify-center rounded-full bg-glass text-mist transition-transform duration-400 ease-fluid group-hover:translate-x-1 group-hover:text-ink");
-                    __builder2.OpenComponent<Shared.Icon>(200);
+                    __builder2.OpenComponent<Icon>(200);
                     __builder2.AddComponentParameter(201, "Name", "chevron-right");
                     __builder2.AddComponentParameter(202, "Size", 14);
                     __builder2.CloseComponent();
