@@ -194,21 +194,21 @@ public class DetailsPanel : ComponentBase
 
     private IEnumerable<(string Label, string Value, bool Mono)> Facts()
     {
-        // GetDirectoryName gives null for a root or missing path, and Reveal then shows the full
+        // GetDirectoryName gives null for a root or missing path, and Relative then shows the full
         // path unchanged.
         var solutionDirectory = Path.GetDirectoryName(Graph.SolutionPath);
 
-        string Reveal(string path) =>
+        string Relative(string path) =>
             solutionDirectory is null ? path : Path.GetRelativePath(solutionDirectory, path);
 
         // Where the file lives, shown relative to the solution.
-        var source = Node.FilePath is null ? "Unknown" : $"{Reveal(Node.FilePath)}:{Node.Line}";
+        var source = Node.FilePath is null ? "Unknown" : $"{Relative(Node.FilePath)}:{Node.Line}";
 
         switch (Node.Kind)
         {
             case NodeKind.Project:
                 if (Node.TargetFramework is not null) yield return ("Framework", Node.TargetFramework, true);
-                if (Node.FilePath is not null) yield return ("File", Reveal(Node.FilePath), true);
+                if (Node.FilePath is not null) yield return ("File", Relative(Node.FilePath), true);
                 // A project's types are matched by comparing each node's Project with this
                 // project's Name, so two projects sharing a name would share the count.
                 yield return ("Types", Graph.Nodes.Count(n => n.IsType && n.Project == Node.Name).ToString(), false);
