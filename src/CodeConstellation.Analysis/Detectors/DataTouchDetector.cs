@@ -26,8 +26,8 @@ internal sealed class DataTouchDetector : IEdgeDetector
         switch (operation)
         {
             // Static properties and indexers are skipped; only named instance properties count.
-            case IPropertyReferenceOperation { Property: { IsStatic: false, IsIndexer: false } property } read:
-                Add(sink, ownerId, Holder(read.Instance, property), property.Name, IsSet(read));
+            case IPropertyReferenceOperation { Property: { IsStatic: false, IsIndexer: false } property } reference:
+                Add(sink, ownerId, Holder(reference.Instance, property), property.Name, IsSet(reference));
                 break;
 
             // Compiler-generated fields are skipped, and a field counts only when a property of

@@ -85,8 +85,8 @@ internal sealed partial class EndpointDetector : IEdgeDetector
             case IAnonymousFunctionOperation anonymous:
                 // A lambda is walked in place, with its source span. The claim is what stops the general branch walking the same lambda a second time.
                 sink.Claim(anonymous.Syntax, id);
-                MemberOutline? body = OutlineWalker.Extract([anonymous.Body], anonymous.Symbol, id, sink, parameter => SourceOf(parameter, route), withSpan: true);
-                if (body is not null) { sink.Outlines.TryAdd(id, body); }
+                MemberOutline? outline = OutlineWalker.Extract([anonymous.Body], anonymous.Symbol, id, sink, parameter => SourceOf(parameter, route), withSpan: true);
+                if (outline is not null) { sink.Outlines.TryAdd(id, outline); }
                 break;
             case IMethodReferenceOperation { Method: { } method } reference:
                 // A handler named by reference calls it, and the leaf reads ahead to that method. With nothing chained, the handler's

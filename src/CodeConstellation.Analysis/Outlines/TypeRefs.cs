@@ -250,11 +250,11 @@ internal static class TypeRefs
 
 			// Each property goes one level deeper, so depth counts nesting from the outermost
 			// record, not the recursion of Of, which keeps depth for arrays, tasks and wrappers.
-			var part = Of(property.Type, sink, depth + 1);
+			var partType = Of(property.Type, sink, depth + 1);
 
 			// A part is required exactly when its type carries no nullable annotation; with
 			// nullable context disabled, reference-typed parts read as required.
-			parts.Add(new DataPart(property.Name, part, !part.IsOptional)
+			parts.Add(new DataPart(property.Name, partType, !partType.IsOptional)
 			{
 				Summary = ProjectFragmentBuilder.SummaryOf(property)
 			});
