@@ -117,7 +117,7 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
         }
     }
 
-    /// <summary>Timers created in a member, delays and queue reads inside an endpoint, and the
+    /// <summary>Timers created in a member, delays and queue reads inside a piece of work, and the
     /// job registrations of Hangfire and Quartz.</summary>
     public void VisitOperation(IOperation operation, string ownerId, FragmentSink sink)
     {
@@ -138,8 +138,8 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
             && FragmentSink.Unwrap(timer.Arguments[0].Value) is IMethodReferenceOperation { Method: { } callback }
             && callback.Locations.Any(l => l.IsInSource))
         {
-            // Only the first endpoint counts here, unlike a PeriodicTimer, which refines every
-            // endpoint of the type.
+            // Only the first piece of work counts here, unlike a PeriodicTimer, which refines every
+            // piece of work of the type.
             var work = WorkOf(sink, ownerId, wholeType: false).FirstOrDefault();
             if (work is not null)
             {
@@ -168,7 +168,7 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
         var declaringType = method.ContainingType;
         var ns = declaringType?.ContainingNamespace is { IsGlobalNamespace: false } n ? n.ToDisplayString() : "";
 
-        // Task.Delay inside an endpoint's body gives that endpoint its interval.
+        // Task.Delay inside a piece of work's body gives that work its interval.
         if (method.Name == "Delay" && declaringType?.Name == "Task" && sink.Nodes.ContainsKey(IdFor(ownerId)))
         {
             Refine(sink, IdFor(ownerId), new StartSpec(StartKind.Trigger)
@@ -176,7 +176,7 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
             return;
         }
 
-        // A queue read inside an endpoint makes it the handler of the item type it reads.
+        // A queue read inside a piece of work makes it the handler of the item type it reads.
         if (QueueItem(invocation) is { } item && sink.Nodes.ContainsKey(IdFor(ownerId)))
         {
             Refine(sink, IdFor(ownerId),
@@ -421,7 +421,7 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
         });
     }
 
-    /// <summary>Replaces the start of an existing endpoint with a discovered one when that is
+    /// <summary>Replaces the start of an existing piece of work with a discovered one when that is
     /// more telling, keeping the additional starts it already carries; otherwise the node is
     /// left as it is.</summary>
     private static void Refine(FragmentSink sink, string id, StartSpec found, bool replace = false)
@@ -441,11 +441,11 @@ internal sealed class BackgroundWorkDetector : IEdgeDetector
     }
 
     /// <summary>Where a trigger discovered inside a member belongs: the member itself when it is
-    /// already an endpoint, or else the endpoints of its type — all of them for a whole-type
+    /// already a piece of work, or else the pieces of work of its type — all of them for a whole-type
     /// trigger, otherwise those started as hosted services.</summary>
     private static IEnumerable<string> WorkOf(FragmentSink sink, string ownerId, bool wholeType)
     {
-        // An owner that is already an endpoint takes the trigger alone.
+        // An owner that is already a piece of work takes the trigger alone.
         if (sink.Nodes.ContainsKey(IdFor(ownerId)))
             return [IdFor(ownerId)];
 

@@ -60,8 +60,8 @@ internal sealed class DataTouchDetector : IEdgeDetector
 
     private static void Touch(FragmentSink sink, string ownerId, DataTouch touch)
     {
-        // The first touch for an owner creates its list; later touches append, so duplicates are
-        // kept.
+        // The first touch for an owner creates its set; later touches are added to it, and a repeat
+        // of the same touch is kept once.
         var touches = sink.Touches.TryGetValue(ownerId, out var existing)
             ? existing
             : sink.Touches[ownerId] = new();

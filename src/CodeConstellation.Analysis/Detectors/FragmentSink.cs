@@ -14,7 +14,7 @@ namespace CodeConstellation.Analysis.Detectors;
 [SuppressMessage(
     "Performance",
     "CA1812:Avoid uninstantiated internal classes",
-    Justification = "Instantiated by the project fragment, which is the single owner of these sinks and the access extractor.")]
+    Justification = "Instantiated by the project fragment, which is the single owner of these sinks and the access draft.")]
 internal sealed class FragmentSink
 {
     private readonly List<(SyntaxTree Tree, TextSpan Span, string OwnerId)> _claims = [];
