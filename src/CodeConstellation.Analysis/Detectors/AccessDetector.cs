@@ -285,7 +285,7 @@ internal sealed class AccessDetector : IEdgeDetector
                     // A policy with no readable condition is stored as one Unrecognized condition,
                     // so it is never read as open; a name already seen keeps its first definition.
                     sink.Access.Rules.TryAdd(policy, new RuleDefinition(policy, conditions.Count == 0
-                        ? new List<RuleCondition> { new(RuleConditionKind.Unrecognized, "", System.Array.Empty<string>()) }
+                        ? new List<RuleCondition> { new(RuleConditionKind.Unrecognized, "", Array.Empty<string>()) }
                         : conditions)
                     {
                         FilePath = location.SourceTree?.FilePath,
@@ -390,14 +390,14 @@ internal sealed class AccessDetector : IEdgeDetector
             switch (invocation.TargetMethod.Name)
             {
                 case "RequireAuthenticatedUser":
-                    conditions.Add(new RuleCondition(RuleConditionKind.Authenticated, "", System.Array.Empty<string>()));
+                    conditions.Add(new RuleCondition(RuleConditionKind.Authenticated, "", Array.Empty<string>()));
                     break;
                 case "RequireRole":
                     // If even one role argument is not a constant, the whole condition is
                     // Unrecognized rather than a partial list.
                     conditions.Add(All(args) is { Count: > 0 } roles
                         ? new RuleCondition(RuleConditionKind.RolesAndProvider, "", roles)
-                        : new RuleCondition(RuleConditionKind.Unrecognized, "roles", System.Array.Empty<string>()));
+                        : new RuleCondition(RuleConditionKind.Unrecognized, "roles", Array.Empty<string>()));
                     break;
                 case "RequireClaim" when args.Count > 0 && args[0].ConstantValue is { HasValue: true }
                         && args[0].ConstantValue.Value is string claim:
@@ -415,8 +415,8 @@ internal sealed class AccessDetector : IEdgeDetector
                     // Each distinct requirement type created in the arguments becomes its own
                     // Unrecognized condition named by that type; none found still leaves one.
                     conditions.AddRange(kinds.Count == 0
-                        ? new[] { new RuleCondition(RuleConditionKind.Unrecognized, "", System.Array.Empty<string>()) }
-                        : kinds.Select(t => new RuleCondition(RuleConditionKind.Unrecognized, t, System.Array.Empty<string>())));
+                        ? new[] { new RuleCondition(RuleConditionKind.Unrecognized, "", Array.Empty<string>()) }
+                        : kinds.Select(t => new RuleCondition(RuleConditionKind.Unrecognized, t, Array.Empty<string>())));
                     break;
                 // AddAuthenticationSchemes picks the authentication to use — how the user signs
                 // in, not what the user may do — and Build and Combine are scaffolding around the
@@ -428,7 +428,7 @@ internal sealed class AccessDetector : IEdgeDetector
                 // Any other builder call, such as RequireAssertion, is a condition that cannot be
                 // stated, so it is kept as Unrecognized.
                 default:
-                    conditions.Add(new RuleCondition(RuleConditionKind.Unrecognized, "", System.Array.Empty<string>()));
+                    conditions.Add(new RuleCondition(RuleConditionKind.Unrecognized, "", Array.Empty<string>()));
                     break;
             }
         }
@@ -591,7 +591,7 @@ internal sealed class AccessDetector : IEdgeDetector
                         break;
                 }
             var before = _requirements.Count;
-            var roles = AccessDetector.Split(legacyRoles);
+            var roles = Split(legacyRoles);
             if (roles != null && roles.Count > 0)
                 _requirements.Add(new AccessRequirement(RequirementKind.AnyOfRoles, roles));
             if (!string.IsNullOrWhiteSpace(policy))
@@ -617,13 +617,13 @@ internal sealed class AccessDetector : IEdgeDetector
             foreach (var argument in arguments)
                 if (argument is IAnonymousFunctionOperation inline)
                 {
-                    var requirements = AccessDetector.ToRequirements(AccessDetector.Conditions(inline.Body));
+                    var requirements = ToRequirements(Conditions(inline.Body));
                     if (requirements != null)
                         _requirements.AddRange(requirements.Count == 0
                             ? new[] { AccessRequirement.SignedIn } : (IEnumerable<AccessRequirement>)requirements);
                     else _unreadable ??= InlineRuleNote;
                 }
-                else if (AccessDetector.Strings(argument) is { } names)
+                else if (Strings(argument) is { } names)
                     _requirements.AddRange(names.Select(n => new AccessRequirement(RequirementKind.NamedPolicy, new[] { n })));
                 else _unreadable ??= argument.Type?.SpecialType == SpecialType.System_String
                         || argument.Type is IArrayTypeSymbol { ElementType.SpecialType: SpecialType.System_String }
