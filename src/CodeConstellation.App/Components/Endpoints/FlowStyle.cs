@@ -1,6 +1,5 @@
 using CodeConstellation.App.Components.Shared;
 using CodeConstellation.Core.Endpoints;
-using FlowSemantic = global::CodeConstellation.App.Components.Shared.Semantic;
 
 namespace CodeConstellation.App.Components.Endpoints;
 
@@ -13,10 +12,10 @@ internal static class FlowStyle
     public static readonly StepKind[] Kinds = Enum.GetValues<StepKind>();
 
     /// <summary>The icon, its colour and the word for a kind of step.</summary>
-    public static (string Icon, string Tint, string Word) Of(StepKind kind) => FlowSemantic.Of(kind);
+    public static (string Icon, string Tint, string Word) Of(StepKind kind) => Semantic.Of(kind);
 
     /// <summary>The verb and colour for the kind of work an endpoint stands for.</summary>
-    public static (string Verb, string Colour) Of(EndpointAction action) => FlowSemantic.Of(action);
+    public static (string Verb, string Colour) Of(EndpointAction action) => Semantic.Of(action);
 
     /// <summary>Says in plain language what happens to a value.</summary>
     public static string FateSentence(Fate fate)

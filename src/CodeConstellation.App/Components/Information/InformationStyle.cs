@@ -1,5 +1,5 @@
 using CodeConstellation.Core.Endpoints;
-using SharedSemantic = CodeConstellation.App.Components.Shared.Semantic;
+using CodeConstellation.App.Components.Shared;
 
 namespace CodeConstellation.App.Components.Information;
 
@@ -10,7 +10,7 @@ internal static class InformationStyle
 
     /// <summary>What is done to stored information, in the shared language of meaning.</summary>
     public static (string Icon, string Colour, string Word) Of(DataAccess access) =>
-        SharedSemantic.Of(access);
+        Semantic.Of(access);
 
     /// <summary>What the reader is told about one way the data is used: what it does with
     /// this information — reads, adds, changes or removes it.</summary>
