@@ -606,13 +606,13 @@ public class EndpointList : ComponentBase
         // are never shown together.
         if (entry.Start is not null)
         {
-            builder.OpenComponent<CodeConstellation.App.Components.Shared.StartBadge>(28);
+            builder.OpenComponent<StartBadge>(28);
             builder.AddComponentParameter(29, "Start", entry.Start);
             builder.CloseComponent();
         }
         else
         {
-            builder.OpenComponent<CodeConstellation.App.Components.Shared.AccessBadge>(30);
+            builder.OpenComponent<AccessBadge>(30);
             builder.AddComponentParameter(31, "Statement", entry.Access);
             builder.AddComponentParameter(32, "Technical", Technical);
             builder.AddComponentParameter(33, "Filled", entry.ChangesData == Known.Yes);
@@ -626,7 +626,7 @@ public class EndpointList : ComponentBase
             builder.AddAttribute(36, "title", entry.IsBackground
                 ? "This changes stored information"
                 : "Using this changes stored information");
-            builder.OpenComponent<CodeConstellation.App.Components.Shared.Icon>(37);
+            builder.OpenComponent<Icon>(37);
             builder.AddComponentParameter(38, "Name", "database");
             builder.AddComponentParameter(39, "Size", 10);
             builder.CloseComponent();
@@ -651,7 +651,7 @@ public class EndpointList : ComponentBase
         {
             builder.OpenElement(45, "span");
             builder.AddAttribute(46, "class", "mt-1.5 flex flex-wrap items-center gap-x-1.5 gap-y-1 text-caption leading-normal text-haze");
-            builder.OpenComponent<CodeConstellation.App.Components.Shared.Icon>(47);
+            builder.OpenComponent<Icon>(47);
             builder.AddComponentParameter(48, "Name", "handover");
             builder.AddComponentParameter(49, "Size", 10);
             builder.CloseComponent();
@@ -662,8 +662,8 @@ public class EndpointList : ComponentBase
             // single named starter is enough to leave it off.
             if (starters.All(s => s.Certainty != Certainty.Named))
             {
-                builder.OpenComponent<CodeConstellation.App.Components.Shared.Marker>(53);
-                builder.AddComponentParameter(54, "Kind", CodeConstellation.App.Components.Shared.MarkerKind.May);
+                builder.OpenComponent<Marker>(53);
+                builder.AddComponentParameter(54, "Kind", MarkerKind.May);
                 builder.AddComponentParameter(55, "Hint", "Worked out from the kind of message or item that starts this work, not read from a line that names it");
                 builder.CloseComponent();
             }

@@ -19,7 +19,7 @@ public class SampleNote : ComponentBase
         builder.AddComponentParameter(4, "InnerClass", "bg-raised p-5");
         // This fragment is built into Bezel's own render tree when Bezel renders, not into this
         // component's tree.
-        builder.AddAttribute(5, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((contentBuilder) =>
+        builder.AddAttribute(5, "ChildContent", (RenderFragment)((contentBuilder) =>
         {
             contentBuilder.AddMarkupContent(6, "<p class=\"text-label text-haze\">Three things to try</p>\r\n        ");
             contentBuilder.OpenElement(7, "ol");
@@ -69,7 +69,7 @@ public class SampleNote : ComponentBase
             contentBuilder.AddAttribute(37, "type", "button");
             // Passing this as the receiver means this component re-renders after the callback. If
             // no parent handler is bound, OnDismiss has no delegate and the click does nothing.
-            contentBuilder.AddAttribute(38, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OnDismiss));
+            contentBuilder.AddAttribute(38, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OnDismiss));
             contentBuilder.AddAttribute(39, "class", "mt-4 rounded-full bg-lift px-4 py-2 text-small font-medium text-ink ring-1 ring-line transition-transform duration-400 ease-fluid hover:scale-[1.03] active:scale-[0.98]");
             contentBuilder.AddMarkupContent(40, "\r\n            Got it\r\n        ");
             contentBuilder.CloseElement();
