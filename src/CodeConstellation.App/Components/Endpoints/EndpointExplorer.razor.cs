@@ -806,13 +806,13 @@ public class EndpointExplorer : ComponentBase, IDisposable
         _entry = entry;
         _flow = flow;
 
-        var created = flow.Steps.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+        var existing = flow.Steps.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
         if (keep)
         {
             // When kept, openings, the selected step and the trace survive only if their ids still
             // exist in the new flow.
-            _expanded.IntersectWith(created);
-            _stepId = _stepId is not null && created.Contains(_stepId) ? _stepId : null;
+            _expanded.IntersectWith(existing);
+            _stepId = _stepId is not null && existing.Contains(_stepId) ? _stepId : null;
             Trace(_traceKey is not null && flow.Traces.Any(t => t.ItemKey == _traceKey) ? _traceKey : null);
         }
         else

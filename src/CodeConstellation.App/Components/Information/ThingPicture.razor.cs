@@ -548,7 +548,7 @@ public class ThingPicture : ComponentBase
 		builder.AddAttribute(246, "class", "mt-1.5 flex flex-wrap items-center gap-x-2.5 gap-y-1 text-caption text-haze");
 		// Background work shows a background badge and when it starts. An endpoint shows its route
 		// instead, truncated, with the full route as its tooltip.
-		if (entry.Start is { } starter)
+		if (entry.Start is { } start)
 		{
 			builder.OpenElement(247, "span");
 			builder.AddAttribute(248, "class", "inline-flex items-center gap-1 rounded-full bg-glass px-2 py-px text-micro font-medium text-mist ring-1 ring-line");
@@ -559,7 +559,7 @@ public class ThingPicture : ComponentBase
 			builder.AddContent(252, " background");
 			builder.CloseElement();
 			builder.OpenComponent<StartBadge>(254);
-			builder.AddComponentParameter(255, "Start", starter);
+			builder.AddComponentParameter(255, "Start", start);
 			builder.AddComponentParameter(256, "Technical", Technical);
 			builder.CloseComponent();
 		}
