@@ -148,7 +148,7 @@ public class EndpointExplorer : ComponentBase, IDisposable
     /// <summary>Turns the presentation on or off.</summary>
     [Parameter] public EventCallback OnPresent { get; set; }
 
-    /// <summary>Whether the heading should say that the diagram is a representation reconstructed from the code rather than the code itself.</summary>
+    /// <summary>Whether the note of things to try is shown over the story, until the reader dismisses it.</summary>
     [Parameter] public bool ShowSampleNote { get; set; }
 
     /// <summary>Reports the endpoint being shown, or none when there is no flow.</summary>

@@ -25,7 +25,7 @@ public sealed class AnalyseSolutionHandler(
 		// yet Finalising is still sent below.
 		if (result.Graph.Projects.Count > 0)
 		{
-			// Warm the bundle here - the same graph Hydrate then reads from the cache -
+			// Warm the overview here - the same graph OverviewPage then reads from the cache -
 			// so the startup still screen ends on a real summary, not a blank one.
 			relay?.Forward(new AnalysisProgress(AnalysisStage.Insights)
 			{

@@ -3,7 +3,7 @@ using MediatR;
 namespace CodeConstellation.App.Features.Share;
 
 /// <summary>
-/// Write one rendered picture of the loaded review to disk and return the
+/// Write one rendered picture of the loaded codebase to disk and return the
 /// saved file's path.
 /// </summary>
 /// <param name="Png">The picture, as PNG bytes.</param>
