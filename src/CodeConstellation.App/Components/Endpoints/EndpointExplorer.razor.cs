@@ -148,7 +148,7 @@ public class EndpointExplorer : ComponentBase, IDisposable
     /// <summary>Turns the presentation on or off.</summary>
     [Parameter] public EventCallback OnPresent { get; set; }
 
-    /// <summary>Whether the heading should say that the diagram is a representation reconstructed from the code rather than the code itself.</summary>
+    /// <summary>Whether the note of things to try is shown over the story, until the reader dismisses it.</summary>
     [Parameter] public bool ShowSampleNote { get; set; }
 
     /// <summary>Reports the endpoint being shown, or none when there is no flow.</summary>
@@ -806,13 +806,13 @@ public class EndpointExplorer : ComponentBase, IDisposable
         _entry = entry;
         _flow = flow;
 
-        var created = flow.Steps.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+        var existing = flow.Steps.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
         if (keep)
         {
             // When kept, openings, the selected step and the trace survive only if their ids still
             // exist in the new flow.
-            _expanded.IntersectWith(created);
-            _stepId = _stepId is not null && created.Contains(_stepId) ? _stepId : null;
+            _expanded.IntersectWith(existing);
+            _stepId = _stepId is not null && existing.Contains(_stepId) ? _stepId : null;
             Trace(_traceKey is not null && flow.Traces.Any(t => t.ItemKey == _traceKey) ? _traceKey : null);
         }
         else
